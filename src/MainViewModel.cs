@@ -1,0 +1,647 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using Newtonsoft.Json;
+using System.Windows.Media;
+using CytaVel.CRC;
+using System.Collections.ObjectModel;
+using Microsoft.Win32;
+using CytaVel.Modbus;
+using static CytaVel.ArchLoader;
+using System.Windows.Controls;
+using System.IO.Ports;
+using CytaVel.Utils;
+using System.Linq.Expressions;
+using System.IO;
+using ClosedXML.Excel;
+using System.Data;
+using System.Management;
+using MaterialDesignThemes.Wpf;
+using CytaVel.Tokens;
+using System.Threading.Tasks;
+using System.Security.Policy;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using CytaVel.Tasks;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows.Threading;
+using System.Reflection.Emit;
+
+namespace CytaVel
+{
+    public partial class MainViewModel : ViewModelBase
+    {
+        private ModbusController mbController;
+        private MBRegManager mbRegManager;
+        private MainWindow _win;
+        public FlowCalibWindow _winCalib;
+        public MqttSettings _winMqtt;
+
+        public MBRegManager MbRegManager { get { return mbRegManager; } }
+
+        ArchLoader archLoader;
+        public ArchLoader ArchLoader { get { return archLoader; } }
+        FirmwareLoader fwLoader;
+        public FirmwareLoader FwLoader { get { return fwLoader; } }
+        FirmwareLoader fwLoaderSrvMain;
+        public FirmwareLoader FwLoaderSrvMain { get { return fwLoaderSrvMain; } }
+        FirmwareLoader fwLoaderSrvBoot;
+        public FirmwareLoader FwLoaderSrvBoot { get { return fwLoaderSrvBoot; } }
+
+        public ObservableCollection<ArchGridViewModel> ItemsArchHour { get; }
+        public ObservableCollection<ArchGridViewModel> ItemsArchDay { get; }
+        public ObservableCollection<ArchGridViewModel> ItemsArchMonth { get; }
+        public ObservableCollection<EventGridViewModel> ItemsEvent { get; }
+        public ObservableCollection<ChangeGridViewModel> ItemsChange { get; }
+
+        public TokenStorage.TokenInfo SwToken { get; set; }
+
+        private ObservableCollection<ArchGridViewModel> CreateArchs(int type)
+        {
+            switch (type)
+            {
+                case 0:
+                    archHour = new ObservableCollection<ArchGridViewModel>(new List<ArchGridViewModel>());
+                    return archHour;
+                case 1:
+                    archDay = new ObservableCollection<ArchGridViewModel>(new List<ArchGridViewModel>());
+                    return archDay;
+                case 2:
+                    archMonth = new ObservableCollection<ArchGridViewModel>(new List<ArchGridViewModel>());
+                    return archMonth;
+                default:
+                    throw new ArgumentException("Invalid argument", "type");
+            }
+        }
+        private ObservableCollection<EventGridViewModel> CreateEvents()
+        {
+            events = new ObservableCollection<EventGridViewModel>(new List<EventGridViewModel>());
+            return events;
+        }
+        private ObservableCollection<ChangeGridViewModel> CreateChanges()
+        {
+            changes = new ObservableCollection<ChangeGridViewModel>(new List<ChangeGridViewModel>());
+            return changes;
+        }
+
+        int _authLvl = 1;
+        private ObservableCollection<ArchGridViewModel> archHour;
+        private ObservableCollection<ArchGridViewModel> archDay;
+        private ObservableCollection<ArchGridViewModel> archMonth;
+        private ObservableCollection<EventGridViewModel> events;
+        private ObservableCollection<ChangeGridViewModel> changes;
+        private int archHoursCount = 5000;
+        private int archDaysCount = 400;
+        private int archMonthsCount = 12;
+        private int eventsCount = 2000;
+        private int changesCount = 200;
+        public int BleSendPartSize { get; set; } = 200;
+        private string _connectStatus = "";
+        private string _deviceDateTime = "";
+        private string _deviceModelAndNum = "";
+        private string _tbrVstall = "";
+        private string _tbrVall = "";
+        private string _tbrVsterrall = "";
+        private string _tbrflow = "";
+        private string _tbrTempCalib = "";
+        private string _tbrPres = "";
+        private string _tbrKsgf = "";
+        private string _tbrElPlomba = "";
+        private string _tbrValveState = "";
+        private string _deviceErrors = "";
+        private string _deviceBatOst = "";
+        private string _deviceErrorsEx = "";
+        private string _deviceErrorsTooltip = "";
+        private string _serverSendStatus = "";
+        private string _currentAuthLvl = "";
+        private DateTime _currentTime = DateTime.Now;
+        private string _btnConnectName = "Подключиться";
+        private string _cbport = "";
+        private string _mainWindowBorderBrush = "Transparent";
+        private string _cbauthUser = "";
+        private string _cbauthChgUser = "";
+        private IEnumerable<string> _cbauthUsers = new string[] { "Не авторизован", "Пользователь", "Поставщик", "Сервисный центр", "Производитель" };
+        private IEnumerable<string> _cbauthChgUsers = new string[] { "Пользователь", "Поставщик" };
+        private string _cbCpxType = "";
+        private string _GPRSWorkingState = " - нет связи";
+        private SolidColorBrush connectedColor = new SolidColorBrush(Color.FromRgb(1, 175, 233));
+        private SolidColorBrush disconnectedColor = new SolidColorBrush(Color.FromRgb(255, 50, 50));
+        private SolidColorBrush connectColor;
+        private GprsSrvLog gprsSrvLog = new GprsSrvLog();
+
+        public event ConnectionChangedEvent OnConnectionChangedEvent;
+        public event InputRegsUpdatedEvent OnInputRegsUpdatedEvent;
+
+        public MainViewModel(MainWindow win)
+        {
+            // The factories also store each collection in its field, so these properties and the
+            // collections handed to ArchLoader below are the same instances.
+            ItemsArchHour = CreateArchs(0);
+            ItemsArchDay = CreateArchs(1);
+            ItemsArchMonth = CreateArchs(2);
+            ItemsEvent = CreateEvents();
+            ItemsChange = CreateChanges();
+
+            CBAuthUser = CBAuthUsers.First();
+            _cbauthChgUser = _cbauthChgUsers.First();
+            SelectedBleName = "";
+
+            CBCpxTypeState = CBCpxTypeStates.First();
+
+            mbRegManager = new MBRegManager();
+            mbController = new ModbusController(mbRegManager.Table, (request, answer, user_data) => ConnectionStatusCB(request, answer, user_data));
+            _win = win;
+            // The archive loader and the three firmware loaders share this controller and register
+            // manager.
+            archLoader = new ArchLoader(mbController, mbRegManager, archHour, archDay, archMonth, events, changes, win);
+            fwLoader = new FirmwareLoader(mbController, mbRegManager, win);
+            fwLoaderSrvMain = new FirmwareLoader(mbController, mbRegManager, win);
+            fwLoaderSrvBoot = new FirmwareLoader(mbController, mbRegManager, win);
+
+            // Starts at 1, the same code GetAuthType gives the first role.
+            CurrentAuthLvl = GetAuthLevel(1);
+
+            // Created here but not started, whereas timePickerTimer below is enabled at once.
+            dateTimeTimer = new System.Timers.Timer();
+            dateTimeTimer.Interval = 3000;
+            dateTimeTimer.AutoReset = true;
+            dateTimeTimer.Elapsed += DateTimeTimer_Elapsed;
+
+            timePickerTimer = new System.Timers.Timer();
+            timePickerTimer.Interval = 1000;
+            timePickerTimer.AutoReset = true;
+            timePickerTimer.Elapsed += TimePickerTimer_Elapsed;
+            timePickerTimer.Enabled = true;
+
+            SwToken = new TokenStorage.TokenInfo();
+            // Blocks the constructor for up to 3 seconds while waiting for the network token. Only
+            // a timeout falls back to the file; a reply with Item1 false leaves the empty
+            // TokenInfo in place. If the task faults within the wait, Wait throws
+            // AggregateException out of the constructor.
+            Task<Tuple<bool,TokenStorage.TokenInfo>> tt = TokenStorage.LoadTokenFromNet(TokenStorage.GetAppId());
+            if (tt.Wait(3000))
+            {
+                if (tt.Result.Item1 == true)
+                {
+                    SwToken = tt.Result.Item2;
+                }
+            }
+            else
+            {
+                SwToken = TokenStorage.LoadTokenFromFile();
+            }
+
+            if (SoftwareSettings.G_EnableLog)
+            {
+                // Dots separate the time parts because a colon is not allowed in a Windows file
+                // name.
+                string filename = Path.GetTempPath() + "neo_" + DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log";
+                Logger1.LogFileName = filename;
+                Logger1.LogMessage("NEO-Config started. Version: " + SoftwareSettings.G_ver + " " + SoftwareSettings.G_verDate.ToString());
+            }
+        }
+
+        #region property
+        /// <summary>
+        /// Read from the controller on every get, and no change notification is raised here.
+        /// </summary>
+        public bool IsConnected { get { return mbController.getConnected(); } }
+        public string ConnectStatus
+        {
+            get { return _connectStatus; }
+            set { SetProperty(ref _connectStatus, value); }
+        }
+
+        public SolidColorBrush ConnectColor
+        {
+            get { return connectColor; }
+            set { SetProperty(ref connectColor, value); }
+        }
+        /// <summary>
+        /// Bit flags, each a distinct power of two, so several can be set at once: 6 means
+        /// GPRS_ERROR_NOSIM and GPRS_ERROR_LOWBAT together.
+        /// </summary>
+        public const int GPRS_ERROR_PINCODE_REQ = 1;
+        public const int GPRS_ERROR_NOSIM = 2;
+        public const int GPRS_ERROR_LOWBAT = 4;
+        public const int GPRS_ERROR_PINCODE_INVALID = 8;
+        public const int GPRS_ERROR_SIM_ERROR = 16;
+        public const int GPRS_ERROR_DISABLED = 32;
+        public const int GPRS_ERROR_NO_NETWORK_REG = 64;
+        public const int GPRS_ERROR_LOW_SIGNAL = 128;
+        public const int GPRS_ERROR_BALANCE_TASK_NO_USSD = 256;
+        public const int GPRS_ERROR_SEND_MD = 512;
+        public const int GPRS_ERROR_MAX_RET = 1024;
+        public const int GPRS_ERROR_SEND_PREP = 2048;
+        public const int GPRS_ERROR_SEND_DATA = 4096;
+        public const int GPRS_ERROR_SEND_FINISH = 8192;
+        public const int GPRS_ERROR_START_FAIL = 16384;
+        public const int GPRS_ERROR_BOOST_FAIL = 32768;
+        /// <summary>
+        /// Turns a hex string into bytes, two characters per byte: "0A1F" gives {0x0A, 0x1F}. An
+        /// odd length throws ArgumentOutOfRangeException on the last Substring, and a null string
+        /// throws NullReferenceException.
+        /// </summary>
+        public static byte[] StringToByteArray(string hex)
+        {
+            int count = hex.Length;
+            byte[] array = new byte[count / 2];
+            for (int i = 0; i < count; i += 2)
+            {
+                array[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
+            }
+            return array;
+        }
+        /// <summary>
+        /// Sends the role code and a 16-byte password digest as eight 16-bit registers, with the
+        /// apply flag added last. A second request then reads four registers starting at
+        /// auth_input_result, and the result and user group passed to authCB come from that read.
+        /// </summary>
+        internal void AuthUser(string authUser, string password, AuthResult authCB)
+        {
+            short auth_type = GetAuthType(authUser);
+            List<MBReg> regs = new List<MBReg>();
+            byte[] arr = MD5.CreateMD5(password);
+            regs.Add(mbRegManager.GetReg("auth_input_type").SetInt16(auth_type));
+            // For codes 8 and 16, a 32-character password is taken as the digest written in hex
+            // and sent as is. Any other length is hashed with MD5, like the other roles. A
+            // 32-character string that is not hex makes Convert.ToByte throw FormatException.
+            if ((auth_type == 8) || (auth_type == 16))
+            {
+                if (password.Length == 32)
+                {
+                    arr = StringToByteArray(password);
+                    // BitConverter joins each byte pair in machine order, so on Windows the bytes
+                    // 0x12, 0x34 give the register value 0x3412.
+                    regs.Add(mbRegManager.GetReg("auth_input_passw1").SetInt16(BitConverter.ToInt16(arr, 0)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw2").SetInt16(BitConverter.ToInt16(arr, 2)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw3").SetInt16(BitConverter.ToInt16(arr, 4)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw4").SetInt16(BitConverter.ToInt16(arr, 6)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw5").SetInt16(BitConverter.ToInt16(arr, 8)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw6").SetInt16(BitConverter.ToInt16(arr, 10)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw7").SetInt16(BitConverter.ToInt16(arr, 12)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw8").SetInt16(BitConverter.ToInt16(arr, 14)));
+                }
+                else
+                {
+                    regs.Add(mbRegManager.GetReg("auth_input_passw1").SetInt16(BitConverter.ToInt16(arr, 0)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw2").SetInt16(BitConverter.ToInt16(arr, 2)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw3").SetInt16(BitConverter.ToInt16(arr, 4)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw4").SetInt16(BitConverter.ToInt16(arr, 6)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw5").SetInt16(BitConverter.ToInt16(arr, 8)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw6").SetInt16(BitConverter.ToInt16(arr, 10)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw7").SetInt16(BitConverter.ToInt16(arr, 12)));
+                    regs.Add(mbRegManager.GetReg("auth_input_passw8").SetInt16(BitConverter.ToInt16(arr, 14)));
+                }
+            }
+            else
+            {
+                regs.Add(mbRegManager.GetReg("auth_input_passw1").SetInt16(BitConverter.ToInt16(arr, 0)));
+                regs.Add(mbRegManager.GetReg("auth_input_passw2").SetInt16(BitConverter.ToInt16(arr, 2)));
+                regs.Add(mbRegManager.GetReg("auth_input_passw3").SetInt16(BitConverter.ToInt16(arr, 4)));
+                regs.Add(mbRegManager.GetReg("auth_input_passw4").SetInt16(BitConverter.ToInt16(arr, 6)));
+                regs.Add(mbRegManager.GetReg("auth_input_passw5").SetInt16(BitConverter.ToInt16(arr, 8)));
+                regs.Add(mbRegManager.GetReg("auth_input_passw6").SetInt16(BitConverter.ToInt16(arr, 10)));
+                regs.Add(mbRegManager.GetReg("auth_input_passw7").SetInt16(BitConverter.ToInt16(arr, 12)));
+                regs.Add(mbRegManager.GetReg("auth_input_passw8").SetInt16(BitConverter.ToInt16(arr, 14)));
+            }
+            regs.Add(mbRegManager.GetReg("auth_apply_passw").SetInt16(1));
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regs, (request, answer, user_data) =>
+            {
+                List<MBReg> REGS = new List<MBReg>();
+                REGS.AddRange(mbRegManager.GetRegs("auth_input_result", 4));
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, REGS, (reg, ansver, data) =>
+                {
+                    authCB(mbRegManager.GetReg("auth_input_result").AsInt(), mbRegManager.GetReg("auth_user_group").AsInt());
+                    // Clears the cached result after the callback, so the register reads 0 until
+                    // the next read fills it again.
+                    mbRegManager.GetReg("auth_input_result").SetInt16(0);
+                });
+            });
+        }
+        /// <summary>
+        /// Streams a certificate file to the device in chunks of at most 500 bytes. The size
+        /// register is written first. After that a single MBRequest is reused: its callback refills
+        /// it with the next chunk and queues it again. So only one chunk is in flight at a time,
+        /// and chunks are sent in file order.
+        /// </summary>
+        internal void LoadCrt(string fileName, MqttSettings.CrtLoader certLdr, Action<int> onStartCertLoad, Action<int, int, int> onUpdateCertLoad, Action<int, int> onFinishCertLoad, Window owner)
+        {
+            onStartCertLoad(certLdr.index);
+            byte[] dataBytes = File.ReadAllBytes(fileName);
+            short fwpos = 0;
+            List<MBReg> regs = new List<MBReg>();
+            // The register name is built from the certificate index, e.g. index 2 selects
+            // "mb_mqtt_cert_size2". This write is queued with no callback, ahead of the first
+            // chunk.
+            regs.Add(mbRegManager.GetReg("mb_mqtt_cert_size" + certLdr.index.ToString()).SetInt16(dataBytes.Length));
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regs, null);
+
+            const short MAX_SIZE_REQUEST = 500;
+            fwpos = 0;
+            int size = (short)dataBytes.Length;
+            MBRequest request = new MBRequest();
+            request.packet.Addr = mbController.getAddress();
+            request.packet.CommandNo = 0x73;
+            // Example: a 1200-byte file goes out as 500 bytes at offset 0, 500 at offset 500 and
+            // 200 at offset 1000. An empty file still sends one packet holding only the index and
+            // the offset, and its callback finishes at once.
+            int chunk = size - fwpos;
+            if (chunk > MAX_SIZE_REQUEST)
+            {
+                chunk = MAX_SIZE_REQUEST;
+            }
+            request.packet.data.Clear();
+            // Packet layout for command 0x73 is one byte of certificate index, then two bytes of
+            // offset from BitConverter, then the data bytes. The offset is in machine byte order,
+            // which is low byte first on Windows.
+            request.packet.data.Add((byte)certLdr.index);
+            request.packet.data.AddRange(BitConverter.GetBytes(fwpos));
+            for (int i = 0; i < chunk; i++)
+            {
+                request.packet.data.Add(dataBytes[fwpos++]);
+            }
+            request.priority = PriorityConsts.HOLDING_PRIORITY;
+            // Stays true until the last chunk's callback has called onFinishCertLoad.
+            certLdr.isCrtLoading = true;
+            request.callback = (req, answer, user_data) =>
+            {
+                // Progress reports fwpos, the count of bytes already sent, before the next chunk
+                // is queued.
+                onUpdateCertLoad(certLdr.index, fwpos, size);
+                if (fwpos < size)
+                {
+                    request.packet.data.Clear();
+                    request.packet.data.Add((byte)certLdr.index);
+                    request.packet.data.AddRange(BitConverter.GetBytes(fwpos));
+                    int nextChunk = size - fwpos;
+                    if (nextChunk > MAX_SIZE_REQUEST)
+                    {
+                        nextChunk = MAX_SIZE_REQUEST;
+                    }
+                    for (int i = 0; i < nextChunk; i++)
+                    {
+                        request.packet.data.Add(dataBytes[fwpos++]);
+                    }
+                    mbController.Add(request);
+                }
+                else
+                {
+                    Tuple<bool, string> res = Logger1.CreateTupleStatus(250, "Статус загрузки:");
+                    // The fw_state write is made on the owner's thread. It gets 1 when the status
+                    // tuple is true and 2 otherwise, with the status text attached.
+                    owner.Dispatcher.Invoke(new Action(() =>
+                    {
+                        List<MBReg> stateRegs = new List<MBReg>();
+                        stateRegs.Add(mbRegManager.GetReg("fw_state").SetInt16(res.Item1 ? 1 : 2).SetString(res.Item2));
+                        ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, stateRegs, null);
+                    }));
+                    // request.result holds the outcome of the last chunk only.
+                    onFinishCertLoad(certLdr.index, request.result);
+                    certLdr.isCrtLoading = false;
+                }
+            };
+            mbController.Add(request);
+        }
+        #endregion
+        /// <summary>
+        /// Maps a role name to a one-bit code by its position in CBAuthUsers: the first entry gives
+        /// 1, the second 2, the third 4, the fourth 8 and the fifth 16. A name not found gets 1
+        /// shifted once per entry, one bit past the last. Reordering the list changes the codes
+        /// sent to the device.
+        /// </summary>
+        private short GetAuthType(string authUser)
+        {
+            short res = 1;
+            foreach (string at in CBAuthUsers)
+            {
+                if (at.CompareTo(authUser) == 0)
+                {
+                    return res;
+                }
+                res = (short)((int)res << 1);
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// Runs on a thread-pool thread once a second and adds one second instead of reading the
+        /// clock, so CurrentTime drifts by any delay between ticks.
+        /// </summary>
+        private void TimePickerTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            CurrentTime = CurrentTime.AddSeconds(1.0);
+        }
+
+        /// <summary>
+        /// authChgUser indexes CBAuthChgUsers. The chosen name is then mapped through GetAuthType,
+        /// so it must also appear in CBAuthUsers to get its own bit. Unlike AuthUser, the new
+        /// password is always hashed with MD5 and never taken as hex.
+        /// </summary>
+        internal void PwdChange(int authChgUser, string authNewPwd, Action<MBReg> authChgRes)
+        {
+            short auth_type = GetAuthType(CBAuthChgUsers.ElementAt(authChgUser));
+            List<MBReg> regs = new List<MBReg>();
+            byte[] arr = MD5.CreateMD5(authNewPwd);
+            regs.Add(mbRegManager.GetReg("auth_change_type").SetInt16(auth_type));
+            regs.Add(mbRegManager.GetReg("auth_change_passw1").SetInt16(BitConverter.ToInt16(arr, 0)));
+            regs.Add(mbRegManager.GetReg("auth_change_passw2").SetInt16(BitConverter.ToInt16(arr, 2)));
+            regs.Add(mbRegManager.GetReg("auth_change_passw3").SetInt16(BitConverter.ToInt16(arr, 4)));
+            regs.Add(mbRegManager.GetReg("auth_change_passw4").SetInt16(BitConverter.ToInt16(arr, 6)));
+            regs.Add(mbRegManager.GetReg("auth_change_passw5").SetInt16(BitConverter.ToInt16(arr, 8)));
+            regs.Add(mbRegManager.GetReg("auth_change_passw6").SetInt16(BitConverter.ToInt16(arr, 10)));
+            regs.Add(mbRegManager.GetReg("auth_change_passw7").SetInt16(BitConverter.ToInt16(arr, 12)));
+            regs.Add(mbRegManager.GetReg("auth_change_passw8").SetInt16(BitConverter.ToInt16(arr, 14)));
+            regs.Add(mbRegManager.GetReg("auth_apply_change_passw").SetInt16(1));
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regs, (request, answer, user_data) =>
+            {
+                List<MBReg> REGS = new List<MBReg>();
+                REGS.Add(mbRegManager.GetReg("auth_change_result"));
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, REGS, (reg, ansver, data) =>
+                {
+                    authChgRes(mbRegManager.GetReg("auth_change_result"));
+                });
+            });
+        }
+
+        /// <summary>
+        /// Both arguments must hold a value, because .Value on a null one throws
+        /// InvalidOperationException. The date comes from selectedDate and the time of day from
+        /// selectedTime, and the apply flag is added after all six fields. dateTimeChangeRes
+        /// receives dt_change_error as read back after the write.
+        /// </summary>
+        internal void ChangeDateTime(DateTime? selectedDate, DateTime? selectedTime, Action<int> dateTimeChangeRes)
+        {
+            List<MBReg> regs = new List<MBReg>();
+            regs.Add(mbRegManager.GetReg("dt_change_type").SetInt16(0));
+            regs.Add(mbRegManager.GetReg("dt_change_year").SetInt16((short)selectedDate.Value.Year));
+            regs.Add(mbRegManager.GetReg("dt_change_month").SetInt16((short)selectedDate.Value.Month));
+            regs.Add(mbRegManager.GetReg("dt_change_day").SetInt16((short)selectedDate.Value.Day));
+            regs.Add(mbRegManager.GetReg("dt_change_hour").SetInt16((short)selectedTime.Value.Hour));
+            regs.Add(mbRegManager.GetReg("dt_change_minute").SetInt16((short)selectedTime.Value.Minute));
+            regs.Add(mbRegManager.GetReg("dt_change_second").SetInt16((short)selectedTime.Value.Second));
+            regs.Add(mbRegManager.GetReg("dt_change_apply").SetInt16(1));
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regs, (request, answer, user_data) =>
+            {
+                List<MBReg> REGS = new List<MBReg>();
+                REGS.Add(mbRegManager.GetReg("dt_change_error"));
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, REGS, (reg, ansver, data) =>
+                {
+                    dateTimeChangeRes(mbRegManager.GetReg("dt_change_error").AsInt());
+                });
+            });
+        }
+        private void SendTokenCallback(MBPacket request, MBPacket answer, object user_data)
+        {
+            byte resp = answer.data[0];
+        }
+        /// <summary>
+        /// request.data[0] is the string id, and the answer is stored under the same id in
+        /// PStrings. Ids not listed here are ignored.
+        /// </summary>
+        private void StringsReadCallback(MBPacket request, MBPacket answer, object user_data)
+        {
+            switch(request.data[0])
+            {
+                case 1:
+                    mbRegManager.PStrings[1] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 2:
+                    mbRegManager.PStrings[2] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 3:
+                    mbRegManager.PStrings[3] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 12:
+                    mbRegManager.PStrings[12] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 15:
+                    mbRegManager.PStrings[15] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 17:
+                    mbRegManager.PStrings[17] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 18:
+                    mbRegManager.PStrings[18] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 73:
+                    mbRegManager.PStrings[73] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 68:
+                    mbRegManager.PStrings[68] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 69:
+                    mbRegManager.PStrings[69] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 70:
+                    mbRegManager.PStrings[70] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 19:
+                    mbRegManager.PStrings[19] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 64:
+                    mbRegManager.PStrings[64] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 71:
+                    mbRegManager.PStrings[71] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 72:
+                    mbRegManager.PStrings[72] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 65:
+                    mbRegManager.PStrings[65] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 66:
+                    mbRegManager.PStrings[66] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 67:
+                    mbRegManager.PStrings[67] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 21:
+                    mbRegManager.PStrings[21] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 22:
+                    mbRegManager.PStrings[22] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 23:
+                    mbRegManager.PStrings[23] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 24:
+                    mbRegManager.PStrings[24] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 26:
+                    mbRegManager.PStrings[26] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 62:
+                    mbRegManager.PStrings[62] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 63:
+                    mbRegManager.PStrings[63] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+                case 4:
+                    mbRegManager.PStrings[4] = ModbusUtils.ConvertAnswerToString(answer.data);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The first answer byte is the device status. An empty answer, or any value other than
+        /// MBError.OK, throws with the string id from the request.
+        /// </summary>
+        private void StringsWriteCallback(MBPacket request, MBPacket answer, object user_data)
+        {
+            if (answer.data.Count < 1)
+                throw new Exception("StringsWriteCallback count < 1");
+            if (answer.data[0] != (int)MBError.OK)
+            {
+                throw new Exception("StringsWriteCallback error " + answer.data[0].ToString() + " for string id " + request.data[0].ToString());
+            }
+        }
+        int poverkaState;
+
+        /// <summary>
+        /// Reads four registers starting at mb_pov_mode, then takes the values from the register
+        /// cache. The controls are set through the window's Dispatcher. onFinished may be null and
+        /// runs after that update returns.
+        /// </summary>
+        internal void DownloadPoverkaSettings(Action onFinished)
+        {
+            List<MBReg> REGS = new List<MBReg>();
+            REGS.AddRange(mbRegManager.GetRegs("mb_pov_mode", 4));
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, REGS, (reg, ansver, data) =>
+            {
+                poverkaState = mbRegManager.GetReg("mb_pov_state").AsInt();
+                _win.Dispatcher.Invoke(new Action(() =>
+                {
+                    _win.cbPovMode.SelectedIndex = mbRegManager.GetReg("mb_pov_mode").AsInt();
+                    _win.tbPovMinTime.Text = mbRegManager.GetReg("mb_pov_timemax").AsInt().ToString();
+                    // F3 keeps three decimals, e.g. 1.5 shows as "1.500" with the current
+                    // culture's separator.
+                    _win.tbPovMinVol.Text = mbRegManager.GetReg("mb_pov_vmax").AsFloat().ToString("F3");
+                }));
+                if (onFinished != null)
+                    onFinished();
+            });
+        }
+        System.Timers.Timer dateTimeTimer;
+        System.Timers.Timer timePickerTimer;
+        bool povMode;
+        int lastPovMode;
+
+        /// <summary>
+        /// An index outside CBGprsNetModes returns the number itself as text, e.g. "7".
+        /// </summary>
+        static internal string GetGprsNetMode(ushort idx)
+        {
+            if (idx >= 0 && idx < CBGprsNetModes.Length)
+                return CBGprsNetModes[idx];
+            return idx.ToString();
+        }
+
+
+        System.Windows.Controls.Image _imgConStat;
+        private int _mainWindowBorderThickness = 0;
+        bool _blerefresh;
+    }
+}
