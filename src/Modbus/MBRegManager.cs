@@ -54,8 +54,9 @@ namespace CytaVel.Modbus
         /// </summary>
         public int FindAddr(string tag)
         {
-            int res = -1;
-            tag2Addr.TryGetValue(tag, out res);
+            int res;
+            if (!tag2Addr.TryGetValue(tag, out res))
+                res = -1;
 
             return res;
         }

@@ -1,4 +1,3 @@
-using CytaVel.View;
 using System;
 using System.Collections.Generic;
 using System.Linq;
