@@ -595,23 +595,5 @@ namespace CytaVel
             return res;
         }
 
-        /// <summary>
-        /// Splits seconds into h:mm:ss, e.g. 3725 gives 01:02:05. Hours are padded to two digits
-        /// only below 100, so 360000 seconds gives "100:00:00".
-        /// </summary>
-        public static string SecondsToFriendlyStr(uint seconds)
-        {
-            uint hours = seconds / 3600;
-            uint minutes = (seconds % 3600) / 60;
-            uint secs = (seconds % 3600) % 60;
-            if (hours < 100)
-            {
-                return string.Format("{0:D2}:{1:D2}:{2:D2}", hours, minutes, secs);
-            }
-            else
-            {
-                return string.Format("{0}:{1:D2}:{2:D2}", hours, minutes, secs);
-            }
-        }
     }
 }

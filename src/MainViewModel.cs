@@ -629,15 +629,6 @@ namespace CytaVel
         bool povMode;
         int lastPovMode;
 
-        /// <summary>
-        /// An index outside CBGprsNetModes returns the number itself as text, e.g. "7".
-        /// </summary>
-        static internal string GetGprsNetMode(ushort idx)
-        {
-            if (idx >= 0 && idx < CBGprsNetModes.Length)
-                return CBGprsNetModes[idx];
-            return idx.ToString();
-        }
 
 
         System.Windows.Controls.Image _imgConStat;

@@ -89,13 +89,10 @@ namespace CytaVel.Modbus
         /// </summary>
         public static ModbusBase.MBState SendPacketsSync(ModbusController c, byte addr, ModbusConsts func, List<MBReg> regs, List<MBPacket> answers, int timeout = 4000)
         {
-            ModbusBase modbus = c.getModbus();
-            if (modbus == null)
-                return ModbusBase.MBState.mbPortClosed;
-            foreach (MBRequest req in CreateRegRequests(addr, func, regs, modbus.GetMaxRegs()))
+            foreach (MBRequest req in CreateRegRequests(addr, func, regs, MaxRegsOf(c)))
             {
                 MBPacket answer = new MBPacket();
-                ModbusBase.MBState state = SendSync(c, modbus, req.packet, answer, timeout);
+                ModbusBase.MBState state = SendRequestSync(c, req, answer, timeout);
                 if (state != ModbusBase.MBState.mbOk)
                     return state;
                 answers.Add(answer);
@@ -103,14 +100,21 @@ namespace CytaVel.Modbus
             return ModbusBase.MBState.mbOk;
         }
 
-        static ModbusBase.MBState SendSync(ModbusController c, ModbusBase modbus, MBPacket request, MBPacket answer, int timeout)
+        /// <summary>
+        /// Sends one request on the calling thread, past the controller's queue, and applies the
+        /// answer to the register table. An exception answer counts as a failed read.
+        /// </summary>
+        public static ModbusBase.MBState SendRequestSync(ModbusController c, MBRequest request, MBPacket answer, int timeout = 4000)
         {
-            ModbusBase.MBState state = modbus.SendAndReadSync(request, answer, timeout);
+            ModbusBase modbus = c.getModbus();
+            if (modbus == null)
+                return ModbusBase.MBState.mbPortClosed;
+            ModbusBase.MBState state = modbus.SendAndReadSync(request.packet, answer, timeout);
             if (state != ModbusBase.MBState.mbOk)
                 return state;
             if (answer.HasError())
                 return ModbusBase.MBState.mbReadFailed;
-            c.ProcessModbusRequest(request, answer);
+            c.ProcessModbusRequest(request.packet, answer);
             return ModbusBase.MBState.mbOk;
         }
 
@@ -133,10 +137,7 @@ namespace CytaVel.Modbus
 
         public static bool ForceSingleCoilSync(ModbusController c, ushort coilAddr, bool value)
         {
-            ModbusBase modbus = c.getModbus();
-            if (modbus == null)
-                return false;
-            return SendSync(c, modbus, CreateForceCoilRequest(c.getAddress(), coilAddr, value).packet, new MBPacket(), 4000) == ModbusBase.MBState.mbOk;
+            return SendRequestSync(c, CreateForceCoilRequest(c.getAddress(), coilAddr, value), new MBPacket()) == ModbusBase.MBState.mbOk;
         }
 
         public static MBRequest CreateReadStringPacket(byte addr, byte strId, int priority, MBRequest.handleAnswer cb)
