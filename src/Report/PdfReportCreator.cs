@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using static ArchLoader;
+using static CytaVel.ArchLoader;
 
 namespace CytaVel.Report
 {
@@ -37,6 +37,7 @@ namespace CytaVel.Report
                                           DateTime dtRangeFrom,
                                           DateTime dtRangeTo)
         {
+            ReportFontResolver.Register();
             PdfDocument document = new PdfDocument();
             int pageNum = 1;
 
@@ -213,8 +214,8 @@ namespace CytaVel.Report
 
 
                 // Предварительные вычисления размеров шрифтов
-                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyle.Regular);
-                XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyleEx.Regular);
+                XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
                 int currentRec = 0;
                 bool repeat = true;
                 do
@@ -227,7 +228,7 @@ namespace CytaVel.Report
                     XSize size = gfx.MeasureString("X", font);
                     double dx = 30f;
                     double dy = 30f;
-                    double captionWidth = page.Width - 60f;
+                    double captionWidth = page.Width.Point - 60f;
 
                     gfx.DrawString(" Время и дата выгрузки " + exportTime, fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopLeft);
                     gfx.DrawString("ПО НЕО-Газ " + SoftwareSettings.G_ver + " ", fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopRight);
@@ -260,8 +261,8 @@ namespace CytaVel.Report
 
                     var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
                     tfPublicType.Alignment = XParagraphAlignment.Center;
-                    XFont headerFont = new XFont("Arial", 8, XFontStyle.Regular);
-                    XFont footerFont = new XFont("Arial", 14, XFontStyle.Bold);
+                    XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
+                    XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
 
                     double[] columnWidthThousands = new double[] { 327f, 208 };
                     double columnsTotalWidthThousands = columnWidthThousands.Sum();
@@ -401,8 +402,8 @@ namespace CytaVel.Report
                 string exportTime = DateTimeUtils.IsoTimeToStr(settings.timeiso) + " " + DateTimeUtils.IsoDateToStr(settings.dateiso);
 
                 // Предварительные вычисления размеров шрифтов
-                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyle.Regular);
-                XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyleEx.Regular);
+                XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
                 int currentRec = 0;
 
                 bool repeat = true;
@@ -416,7 +417,7 @@ namespace CytaVel.Report
                     XSize size = gfx.MeasureString("X", font);
                     double dx = 30f;
                     double dy = 30f;
-                    double captionWidth = page.Width - 60f;
+                    double captionWidth = page.Width.Point - 60f;
 
                     gfx.DrawString(" Время и дата выгрузки " + exportTime, fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopLeft);
                     gfx.DrawString("ПО НЕО-Газ " + SoftwareSettings.G_ver + " ", fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopRight);
@@ -449,8 +450,8 @@ namespace CytaVel.Report
 
                     var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
                     tfPublicType.Alignment = XParagraphAlignment.Center;
-                    XFont headerFont = new XFont("Arial", 8, XFontStyle.Regular);
-                    XFont footerFont = new XFont("Arial", 14, XFontStyle.Bold);
+                    XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
+                    XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
 
                     double[] columnWidthThousands = new double[] { 85F, 230F, 80F, 80F, 60F };
                     double columnsTotalWidthThousands = columnWidthThousands.Sum();
@@ -606,8 +607,8 @@ namespace CytaVel.Report
                 string exportTime = DateTimeUtils.IsoTimeToStr(settings.timeiso) + " " + DateTimeUtils.IsoDateToStr(settings.dateiso);
 
                 // Предварительные вычисления размеров шрифтов
-                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyle.Regular);
-                XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyleEx.Regular);
+                XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
                 int currentRec = 0;
 
                 bool repeat = true;
@@ -621,7 +622,7 @@ namespace CytaVel.Report
                     XSize size = gfx.MeasureString("X", font);
                     double dx = 30f;
                     double dy = 30f;
-                    double captionWidth = page.Width - 60f;
+                    double captionWidth = page.Width.Point - 60f;
 
                     gfx.DrawString(" Время и дата выгрузки " + exportTime, fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopLeft);
                     gfx.DrawString("ПО НЕО-Газ " + SoftwareSettings.G_ver + " ", fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopRight);
@@ -654,8 +655,8 @@ namespace CytaVel.Report
 
                     var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
                     tfPublicType.Alignment = XParagraphAlignment.Center;
-                    XFont headerFont = new XFont("Arial", 8, XFontStyle.Regular);
-                    XFont footerFont = new XFont("Arial", 14, XFontStyle.Bold);
+                    XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
+                    XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
 
                     double[] columnWidthThousands = new double[] { 85F, 290F, 80F, 80F };
                     double columnsTotalWidthThousands = columnWidthThousands.Sum();
@@ -823,8 +824,8 @@ namespace CytaVel.Report
 
 
                 // Предварительные вычисления размеров шрифтов
-                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyle.Regular);
-                XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyleEx.Regular);
+                XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
                 int currentRec = 0;
 
                 bool repeat = true;
@@ -838,7 +839,7 @@ namespace CytaVel.Report
                     XSize size = gfx.MeasureString("X", font);
                     double dx = 30f;
                     double dy = 30f;
-                    double captionWidth = page.Width - 60f;
+                    double captionWidth = page.Width.Point - 60f;
 
                     gfx.DrawString(" Время и дата выгрузки " + exportTime, fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopLeft);
                     gfx.DrawString("ПО НЕО-Газ " + SoftwareSettings.G_ver + " ", fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopRight);
@@ -872,8 +873,8 @@ namespace CytaVel.Report
                     var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 15, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
                     tfPublicType.Alignment = XParagraphAlignment.Center;
 
-                    XFont headerFont = new XFont("Arial", 8, XFontStyle.Regular);
-                    XFont footerFont = new XFont("Arial", 14, XFontStyle.Bold);
+                    XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
+                    XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
 
                     // вывод шапки таблицы
                     double[] columnWidthThousands = new double[] { 85f, 80f, 0, 60f, 70f, 70, 85f, 85f };
@@ -1132,8 +1133,8 @@ namespace CytaVel.Report
 
 
                 // Предварительные вычисления размеров шрифтов
-                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyle.Regular);
-                XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                XFont fontSmallCaps = new XFont("Arial", 8, XFontStyleEx.Regular);
+                XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
                 int currentRec = 0;
 
                 bool repeat = true;
@@ -1147,7 +1148,7 @@ namespace CytaVel.Report
                     XSize size = gfx.MeasureString("X", font);
                     double dx = 30f;
                     double dy = 30f;
-                    double captionWidth = page.Width - 60f;
+                    double captionWidth = page.Width.Point - 60f;
 
                     gfx.DrawString(" Время и дата выгрузки " + exportTime, fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopLeft);
                     gfx.DrawString("ПО НЕО-Газ " + SoftwareSettings.G_ver + " ", fontSmallCaps, XBrushes.Gray, new XRect(dx, dy, captionWidth, sizeSmallCaps.Height), XStringFormats.TopRight);
@@ -1181,8 +1182,8 @@ namespace CytaVel.Report
                     var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 15, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
                     tfPublicType.Alignment = XParagraphAlignment.Center;
 
-                    XFont headerFont = new XFont("Arial", 8, XFontStyle.Regular);
-                    XFont footerFont = new XFont("Arial", 14, XFontStyle.Bold);
+                    XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
+                    XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
 
                     // вывод шапки таблицы
                     double[] columnWidthThousands = new double[] { 85f,  112,  113,     112,   113 };

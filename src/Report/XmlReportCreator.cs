@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CytaVel.Rs;
 using CytaVel.Utils;
 using System.Data;
 using ClosedXML.Excel;
 using System.Runtime.CompilerServices;
-using ArchLoader;
+using static CytaVel.ArchLoader;
 
 namespace CytaVel.Report
 {
@@ -206,22 +205,20 @@ namespace CytaVel.Report
                     switch (archType)
                     {
                         case 0:
-                            // This reads entries[count - 2], so when there is exactly one entry
-                            // the index is -1. The exception is caught at the bottom, and no sheet
-                            // is added for this archive.
-                            date = DateTimeUtils.IsoToDateTime(entries[count - 2].Original.key);
+                            // The oldest record is the last one; no totals element is in the list.
+                            date = DateTimeUtils.IsoToDateTime(entries[count - 1].Original.key);
                             val_last_key = date.ToString("dd.MM.yyyy, HH:00");
                             date = DateTimeUtils.IsoToDateTime(entries[0].Original.key);
                             val_first_key = date.ToString("dd.MM.yyyy, HH:00");
                             break;
                         case 1:
-                            date = DateTimeUtils.IsoToDateTime(entries[count - 2].Original.key);
+                            date = DateTimeUtils.IsoToDateTime(entries[count - 1].Original.key);
                             val_last_key = date.ToString("dd.MM.yyyy");
                             date = DateTimeUtils.IsoToDateTime(entries[0].Original.key);
                             val_first_key = date.ToString("dd.MM.yyyy");
                             break;
                         case 2:
-                            date = DateTimeUtils.IsoToDateTime(entries[count - 2].Original.key);
+                            date = DateTimeUtils.IsoToDateTime(entries[count - 1].Original.key);
                             val_last_key = date.ToString("01.MM.yyyy");
                             date = DateTimeUtils.IsoToDateTime(entries[0].Original.key);
                             val_first_key = date.ToString("01.MM.yyyy");
