@@ -5,14 +5,11 @@ using System.Windows.Threading;
 using CytaVel.Modbus;
 using System.Collections.Generic;
 using System.Drawing.Printing;
-using System.Web.UI.WebControls;
-using System.IO.Ports;
 using Newtonsoft.Json.Linq;
 using System.Timers;
 using System.Runtime.InteropServices.WindowsRuntime;
 using MaterialDesignThemes.Wpf;
 using System.Windows.Controls;
-using MaterialDesignThemes.Wpf.Converters;
 using ClosedXML.Excel;
 using System.Diagnostics.Eventing.Reader;
 using System.Collections.Concurrent;
@@ -516,7 +513,7 @@ namespace CytaVel
                     _win.cbPovMode.IsEnabled = povMode ? (povState == 0) : false;
                     // The button text has three states: not in verification mode, ready to start
                     // with povState 0, or running with any other povState.
-                    _win.btnStartPoverka.Content = (povMode == false) ? "Выбрать режим \"Поверка\"" : (povState == 0) ? "Старт поверки" : "Стоп поверки";
+                    _win.BtnPovStart.Content = (povMode == false) ? "Выбрать режим \"Поверка\"" : (povState == 0) ? "Старт поверки" : "Стоп поверки";
                 }));
             }
             else
@@ -524,7 +521,7 @@ namespace CytaVel
                 _win.tbPovMinTime.IsEnabled = povMode ? (povState == 0) : false;
                 _win.tbPovMinVol.IsEnabled = povMode ? (povState == 0) : false;
                 _win.cbPovMode.IsEnabled = povMode ? (povState == 0) : false;
-                _win.btnStartPoverka.Content = (povMode == false) ? "Выбрать режим \"Поверка\"" : (povState == 0) ? "Старт поверки" : "Стоп поверки";
+                _win.BtnPovStart.Content = (povMode == false) ? "Выбрать режим \"Поверка\"" : (povState == 0) ? "Старт поверки" : "Стоп поверки";
             }
         }
 

@@ -24,7 +24,7 @@ namespace CytaVel
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {
-                    gprsSrvLog = fd(answer.data);
+                    gprsSrvLog = ParseGprsSrvLog(answer.data);
                 }
                 ));
 

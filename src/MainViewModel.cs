@@ -4,13 +4,11 @@ using System.Linq;
 using System.Windows;
 using Newtonsoft.Json;
 using System.Windows.Media;
-using CytaVel.CRC;
 using System.Collections.ObjectModel;
 using Microsoft.Win32;
 using CytaVel.Modbus;
 using static CytaVel.ArchLoader;
 using System.Windows.Controls;
-using System.IO.Ports;
 using CytaVel.Utils;
 using System.Linq.Expressions;
 using System.IO;
@@ -18,12 +16,10 @@ using ClosedXML.Excel;
 using System.Data;
 using System.Management;
 using MaterialDesignThemes.Wpf;
-using CytaVel.Tokens;
 using System.Threading.Tasks;
 using System.Security.Policy;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using CytaVel.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Threading;
 using System.Reflection.Emit;
@@ -319,90 +315,6 @@ namespace CytaVel
                     mbRegManager.GetReg("auth_input_result").SetInt16(0);
                 });
             });
-        }
-        /// <summary>
-        /// Streams a certificate file to the device in chunks of at most 500 bytes. The size
-        /// register is written first. After that a single MBRequest is reused: its callback refills
-        /// it with the next chunk and queues it again. So only one chunk is in flight at a time,
-        /// and chunks are sent in file order.
-        /// </summary>
-        internal void LoadCrt(string fileName, MqttSettings.CrtLoader certLdr, Action<int> onStartCertLoad, Action<int, int, int> onUpdateCertLoad, Action<int, int> onFinishCertLoad, Window owner)
-        {
-            onStartCertLoad(certLdr.index);
-            byte[] dataBytes = File.ReadAllBytes(fileName);
-            short fwpos = 0;
-            List<MBReg> regs = new List<MBReg>();
-            // The register name is built from the certificate index, e.g. index 2 selects
-            // "mb_mqtt_cert_size2". This write is queued with no callback, ahead of the first
-            // chunk.
-            regs.Add(mbRegManager.GetReg("mb_mqtt_cert_size" + certLdr.index.ToString()).SetInt16(dataBytes.Length));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regs, null);
-
-            const short MAX_SIZE_REQUEST = 500;
-            fwpos = 0;
-            int size = (short)dataBytes.Length;
-            MBRequest request = new MBRequest();
-            request.packet.Addr = mbController.getAddress();
-            request.packet.CommandNo = 0x73;
-            // Example: a 1200-byte file goes out as 500 bytes at offset 0, 500 at offset 500 and
-            // 200 at offset 1000. An empty file still sends one packet holding only the index and
-            // the offset, and its callback finishes at once.
-            int chunk = size - fwpos;
-            if (chunk > MAX_SIZE_REQUEST)
-            {
-                chunk = MAX_SIZE_REQUEST;
-            }
-            request.packet.data.Clear();
-            // Packet layout for command 0x73 is one byte of certificate index, then two bytes of
-            // offset from BitConverter, then the data bytes. The offset is in machine byte order,
-            // which is low byte first on Windows.
-            request.packet.data.Add((byte)certLdr.index);
-            request.packet.data.AddRange(BitConverter.GetBytes(fwpos));
-            for (int i = 0; i < chunk; i++)
-            {
-                request.packet.data.Add(dataBytes[fwpos++]);
-            }
-            request.priority = PriorityConsts.HOLDING_PRIORITY;
-            // Stays true until the last chunk's callback has called onFinishCertLoad.
-            certLdr.isCrtLoading = true;
-            request.callback = (req, answer, user_data) =>
-            {
-                // Progress reports fwpos, the count of bytes already sent, before the next chunk
-                // is queued.
-                onUpdateCertLoad(certLdr.index, fwpos, size);
-                if (fwpos < size)
-                {
-                    request.packet.data.Clear();
-                    request.packet.data.Add((byte)certLdr.index);
-                    request.packet.data.AddRange(BitConverter.GetBytes(fwpos));
-                    int nextChunk = size - fwpos;
-                    if (nextChunk > MAX_SIZE_REQUEST)
-                    {
-                        nextChunk = MAX_SIZE_REQUEST;
-                    }
-                    for (int i = 0; i < nextChunk; i++)
-                    {
-                        request.packet.data.Add(dataBytes[fwpos++]);
-                    }
-                    mbController.Add(request);
-                }
-                else
-                {
-                    Tuple<bool, string> res = Logger1.CreateTupleStatus(250, "Статус загрузки:");
-                    // The fw_state write is made on the owner's thread. It gets 1 when the status
-                    // tuple is true and 2 otherwise, with the status text attached.
-                    owner.Dispatcher.Invoke(new Action(() =>
-                    {
-                        List<MBReg> stateRegs = new List<MBReg>();
-                        stateRegs.Add(mbRegManager.GetReg("fw_state").SetInt16(res.Item1 ? 1 : 2).SetString(res.Item2));
-                        ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, stateRegs, null);
-                    }));
-                    // request.result holds the outcome of the last chunk only.
-                    onFinishCertLoad(certLdr.index, request.result);
-                    certLdr.isCrtLoading = false;
-                }
-            };
-            mbController.Add(request);
         }
         #endregion
         /// <summary>

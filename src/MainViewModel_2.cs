@@ -12,8 +12,6 @@ using System.Windows.Media.Imaging;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using CytaVel.Modbus;
-using CytaVel.Helpers;
-using CytaVel.RalnotecV5;
 
 namespace CytaVel
 {

@@ -463,7 +463,7 @@ namespace CytaVel
             ProgressBarSysRefresh.Visibility = Visibility.Visible;
             BtnSysRefresh.IsEnabled = false;
 
-            mainViewModel.DownloadSysSettings(this.BtnSysRefreshed);
+            mainViewModel.DownloadSysSettings(BtnSysRefreshed);
 
             void BtnSysRefreshed()
             {
@@ -481,7 +481,7 @@ namespace CytaVel
             BtnSysUpload.IsEnabled = false;
             ProgressBarSysUpload.Visibility = Visibility.Visible;
 
-            mainViewModel.UploadSysSettings(this.BtnSysUploaded);
+            mainViewModel.UploadSysSettings(BtnSysUploaded);
 
             void BtnSysUploaded(bool res)
             {
@@ -498,7 +498,7 @@ namespace CytaVel
 
             BtnRegCodeRead.IsEnabled = false;
 
-            mainViewModel.DownloadRegCode(this.BtnRegCodeReaded);
+            mainViewModel.DownloadRegCode(BtnRegCodeReaded);
 
             void BtnRegCodeReaded(bool res)
             {
@@ -513,7 +513,7 @@ namespace CytaVel
 
             BtnLicCodeWrite.IsEnabled = false;
 
-            mainViewModel.UploadLicCode(this.BtnLicCodeWrited);
+            mainViewModel.UploadLicCode(BtnLicCodeWrited);
 
             void BtnLicCodeWrited(bool res)
             {
@@ -685,7 +685,7 @@ namespace CytaVel
             BtnGprsRefresh.IsEnabled = false;
             ProgressBarGprsRefresh.Visibility = Visibility.Visible;
 
-            mainViewModel.DownloadGprsSettings(this.BtnGprsRefreshed);
+            mainViewModel.DownloadGprsSettings(BtnGprsRefreshed);
 
             void BtnGprsRefreshed()
             {
@@ -704,7 +704,7 @@ namespace CytaVel
             BtnGprsUpload.IsEnabled = false;
             ProgressBarGprsUpload.Visibility = Visibility.Visible;
 
-            mainViewModel.UploadGprsSettings(this.BtnGprsUploaded);
+            mainViewModel.UploadGprsSettings(BtnGprsUploaded);
 
             void BtnGprsUploaded(bool res)
             {
@@ -726,7 +726,7 @@ namespace CytaVel
             BtnSettingsRefresh.IsEnabled = false;
             ProgressBarSettingsRefresh.Visibility = Visibility.Visible;
 
-            mainViewModel.DownloadSettings(this.ProcessSettingsRefreshed);
+            mainViewModel.DownloadSettings(ProcessSettingsRefreshed);
 
             void ProcessSettingsRefreshed()
             {
@@ -748,7 +748,7 @@ namespace CytaVel
             BtnSettingsUpload.IsEnabled = false;
             ProgressBarSettingsUpload.Visibility = Visibility.Visible;
 
-            mainViewModel.UploadSettings(this.BtnSettingsUploaded);
+            mainViewModel.UploadSettings(BtnSettingsUploaded);
 
             void BtnSettingsUploaded(bool res)
             {
@@ -821,7 +821,7 @@ namespace CytaVel
 
             BtnSysMeasAdc.IsEnabled = false;
 
-            mainViewModel.ForceMeasTemp(this.BtnMeasAdcFinished);
+            mainViewModel.ForceMeasTemp(BtnMeasAdcFinished);
 
             void BtnMeasAdcFinished(bool res)
             {
@@ -880,7 +880,7 @@ namespace CytaVel
 
             if (MsgBox.Show(this, "Вы уверены, что хотите сбросить память вычислителя? Это займет несколько минут", "Подтверждение", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
             {
-                mainViewModel.FactoryReset(this.BtnFactoryResetSent);
+                mainViewModel.FactoryReset(BtnFactoryResetSent);
             }
 
             void BtnFactoryResetSent(bool res)
@@ -900,7 +900,7 @@ namespace CytaVel
 
             if (MsgBox.Show(this, "Вы уверены, что хотите сбросить статистику?", "Подтверждение", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
             {
-                mainViewModel.StatReset(this.BtnStatResetSent);
+                mainViewModel.StatReset(BtnStatResetSent);
             }
 
             void BtnStatResetSent(bool res)
@@ -918,7 +918,7 @@ namespace CytaVel
 
             if (MsgBox.Show(this, "Вы уверены, что хотите сбросить ошибки?", "Подтверждение", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
             {
-                mainViewModel.ErrorsReset(this.BtnErrorsResetSent);
+                mainViewModel.ErrorsReset(BtnErrorsResetSent);
             }
 
             void BtnErrorsResetSent(bool res)
@@ -1012,7 +1012,7 @@ namespace CytaVel
 
             if (MsgBox.Show(this, "Произвести перезапуск системы?", "Подтверждение", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
             {
-                mainViewModel.SoftRestart(this.BtnSoftRestarted);
+                mainViewModel.SoftRestart(BtnSoftRestarted);
             }
 
             void BtnSoftRestarted(bool res)
@@ -1185,7 +1185,7 @@ namespace CytaVel
 
         private void ImgAboutLink_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://vendor-site.example/about/");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://vendor-site.example/about/") { UseShellExecute = true });
         }
 
         private void BtnLcdTest_Click(object sender, RoutedEventArgs e)
@@ -1196,7 +1196,7 @@ namespace CytaVel
             testLcd++;
             testLcd %= 2;
 
-            mainViewModel.SysTestLcd(testLcd, this.BtnLcdTestReaded);
+            mainViewModel.SysTestLcd(testLcd, BtnLcdTestReaded);
 
             void BtnLcdTestReaded(bool res)
             {
@@ -1260,7 +1260,7 @@ namespace CytaVel
             BtnPovRefresh.IsEnabled = false;
             ProgressBarPovRefresh.Visibility = Visibility.Visible;
 
-            mainViewModel.DownloadPoverkaSettings(this.BtnPovRefreshed);
+            mainViewModel.DownloadPoverkaSettings(BtnPovRefreshed);
 
             void BtnPovRefreshed()
             {
@@ -1282,7 +1282,7 @@ namespace CytaVel
             BtnPovUpload.IsEnabled = false;
             ProgressBarPovUpload.Visibility = Visibility.Visible;
 
-            mainViewModel.UploadPoverkaSettings(this.BtnPovUploaded);
+            mainViewModel.UploadPoverkaSettings(BtnPovUploaded);
 
             void BtnPovUploaded(bool res)
             {
@@ -1303,7 +1303,7 @@ namespace CytaVel
 
             BtnPovStart.IsEnabled = false;
 
-            mainViewModel.PoverkaFlagCounter(this.BtnPovStarted);
+            mainViewModel.PoverkaFlagCounter(BtnPovStarted);
 
             void BtnPovStarted(bool res)
             {
@@ -1324,7 +1324,7 @@ namespace CytaVel
 
             BtnPovStop.IsEnabled = false;
 
-            mainViewModel.PoverkaManualStop(this.BtnPovStopped);
+            mainViewModel.PoverkaManualStop(BtnPovStopped);
 
             void BtnPovStopped(bool res)
             {
@@ -1412,7 +1412,7 @@ namespace CytaVel
 
             if (MsgBox.Show(this, "Вы уверены, что хотите очистить архивы и журналы? Это займет несколько минут", "Подтверждение", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
             {
-                mainViewModel.ArchivesReset(this.BtnSysArchResetFinished);
+                mainViewModel.ArchivesReset(BtnSysArchResetFinished);
             }
 
             void BtnSysArchResetFinished(bool res)
@@ -1505,7 +1505,7 @@ namespace CytaVel
 
             BtnSysMeasAdc.IsEnabled = false;
 
-            mainViewModel.ForceMeasTemp(this.BtnMeasAdcFinished);
+            mainViewModel.ForceMeasTemp(BtnMeasAdcFinished);
 
             void BtnMeasAdcFinished(bool res)
             {

@@ -83,6 +83,11 @@ namespace CytaVel
             return Show(owner, text, caption, button, image, new Size(0, 0));
         }
 
+        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage image)
+        {
+            return Show(null, text, caption, button, image);
+        }
+
         public static MessageBoxResult ShowWithTimer(Window owner, string text, string caption,
             MessageBoxButton button, MessageBoxImage image, Func<int, bool> cb, int waitInSec)
         {

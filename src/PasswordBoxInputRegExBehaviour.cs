@@ -15,7 +15,7 @@ namespace CytaVel
             DependencyProperty
             .Register(nameof(RegularExpression1),
                              typeof(string),
-                             typeof(TextBoxInputRegExBehaviour),
+                             typeof(PasswordBoxInputRegExBehaviour),
                              new FrameworkPropertyMetadata(".*"));
 
         public string RegularExpression1

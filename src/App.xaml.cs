@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CytaVel
+{
+    public partial class App : Application
+    {
+    }
+}
