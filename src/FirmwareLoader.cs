@@ -195,7 +195,7 @@ namespace CytaVel
                 if (err != 0)
                 {
                     String serr = "Ошибка загрузки прошивки. Код ошибки: " + err.ToString();
-                    MsgBox.Show(Owner, serr, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Owner.Dispatcher.Invoke(() => MsgBox.Show(Owner, serr, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error));
                     result = false;
                     waitHandle.Set();
                 }

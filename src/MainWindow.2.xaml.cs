@@ -1503,14 +1503,14 @@ namespace CytaVel
         {
             if (!mainViewModel.IsConnected) return;
 
-            BtnSysMeasAdc.IsEnabled = false;
+            BtnSysMeasAdcBat.IsEnabled = false;
 
             mainViewModel.ForceMeasTemp(BtnMeasAdcFinished);
 
             void BtnMeasAdcFinished(bool res)
             {
                 this.Dispatcher.Invoke(() => {
-                    BtnSysMeasAdc.IsEnabled = true;
+                    BtnSysMeasAdcBat.IsEnabled = true;
                 });
             }
         }
@@ -1702,11 +1702,12 @@ namespace CytaVel
 
         private void BtnMqttSetup_Click(object sender, RoutedEventArgs e)
         {
-            mainViewModel.DownloadMqttSettings(BtnMqttSetupDwnld);
+            // The window is made first: the answer callback fills it through _winMqtt.
             MqttSettings wind = new MqttSettings(mainViewModel);
             wind.Owner = this;
             wind.ShowActivated = true;
             wind.ShowInTaskbar = true;
+            mainViewModel.DownloadMqttSettings(BtnMqttSetupDwnld);
             wind.ShowDialog();
 
             void BtnMqttSetupDwnld()
