@@ -126,6 +126,60 @@ namespace CytaVel.Tests
             }
         }
 
+        static byte[] Bytes(params object[] values) => Answer(0, values).Skip(2).ToArray();
+
+        [Fact]
+        public void LoadReadsTheChosenSectionsAndTheSettingsFromTheMeter()
+        {
+            MBRegManager mgr = new MBRegManager();
+            FakeMeter meter = new FakeMeter();
+            meter.Records[(int)LoadingContent.hourData] = Enumerable.Range(0, 8).Select(i => Bytes(ArchRecord((uint)(2024031509 - i), 0, 1000 - i, 1))).ToList();
+            meter.Records[(int)LoadingContent.eventData] = Enumerable.Range(0, 3).Select(i => Bytes(20240315u, 93000u, (ushort)i, (ushort)1, 0, 0)).ToList();
+            meter.Words[mgr.GetReg("cd_year").addr] = 2024;
+            meter.Words[mgr.GetReg("mb_showvrab").addr] = 1;
+            var hours = new ObservableCollection<ArchGridViewModel>();
+            var days = new ObservableCollection<ArchGridViewModel>();
+            var events = new ObservableCollection<EventGridViewModel>();
+            ArchLoader loader = new ArchLoader(FakeMeter.Connect(mgr, meter), mgr, hours, days, new ObservableCollection<ArchGridViewModel>(),
+                events, new ObservableCollection<ChangeGridViewModel>()) { DoLoadHour = true, DoLoadEvents = true };
+            List<LoadingContent> updates = new List<LoadingContent>();
+            bool? finished = null;
+            loader.StartLoad(null, (n, max, section) => updates.Add(section), (ok, status) => finished = ok, 100, 100, 100, 100, 100);
+
+            Assert.True(finished);
+            Assert.False(loader.IsLoading);
+            Assert.Equal(8, hours.Count);
+            Assert.Equal(2024031502u, hours.Last().Original.key);
+            Assert.Empty(days);
+            Assert.Equal(3, events.Count);
+            Assert.Contains(LoadingContent.hourData, updates);
+            ArchLoader.Results res = loader.GetResults();
+            Assert.Equal("s12", res.Settings.potreb);
+            Assert.Equal(1, res.Settings.showVrab);
+            Assert.Equal(20240000u, res.Settings.dateiso);
+        }
+
+        [Fact]
+        public void LoadEndsFalseOnAMeterErrorOrAStop()
+        {
+            MBRegManager mgr = new MBRegManager();
+            FakeMeter meter = new FakeMeter { ArchiveStatus = 7 };
+            meter.Records[(int)LoadingContent.dayData] = Enumerable.Range(0, 20).Select(i => Bytes(ArchRecord(2024031500, 0, 1, 1))).ToList();
+            var days = new ObservableCollection<ArchGridViewModel>();
+            ArchLoader loader = new ArchLoader(FakeMeter.Connect(mgr, meter), mgr, new ObservableCollection<ArchGridViewModel>(), days,
+                new ObservableCollection<ArchGridViewModel>(), new ObservableCollection<EventGridViewModel>(),
+                new ObservableCollection<ChangeGridViewModel>()) { DoLoadDay = true };
+            (bool, int) result = (true, 0);
+            loader.StartLoad(null, null, (ok, status) => result = (ok, status), 0, 20, 0, 0, 0);
+            Assert.Equal((false, 7), result);
+
+            meter.ArchiveStatus = 0;
+            loader.StartLoad(null, (n, max, section) => loader.Stop(true), (ok, status) => result = (ok, status), 0, 20, 0, 0, 0);
+            Assert.False(result.Item1);
+            // The stop comes after the first answer, of as many records as fit in 500 bytes.
+            Assert.Equal(500 / ArchLoader.ARCH_RECORD_SIZE, days.Count);
+        }
+
         [Fact]
         public void DamagedOrMissingTransportFileIsRefused()
         {
