@@ -5,6 +5,8 @@ using System.Linq;
 using ClosedXML.Excel;
 using CytaVel.Modbus;
 using CytaVel.Report;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 using Xunit;
 using static CytaVel.ArchLoader;
@@ -81,6 +83,68 @@ namespace CytaVel.Tests
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void ExcelReportLeavesOutTheChangeLogWhenItsBoxIsOff()
+        {
+            var (events, changes) = Journals();
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+            try
+            {
+                new XmlReportCreator().CreateReport(file, Hours, Hours, Hours, events, changes, Settings(),
+                    false, false, false, false, true, false, false, true, DateTime.MinValue, DateTime.MaxValue);
+                using var wb = new XLWorkbook(file);
+                Assert.Contains(wb.Worksheets, w => w.Name == "Журнал событий");
+                Assert.DoesNotContain(wb.Worksheets, w => w.Name == "Журнал изменений");
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        static IEnumerable<string> PdfStrings(CObject obj) => obj switch
+        {
+            CString str => new[] { str.Value },
+            CSequence seq => seq.SelectMany(PdfStrings),
+            COperator op => op.Operands.SelectMany(PdfStrings),
+            _ => Enumerable.Empty<string>(),
+        };
+
+        [Fact]
+        public void ReportsWithoutAllDataHoldOnlyTheRowsOfTheChosenDays()
+        {
+            var (events, changes) = Journals();
+            changes.Add(new ChangeGridViewModel(new change_t { date = 20240313, time = 80000, reg = 0x9C50, oldVal = 9, newVal = 10 }, new DateTime(2024, 3, 13, 8, 0, 0), new MBRegManager()));
+            var days = new List<ArchGridViewModel> { Row(2024031500, 1003.0, 2.0), Row(2024031400, 1001.0, 2.0, (uint)ErrorCodes.EC_MAGNETIC_ON) };
+            var day = new DateTime(2024, 3, 15);
+            string pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+            string xlsx = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+            try
+            {
+                new PdfReportCreator().CreateReport(pdf, Hours, days, Hours, events, changes, Settings(),
+                    false, false, true, false, false, true, false, false, day, day);
+                new XmlReportCreator().CreateReport(xlsx, Hours, days, Hours, events, changes, Settings(),
+                    false, false, true, false, false, true, false, false, day, day);
+                using var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import);
+                using var wb = new XLWorkbook(xlsx);
+                foreach (var texts in new[]
+                {
+                    doc.Pages.Cast<PdfSharp.Pdf.PdfPage>().SelectMany(p => PdfStrings(ContentReader.ReadContent(p))).ToList(),
+                    wb.Worksheets.SelectMany(w => w.CellsUsed()).Select(c => c.GetString()).ToList(),
+                })
+                {
+                    Assert.Contains("15.03.2024", texts);
+                    Assert.Contains("15.03.2024 09:50:00", texts);
+                    Assert.DoesNotContain(texts, t => t.Contains("14.03.2024") || t.Contains("13.03.2024"));
+                }
+            }
+            finally
+            {
+                File.Delete(pdf);
+                File.Delete(xlsx);
             }
         }
     }

@@ -31,6 +31,27 @@ namespace CytaVel.Report
             DateTime dtRangeFrom,
             DateTime dtRangeTo);
 
+        /// <summary>
+        /// Unless useAllPeriodData is set, keeps of each list only the rows dated on a day from
+        /// dtRangeFrom to dtRangeTo, both days included, so every section and its totals come
+        /// from those rows.
+        /// </summary>
+        protected static void SelectPeriod(bool useAllPeriodData, DateTime dtRangeFrom, DateTime dtRangeTo,
+            ref IEnumerable<ArchGridViewModel> hours, ref IEnumerable<ArchGridViewModel> days,
+            ref IEnumerable<ArchGridViewModel> months, ref IEnumerable<EventGridViewModel> events,
+            ref IEnumerable<ChangeGridViewModel> changes)
+        {
+            if (useAllPeriodData) return;
+            // Dates as yyyymmdd; an archive key is yyyymmddhh.
+            uint from = (uint)(dtRangeFrom.Year * 10000 + dtRangeFrom.Month * 100 + dtRangeFrom.Day);
+            uint to = (uint)(dtRangeTo.Year * 10000 + dtRangeTo.Month * 100 + dtRangeTo.Day);
+            hours = hours.Where(p => p.Original.key / 100 >= from && p.Original.key / 100 <= to).ToList();
+            days = days.Where(p => p.Original.key / 100 >= from && p.Original.key / 100 <= to).ToList();
+            months = months.Where(p => p.Original.key / 100 >= from && p.Original.key / 100 <= to).ToList();
+            events = events.Where(p => p.Original.date >= from && p.Original.date <= to).ToList();
+            changes = changes.Where(p => p.Original.date >= from && p.Original.date <= to).ToList();
+        }
+
         //Если установлена ошибка, возвращает ее
         public static string GetErrorCodesList(uint errors)
         {

@@ -38,6 +38,7 @@ namespace CytaVel.Report
                                           DateTime dtRangeTo)
         {
             ReportFontResolver.Register();
+            SelectPeriod(useAllPeriodData, dtRangeFrom, dtRangeTo, ref hours, ref days, ref months, ref events, ref changes);
             PdfDocument document = new PdfDocument();
             int pageNum = 1;
 

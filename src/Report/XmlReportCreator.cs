@@ -36,6 +36,7 @@ namespace CytaVel.Report
         {
             // Sheet order follows call order: hourly, daily and monthly archives each followed by
             // its flagged-period sheet, then events, changes, and settings last.
+            SelectPeriod(useAllPeriodData, dtRangeFrom, dtRangeTo, ref hours, ref days, ref months, ref events, ref changes);
             XLWorkbook wb = new XLWorkbook();
             if (useHour)
             {
@@ -84,10 +85,12 @@ namespace CytaVel.Report
                 {
                     printEventsExcel(wb, settings, events, 2, useAllPeriodData, dtRangeFrom, dtRangeTo);
                 }
-                // The change log is exported only together with events. Settings below are always
-                // exported.
+            }
+            if (useChanges)
+            {
                 printChangesExcel(wb, settings, changes, useAllPeriodData, dtRangeFrom, dtRangeTo);
             }
+            // Settings are always exported.
             printSettingsExcel(wb, settings, useExtraSettings);
             wb.SaveAs(filename);
         }
