@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using CytaVel.Modbus;
+using static CytaVel.Modbus.ModbusBase;
 using Xunit;
 
 namespace CytaVel.Tests
@@ -22,6 +25,45 @@ namespace CytaVel.Tests
         public void BadHexInFrameThrows()
         {
             Assert.Throws<FormatException>(() => LCR.calc(Encoding.ASCII.GetBytes(":01ZZ"), 1, 5));
+        }
+
+        /// <summary>
+        /// The program's BLE link with no Bluetooth under it: each request frame comes back as its
+        /// answer after Delay ms, put into the receive state as the link's notification handler
+        /// does.
+        /// </summary>
+        class EchoLink : ModbusASCII
+        {
+            public int Delay;
+
+            public EchoLink() : base(null, null, null, 1, 20) { }
+
+            public override MBState SendRawAscii(string s)
+            {
+                int delay = Delay;
+                new Thread(() =>
+                {
+                    Thread.Sleep(delay);
+                    T Field<T>(string name) => (T)typeof(ModbusASCII).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);
+                    Field<List<byte>>("buffer").AddRange(Encoding.ASCII.GetBytes(s));
+                    Field<StringBuilder>("dataString").Append(s);
+                    Field<AutoResetEvent>("synchronizationEvent").Set();
+                }).Start();
+                return MBState.mbOk;
+            }
+        }
+
+        [Fact]
+        public void AnAnswerAfterItsReadTimedOutDoesNotShiftTheNextExchange()
+        {
+            EchoLink link = new EchoLink { Delay = 150 };
+            Assert.Equal(MBState.mbReadFailed, link.SendAndReadSync(new MBPacket { Addr = 1, CommandNo = 3 }, new MBPacket(), 100));
+            Thread.Sleep(200);
+
+            link.Delay = 20;
+            MBPacket answer = new MBPacket();
+            Assert.Equal(MBState.mbOk, link.SendAndReadSync(new MBPacket { Addr = 1, CommandNo = 4 }, answer, 1000));
+            Assert.Equal(4, answer.CommandNo);
         }
 
         // Turns a write request into the answer a read of the same registers would give.

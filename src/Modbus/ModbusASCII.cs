@@ -160,8 +160,10 @@ namespace CytaVel.Modbus {
 
       public override MBState Send(MBPacket packet) {
          // Clears the receive state before the write, so a reply coming during or right after the
-         // send is not dropped with older data.
+         // send is not mixed with older data, and a signal left by an answer that came after its
+         // Read timed out does not release the next Read early.
          buffer.Clear();
+         synchronizationEvent.Reset();
          command_received = false;
 
          dataString.Clear();
