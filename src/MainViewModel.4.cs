@@ -512,8 +512,8 @@ namespace CytaVel
                     _win.tbPovMinVol.IsEnabled = povMode ? (povState == 0) : false;
                     _win.cbPovMode.IsEnabled = povMode ? (povState == 0) : false;
                     // The button text has three states: not in verification mode, ready to start
-                    // with povState 0, or running with any other povState.
-                    _win.BtnPovStart.Content = (povMode == false) ? "Выбрать режим \"Поверка\"" : (povState == 0) ? "Старт поверки" : "Стоп поверки";
+                    // with povState 0 or 4 (finished), or running with any other povState.
+                    _win.BtnPovStart.Content = (povMode == false) ? "Выбрать режим \"Поверка\"" : (povState == 0 || povState == 4) ? "Старт поверки" : "Стоп поверки";
                 }));
             }
             else
@@ -521,7 +521,7 @@ namespace CytaVel
                 _win.tbPovMinTime.IsEnabled = povMode ? (povState == 0) : false;
                 _win.tbPovMinVol.IsEnabled = povMode ? (povState == 0) : false;
                 _win.cbPovMode.IsEnabled = povMode ? (povState == 0) : false;
-                _win.BtnPovStart.Content = (povMode == false) ? "Выбрать режим \"Поверка\"" : (povState == 0) ? "Старт поверки" : "Стоп поверки";
+                _win.BtnPovStart.Content = (povMode == false) ? "Выбрать режим \"Поверка\"" : (povState == 0 || povState == 4) ? "Старт поверки" : "Стоп поверки";
             }
         }
 

@@ -539,6 +539,7 @@ namespace CytaVel
         System.Timers.Timer dateTimeTimer;
         System.Timers.Timer timePickerTimer;
         bool povMode;
+        internal bool PovMode => povMode;
         int lastPovMode;
 
 

@@ -931,6 +931,17 @@ namespace CytaVel
 
         private void BtnBatReset_Click(object sender, RoutedEventArgs e)
         {
+            if (!mainViewModel.IsConnected || mainViewModel.AuthLvl < 1) return;
+
+            BtnBatReset.IsEnabled = false;
+            mainViewModel.BatteryReset(BtnBatResetSent);
+
+            void BtnBatResetSent(bool res)
+            {
+                this.Dispatcher.Invoke(() => {
+                    BtnBatReset.IsEnabled = true;
+                });
+            }
         }
 
 
@@ -1303,7 +1314,10 @@ namespace CytaVel
 
             BtnPovStart.IsEnabled = false;
 
-            mainViewModel.PoverkaFlagCounter(BtnPovStarted);
+            if (mainViewModel.PovMode)
+                mainViewModel.PoverkaFlagCounter(BtnPovStarted);
+            else
+                mainViewModel.SetPoverkaMode(BtnPovStarted);
 
             void BtnPovStarted(bool res)
             {

@@ -556,6 +556,9 @@ namespace CytaVel.Modbus
             AddReg(0x0FD2, RegType.rtCoil, DataType.dtInt16, "fResetSupRetryCounter");
             AddReg(0x0FD3, RegType.rtCoil, DataType.dtInt16, "fResetInvalidPressDetected");
             AddReg(0x0FD4, RegType.rtCoil, DataType.dtInt16, "fFastModemTest");
+            // Not known from the code: the next free addresses after the block above.
+            AddReg(0x0FD5, RegType.rtCoil, DataType.dtInt16, "fBatteryReset");
+            AddReg(0x0FD6, RegType.rtCoil, DataType.dtInt16, "fStartPoverka");
 
             // Each ModbusConsts id used with GetPString needs an entry here. Dictionary.Add throws
             // if an id is added twice.
