@@ -45,11 +45,12 @@ namespace CytaVel.Report
             // Dates as yyyymmdd; an archive key is yyyymmddhh.
             uint from = (uint)(dtRangeFrom.Year * 10000 + dtRangeFrom.Month * 100 + dtRangeFrom.Day);
             uint to = (uint)(dtRangeTo.Year * 10000 + dtRangeTo.Month * 100 + dtRangeTo.Day);
-            hours = hours.Where(p => p.Original.key / 100 >= from && p.Original.key / 100 <= to).ToList();
-            days = days.Where(p => p.Original.key / 100 >= from && p.Original.key / 100 <= to).ToList();
-            months = months.Where(p => p.Original.key / 100 >= from && p.Original.key / 100 <= to).ToList();
-            events = events.Where(p => p.Original.date >= from && p.Original.date <= to).ToList();
-            changes = changes.Where(p => p.Original.date >= from && p.Original.date <= to).ToList();
+            bool inPeriod(uint date) => date >= from && date <= to;
+            hours = hours.Where(p => inPeriod(p.Original.key / 100)).ToList();
+            days = days.Where(p => inPeriod(p.Original.key / 100)).ToList();
+            months = months.Where(p => inPeriod(p.Original.key / 100)).ToList();
+            events = events.Where(p => inPeriod(p.Original.date)).ToList();
+            changes = changes.Where(p => inPeriod(p.Original.date)).ToList();
         }
 
         //Если установлена ошибка, возвращает ее
