@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using CytaVel.Modbus;
+using CytaVel.Utils;
 using System.Collections.Generic;
 using System.Drawing.Printing;
 using Newtonsoft.Json.Linq;
@@ -441,8 +442,28 @@ namespace CytaVel
         {
         }
 
-        internal void CheckFirmwareUpdates(bool showMsgVerUpToDate, bool silentOnErrors, uint currentVersion)
+        internal async void CheckFirmwareUpdates(bool showMsgVerUpToDate, bool silentOnErrors, uint currentVersion)
         {
+            // Asks the firmware tab's server for its main firmware ("version;length"). The request is
+            // awaited, so the UI thread stays free, and the messages are shown back on it.
+            string response = await _win.SendGetRequestAsync("https://device-portal.example/api/getActualFw.php", (res) => { });
+            string[] verVerLen = response.Split(';');
+            if (response.Contains("Ошибка") || verVerLen.Length != 2 || !UInt32.TryParse(verVerLen[0], out uint srvVer) || !UInt32.TryParse(verVerLen[1], out _))
+            {
+                if (!silentOnErrors)
+                {
+                    MsgBox.Show(_win, "Ошибка соединения с сервером: " + response, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
+                return;
+            }
+            if (srvVer > currentVersion)
+            {
+                MsgBox.Show(_win, "Доступна новая прошивка: " + FirmwareUtils.FirmwareToString(srvVer), "Обновление прошивки", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else if (showMsgVerUpToDate)
+            {
+                MsgBox.Show(_win, "Установлена актуальная версия прошивки", "Обновление прошивки", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
 

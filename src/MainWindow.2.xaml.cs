@@ -523,7 +523,7 @@ namespace CytaVel
             }
         }
 
-        private async Task<string> SendGetRequestAsync(string url, Action<bool> onFinished)
+        internal async Task<string> SendGetRequestAsync(string url, Action<bool> onFinished)
         {
             try
             {
