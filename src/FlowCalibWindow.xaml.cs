@@ -176,9 +176,14 @@ namespace CytaVel
             for (int i = 0; i < tbFlowPoints.Length; i++)
             {
                 // Parsing uses the current culture, the same culture the constructor and SetCoefs
-                // use to format the values.
-                tbVal[i, 0] = float.Parse(tbFlowPoints[i].Text);
-                tbVal[i, 1] = float.Parse(tbFlowCoefs[i].Text);
+                // use to format the values. An empty or malformed box stops the upload.
+                if (!float.TryParse(tbFlowPoints[i].Text, out tbVal[i, 0]) || !float.TryParse(tbFlowCoefs[i].Text, out tbVal[i, 1]))
+                {
+                    BtnFlowCalibUpload.IsEnabled = true;
+                    ProgressBarFlowCalibUpload.Visibility = Visibility.Hidden;
+                    MsgBox.Show(this, "Неверное значение в строке " + (i + 1).ToString(), "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
             }
             var sorted = Sort2DArrayByColumn(tbVal, 0);
             // Duplicate positive points are zeroed, and the second sort moves those zeroed points
@@ -208,7 +213,9 @@ namespace CytaVel
         /// </summary>
         private void flowCalibFrom_Closed(object sender, EventArgs e)
         {
-            mainViewModel._winCalib = null;
+            // A window opened meanwhile has already registered itself, and keeps its registration.
+            if (mainViewModel._winCalib == this)
+                mainViewModel._winCalib = null;
             mainViewModel.OnConnectionChangedEvent -= MainViewModel_OnConnectionChangedEvent;
             mainViewModel.OnInputRegsUpdatedEvent -= MainViewModel_OnInputRegsUpdatedEvent;
             Instance = null;

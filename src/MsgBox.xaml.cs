@@ -126,6 +126,12 @@ namespace CytaVel
                 messagebox.BtnCancel.Visibility = Visibility.Visible;
             }
 
+            if (button == MessageBoxButton.YesNo)
+            {
+                messagebox.BtnOk.Content = "Да";
+                messagebox.BtnCancel.Content = "Нет";
+            }
+
             Timer timer = new Timer();
             timer.Interval = 1000; // посекундно
             timer.AutoReset = true; // одноразовый False, многоразовый True
@@ -182,6 +188,7 @@ namespace CytaVel
             // branch instead of writing text.
             waitInSec = 0;
             timer.Stop();
+            timer.Dispose();
 
             return messagebox.DlgRes;
         }

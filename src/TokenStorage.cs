@@ -257,7 +257,8 @@ namespace CytaVel
                     return new Tuple<bool, TokenInfo>(true, ti);
                 }
             }
-            catch (HttpRequestException e)
+            // A body that is not JSON or a token entry that lacks a field fails like the request.
+            catch (Exception e)
             {
                 Logger1.LogMessage("LoadTokenFromNet: error " + e.Message);
                 Logger1.LogMessage(e.StackTrace);

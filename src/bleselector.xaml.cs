@@ -106,11 +106,11 @@ namespace CytaVel
                         {
                             Logger1.LogMessage( "Watcher_Received: dev found: " + dev.Name + " " + dev.BluetoothAddress.ToString() );
                             // The 64-bit address is reversed to most-significant-first and
-                            // dash-joined, then leading "00:" groups are removed; a 48-bit address
-                            // thus ends as six groups such as AA:BB:CC:DD:EE:FF.
+                            // dash-joined, then the two unused leading "00:" groups are removed; a
+                            // 48-bit address thus ends as six groups such as AA:BB:CC:DD:EE:FF.
                             var macAddress = BitConverter.ToString( BitConverter.GetBytes( dev.BluetoothAddress ).Reverse().ToArray() ).Replace( '-', ':' );
 
-                            while ( macAddress.StartsWith( "00:" ) )
+                            while ( macAddress.StartsWith( "00:" ) && macAddress.Length > 17 )
                                 macAddress = macAddress.Remove( 0, 3 );
 
                             var tn = dev.Name + "\r\n" + macAddress;
@@ -136,6 +136,9 @@ namespace CytaVel
                                     );
                                 }
                             }
+                            // A repeated or unlisted device is not kept, so its object is released.
+                            if ( devs.ContainsValue( dev ) == false )
+                                dev.Dispose();
                         }
                         catch( Exception ex )
                         {

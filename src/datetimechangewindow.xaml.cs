@@ -45,9 +45,6 @@ namespace CytaVel
             LocaleDatePicker1.SelectedDate      = DateTime.Now;
             ProgressBarDateTimeChg.Visibility   = Visibility.Hidden;
             LabelInfoDateTimeChg.Content        = "";
-            // This runs after the AuthLvl check, so the button always ends up enabled whatever the
-            // level.
-            ButtonDateTimeChg.IsEnabled         = true;
         }
 
         private void ButtonDateTimeChg_Click( object sender, RoutedEventArgs e )
@@ -72,15 +69,16 @@ namespace CytaVel
                     {
                         this.Dispatcher.Invoke
                         (
-                            () =>
+                            async () =>
                             {
                                 LabelInfoDateTimeChg.Content        = "Успешно";
                                 ProgressBarDateTimeChg.Visibility   = Visibility.Hidden;
                                 ButtonDateTimeChg.IsEnabled         = true;
-                                // Blocks the UI thread for 500 ms so "Успешно" stays visible
-                                // before the dialog closes.
-                                System.Threading.Thread.Sleep(500);
-                                DialogResult                        = true;
+                                // Waits 500 ms without blocking the UI thread, so "Успешно" is
+                                // shown before the dialog closes, unless the user closed it meanwhile.
+                                await System.Threading.Tasks.Task.Delay(500);
+                                if (IsVisible)
+                                    DialogResult                    = true;
                             }
                         );
                     }
