@@ -94,7 +94,7 @@ namespace CytaVel
 
         /// <summary>
         /// Writes the board temperature offset, then sets fSaveSystemSettings so the device keeps
-        /// it. onFinished is never called on any path.
+        /// it. onFinished, when given, is called once the device has answered.
         /// </summary>
         internal void TempIntOffset(Action<bool> onFinished)
         {
@@ -112,6 +112,7 @@ namespace CytaVel
                             _win.Dispatcher.Invoke(() =>
                             {
                                 MsgBox.Show(_win, "Смещение температуры платы сохранено!", "Сообщение", MessageBoxButton.OK, MessageBoxImage.Information);
+                                onFinished?.Invoke(true);
                             }
                             );
                         }, PriorityConsts.DEFAULT_PRIORITY_CB

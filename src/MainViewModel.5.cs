@@ -61,10 +61,10 @@ namespace CytaVel
                     sb.Append(GetGprsErrorText(flag) + delim);
                 }
             }
-            // Removes the trailing delimiter. At least one bit was appended, because errors is
-            // non-zero here, unless every set bit is at or above maxCount; in that case the
-            // builder can be shorter than delim and this assignment throws.
-            sb.Length -= delim.Length;
+            // Removes the trailing delimiter. Nothing was appended when every set bit is at or
+            // above maxCount.
+            if (sb.Length >= delim.Length)
+                sb.Length -= delim.Length;
             return sb.ToString();
         }
 
@@ -208,9 +208,9 @@ namespace CytaVel
 
             int res = -1;
 
-            // If the code does not parse, TryParse sets res to 0, so text that is not a number is
-            // reported as "operation succeeded".
-            int.TryParse(resCode, out res);
+            // Text that is not a number counts as a code with no text.
+            if (!int.TryParse(resCode, out res))
+                res = -1;
 
             switch (res)
             {

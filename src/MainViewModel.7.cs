@@ -85,9 +85,8 @@ namespace CytaVel
                 if(result != 0)
                 {
                     string mes = "Ошибка загрузки сертификата " + certLdr.index.ToString() + ". Код ошибки: " + result.ToString();
-                    // owner is used without a null check here, unlike the file checks above, which
-                    // test it first.
-                    owner.Dispatcher.Invoke(() =>
+                    // Without an owner, the box is shown ownerless on the main window's thread.
+                    (owner ?? _win).Dispatcher.Invoke(() =>
                     {
 
                         MsgBox.Show(owner, mes, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -153,8 +152,7 @@ namespace CytaVel
             removeRegsCreatorRequest.packet.data.AddRange(BitConverter.GetBytes((ushort)mbRegManager.GetReg("mb_povmode").addr));
             removeRegsCreatorRequest.packet.data.AddRange(BitConverter.GetBytes((ushort)2));
             removeRegsCreatorRequest.packet.data.Add(4);
-            // Only 2 of the 4 declared data bytes come from this line.
-            removeRegsCreatorRequest.packet.data.AddRange(BitConverter.GetBytes((ushort)mode));
+            removeRegsCreatorRequest.packet.data.AddRange(BitConverter.GetBytes((uint)mode));
             removeRegsCreatorRequest.priority = Modbus.PriorityConsts.HOLDING_PRIORITY;
             removeRegsCreatorRequest.callback = new Modbus.MBRequest.handleAnswer(delegate(Modbus.MBPacket request, Modbus.MBPacket answer, Object user_data)
             {

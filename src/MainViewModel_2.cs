@@ -710,8 +710,9 @@ namespace CytaVel
         static internal GprsSrvLog ParseGprsSrvLog(List<byte> data)
         {
             GprsSrvLog res = new GprsSrvLog();
-            // With two bytes or fewer, the result is returned with all fields at their defaults.
-            if (data.Count > 2)
+            // With fewer than the two skipped bytes and eleven field bytes, the result is returned
+            // with all fields at their defaults.
+            if (data.Count > 12)
             {
                 // The first two bytes of data are skipped, and the fields are read from the rest:
                 // stage at offset 0, code at 1, state at 2, pos as a 32-bit int at 3..6 and total

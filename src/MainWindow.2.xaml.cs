@@ -665,6 +665,8 @@ namespace CytaVel
             {
                 mainViewModel.SysErrorsReset(ErrorsResetFinsh);
             }
+            else
+                ErrorsResetFinsh(false);
 
             void ErrorsResetFinsh(bool res)
             {
@@ -843,6 +845,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibrateTemp(0, BtnSysCalib30Finished);
             }
+            else
+                BtnSysCalib30Finished(false);
 
             void BtnSysCalib30Finished(bool res)
             {
@@ -863,6 +867,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibrateTemp(1, BtnSysCalib60Finished);
             }
+            else
+                BtnSysCalib60Finished(false);
 
             void BtnSysCalib60Finished(bool res)
             {
@@ -882,6 +888,8 @@ namespace CytaVel
             {
                 mainViewModel.FactoryReset(BtnFactoryResetSent);
             }
+            else
+                BtnFactoryResetSent(false);
 
             void BtnFactoryResetSent(bool res)
             {
@@ -902,6 +910,8 @@ namespace CytaVel
             {
                 mainViewModel.StatReset(BtnStatResetSent);
             }
+            else
+                BtnStatResetSent(false);
 
             void BtnStatResetSent(bool res)
             {
@@ -920,6 +930,8 @@ namespace CytaVel
             {
                 mainViewModel.ErrorsReset(BtnErrorsResetSent);
             }
+            else
+                BtnErrorsResetSent(false);
 
             void BtnErrorsResetSent(bool res)
             {
@@ -1025,6 +1037,8 @@ namespace CytaVel
             {
                 mainViewModel.SoftRestart(BtnSoftRestarted);
             }
+            else
+                BtnSoftRestarted(false);
 
             void BtnSoftRestarted(bool res)
             {
@@ -1051,8 +1065,9 @@ namespace CytaVel
             {
                 mainViewModel.FwLoader.Open(dlg.FileName);
             }
-            catch(Exception)
+            catch(Exception ex)
             {
+                MsgBox.Show(this, "Ошибка чтения файла " + dlg.FileName + ": " + ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
 
@@ -1428,6 +1443,8 @@ namespace CytaVel
             {
                 mainViewModel.ArchivesReset(BtnSysArchResetFinished);
             }
+            else
+                BtnSysArchResetFinished(false);
 
             void BtnSysArchResetFinished(bool res)
             {
@@ -1480,7 +1497,7 @@ namespace CytaVel
             string[] names = ivStatsName.Text.Split(new string[] {System.Environment.NewLine}, StringSplitOptions.None);
             string sVal = mainViewModel.DeviceDateTime.Replace("\r\n", " ") + " " + mainViewModel.DeviceModelAndNum.Replace("\r\n", ", ") + System.Environment.NewLine;
 
-            for (int i = 0; i < names.Length; i++)
+            for (int i = 0; i < names.Length && i < values.Length; i++)
             {
                 sVal = sVal + names[i] + "\t" + values[i] + System.Environment.NewLine;
             }
@@ -1541,6 +1558,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibrateMainBat(0, BtnSysCalibMainBat0Finished);
             }
+            else
+                BtnSysCalibMainBat0Finished(false);
 
             void BtnSysCalibMainBat0Finished(bool res)
             {
@@ -1561,6 +1580,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibrateMainBat(1, BtnSysCalibMainBat1Finished);
             }
+            else
+                BtnSysCalibMainBat1Finished(false);
 
             void BtnSysCalibMainBat1Finished(bool res)
             {
@@ -1582,6 +1603,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibrateResBat(0, BtnSysCalibResBat0Finished);
             }
+            else
+                BtnSysCalibResBat0Finished(false);
 
             void BtnSysCalibResBat0Finished(bool res)
             {
@@ -1602,6 +1625,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibrateResBat(1, BtnSysCalibResBat1Finished);
             }
+            else
+                BtnSysCalibResBat1Finished(false);
 
             void BtnSysCalibResBat1Finished(bool res)
             {
@@ -1623,6 +1648,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibTempReset(BtnSysCalibTempResetFinished);
             }
+            else
+                BtnSysCalibTempResetFinished(false);
 
             void BtnSysCalibTempResetFinished(bool res)
             {
@@ -1643,6 +1670,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibMainBatReset(BtnSysCalibMainBatResetFinished);
             }
+            else
+                BtnSysCalibMainBatResetFinished(false);
 
             void BtnSysCalibMainBatResetFinished(bool res)
             {
@@ -1663,6 +1692,8 @@ namespace CytaVel
             {
                 mainViewModel.CalibResBatReset(BtnSysCalibResBatResetFinished);
             }
+            else
+                BtnSysCalibResBatResetFinished(false);
 
             void BtnSysCalibResBatResetFinished(bool res)
             {
@@ -1686,6 +1717,8 @@ namespace CytaVel
             {
                 mainViewModel.DoValveAction(ValveActionFinished, 0);
             }
+            else
+                ValveActionFinished(false);
 
             void ValveActionFinished(bool res)
             {
@@ -1705,6 +1738,8 @@ namespace CytaVel
             {
                 mainViewModel.DoValveAction(ValveActionFinished, 1);
             }
+            else
+                ValveActionFinished(false);
 
             void ValveActionFinished(bool res)
             {

@@ -239,8 +239,7 @@ namespace CytaVel
             {
                 return;
             }
-            // Passing this as owner lets LoadCrt show errors over this window. Without an owner,
-            // the chunk error path would fail on owner.Dispatcher.
+            // Passing this as owner lets LoadCrt show errors over this window.
             mainViewModel.LoadCrt(fileDialog.FileName, 
                 certLdrs[0], 
                 new Action<int>(OnStartCertLoad), 
