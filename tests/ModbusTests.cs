@@ -170,6 +170,8 @@ namespace CytaVel.Tests
             Exception e = Assert.Throws<Exception>(() => mgr.GetReg("no_such_reg"));
             Assert.Contains("no_such_reg", e.Message);
             Assert.Null(mgr.GetRegs("no_such_reg", "cd_day"));
+            // A walk by count stops at a gap in the map.
+            Assert.Single(mgr.GetRegs("mb_flowMinOption", 2));
         }
     }
 }

@@ -104,7 +104,7 @@ namespace CytaVel.Modbus
         /// Each step advances by the current register's buffer size. For example, "cd_day" with
         /// count 6 gives the Int16 registers 0x7558 to 0x755D. "reg_code_0" with count 5 steps
         /// through 0x2710, 0x2712 and so on to 0x2718, using the 2-address spacing the map gives
-        /// dtLong. A count of 0 or less returns an empty list.
+        /// dtLong. A count of 0 or less returns an empty list, and a gap in the map ends it early.
         /// </summary>
         public IEnumerable<MBReg> GetRegs(String tag, int count)
         {
@@ -120,8 +120,9 @@ namespace CytaVel.Modbus
             for (int i = 0; i < count; i++)
             {
                 // The next register must start exactly where the previous one ends. A gap in the
-                // map leaves reg null here.
-                this.regs.TryGetValue(addr, out reg);
+                // map ends the walk there.
+                if (!this.regs.TryGetValue(addr, out reg))
+                    break;
                 res.Add(reg);
                 addr += reg.GetBufSize();
             }

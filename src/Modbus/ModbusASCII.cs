@@ -312,6 +312,8 @@ namespace CytaVel.Modbus {
 
       }
       public override void Disconnect() {
+         if (chRead != null && chRead.Characteristics.Count > 0)
+            chRead.Characteristics[0].ValueChanged -= ModbusASCII_ValueChanged;
 
          chRead = null;
          chWrite = null;

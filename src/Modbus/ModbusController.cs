@@ -112,15 +112,17 @@ namespace CytaVel.Modbus
                 // can be matched.
                 if ((device != null) && (String.IsNullOrEmpty(device.Name) == false))
                 {
-                    if (device.Name == bleDevName)
+                    // TrySetResult is used because several advertisements from the same device
+                    // can arrive before the watcher stops, and only the first may complete the
+                    // task.
+                    if (device.Name == bleDevName && tcs.TrySetResult(device))
                     {
-                        // TrySetResult is used because several advertisements from the same device
-                        // can arrive before the watcher stops, and only the first may complete the
-                        // task.
-                        tcs.TrySetResult(device);
                         watcher.Stop();
+                        return;
                     }
                 }
+                // Any other device, or a later copy of the one found, is released.
+                device?.Dispose();
             };
             watcher.Start();
             // The scan waits at most 5 seconds; if no advertisement with a matching name arrives,
@@ -148,7 +150,9 @@ namespace CytaVel.Modbus
             {
                 // Counts consecutive failed exchanges and is reset by the first success.
                 int connect_retry = 0;
-                while (!isStopped)
+                // A worker that a later start has replaced ends too, even if the stop flag was
+                // cleared again before it looked.
+                while (!isStopped && mbThread == Thread.CurrentThread)
                 {
                     MBRequest cit = null;
                     try
@@ -203,7 +207,19 @@ namespace CytaVel.Modbus
                             {
                                 Console.WriteLine("Connected to device: " + bleclient.Name);
                                 Logger1.LogMessage("Connected to device: " + bleclient.Name);
-                                ConnectAcii(bleclient, bleSendPartSize);
+                                // A failed connect is handled like a device not found: the device
+                                // is released and searched for again.
+                                if (!ConnectAcii(bleclient, bleSendPartSize))
+                                {
+                                    bleclient.Dispose();
+                                    bleclient = null;
+                                    Task.Run(() =>
+                                    {
+                                        connectCB(null, null, 0);
+                                    });
+                                    Thread.Sleep(1000);
+                                    continue;
+                                }
 
                                 // Setting this flag makes the next loop pass drop every request
                                 // still queued, including any queued before the link came back, so
@@ -313,13 +329,17 @@ namespace CytaVel.Modbus
 
                 }
 
-                // Requests left when the worker ends are dropped, and status -1 is then reported.
-                lock (requestsLock)
+                // Requests left when the worker ends are dropped, and status -1 is then reported,
+                // unless a newer worker has taken over the queue.
+                if (mbThread == Thread.CurrentThread)
                 {
-                    requests.Clear();
-                }
+                    lock (requestsLock)
+                    {
+                        requests.Clear();
+                    }
 
-                Task.Run(() => { connectCB(null, null, -1); });
+                    Task.Run(() => { connectCB(null, null, -1); });
+                }
             }
             catch (Exception exc)
             {
@@ -329,11 +349,13 @@ namespace CytaVel.Modbus
 
         public void CloseBleConnection()
         {
-            if (bleClient != null)
+            // The device in use is the one the last connect bound, whether it was handed to the
+            // start or found by the worker.
+            if (bleclient != null)
             {
                 // Each service's session is told to stop holding the link before it is disposed.
-                IReadOnlyList<GattDeviceService> services = bleClient.GattServices;
-                chWrite.Characteristics[0].Service.Dispose();
+                IReadOnlyList<GattDeviceService> services = bleclient.GattServices;
+                chWrite?.Characteristics[0].Service.Dispose();
                 chWrite = null;
                 chRead = null;
                 foreach (var service in services)
@@ -803,9 +825,9 @@ namespace CytaVel.Modbus
         {
             try
             {
-                // The protocol object is shut down before the GATT objects it uses are disposed;
-                // any exception is logged and swallowed.
-                this.modbus.Disconnect();
+                // The protocol object, if any, is shut down before the GATT objects it uses are
+                // disposed; any exception is logged and swallowed.
+                this.modbus?.Disconnect();
                 CloseBleConnection();
             }
             catch (Exception e)
