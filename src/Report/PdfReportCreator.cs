@@ -100,9 +100,8 @@ namespace CytaVel.Report
 
 
 
-            // Save runs only after every section has been added. Each print method catches its own
-            // exceptions, so a section that fails leaves out its pages, or part of them, and the
-            // file is still written.
+            // Save runs only after every section has been added. A section that fails passes its
+            // exception on, so no incomplete file is written.
             document.Save(filename);
         }
 
@@ -374,7 +373,7 @@ namespace CytaVel.Report
             }
             catch (Exception e)
             {
-
+                throw;
             }
         }
 
@@ -548,10 +547,9 @@ namespace CytaVel.Report
                         i++;
                         currentRec++;
 
-                        // A page break is tested against one header height. A wrapped 34-high row
-                        // that starts just under the limit can therefore reach up to 17 units past
-                        // 715.
-                        flag = (tableTopYpos + headerHeight < 715f) && currentRec < totalRecs;
+                        // A row is started only when a wrapped 34-high row would still end above
+                        // y = 715, clear of the signature rule at 730.
+                        flag = (tableTopYpos + 2 * headerHeight < 715f) && currentRec < totalRecs;
                     } while (flag);
 
                     // вертикальные линии таблицы
@@ -587,7 +585,7 @@ namespace CytaVel.Report
             }
             catch (Exception e)
             {
-
+                throw;
             }
         }
 
@@ -747,7 +745,8 @@ namespace CytaVel.Report
                         i++;
                         currentRec++;
 
-                        flag = (tableTopYpos + headerHeight < 715f) && currentRec < totalRecs;
+                        // Wrapped rows are 34 high, as in the event log.
+                        flag = (tableTopYpos + 2 * headerHeight < 715f) && currentRec < totalRecs;
                     } while (flag);
 
                     // вертикальные линии таблицы
@@ -783,7 +782,7 @@ namespace CytaVel.Report
             }
             catch (Exception e)
             {
-
+                throw;
             }
         }
         /// <summary>
@@ -1098,7 +1097,7 @@ namespace CytaVel.Report
             }
             catch (Exception e)
             {
-
+                throw;
             }
         }
 
@@ -1381,7 +1380,7 @@ namespace CytaVel.Report
             }
             catch (Exception e)
             {
-
+                throw;
             }
         }
     }

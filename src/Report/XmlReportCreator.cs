@@ -97,7 +97,7 @@ namespace CytaVel.Report
         /// <summary>
         /// archType selects the title and date format: 0 hourly, 1 daily, 2 monthly. Any other
         /// value leaves the title as just " архив" and every date cell empty. Any exception is
-        /// swallowed, and the sheet is then silently left out of the workbook.
+        /// passed on, so no workbook is saved without the sheet.
         /// </summary>
         private void printArchExcel(XLWorkbook wb, saved_settings_t settings, IEnumerable<ArchGridViewModel> list, int archType, bool useAllPeriodData, 
             DateTime dtRangeFrom, DateTime dtRangeTo)
@@ -246,14 +246,14 @@ namespace CytaVel.Report
                 }
                 dataset.Tables.Add(tableArch);
                 // The sheet is named after the table. Adding a second sheet with the same name
-                // throws, and the catch below hides it.
+                // throws.
                 var ws1 = wb.Worksheets.Add(tableArch, tableArch.TableName);
                 // The width is set for all columns. Centering is applied to the whole sheet,
                 // headers included.
                 ws1.ColumnWidth = 22;
                 ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw; }
         }
         /// <summary>
         /// Builds the flagged-period sheet for one archive type (same archType meaning as
@@ -338,7 +338,7 @@ namespace CytaVel.Report
                 ws1.ColumnWidth = 40;
                 ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw; }
         }
         /// <summary>
         /// eventsType 0 and 2 both give the title "Журнал событий". Only one of them is used per
@@ -389,7 +389,7 @@ namespace CytaVel.Report
                 ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
             }
-            catch(Exception ex) {}
+            catch (Exception ex) { throw; }
         }
         /// <summary>
         /// Writes the change log with the same columns as the event log, minus Status.
@@ -426,7 +426,7 @@ namespace CytaVel.Report
                 ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw; }
         }
         /// <summary>
         /// Writes a two-column parameter/value sheet. Calibration, license and live measurement
@@ -468,8 +468,8 @@ namespace CytaVel.Report
                 drawLine("Потребитель", settings.potreb);
                 drawLine("Адрес установки", settings.potrebAddr);
                 drawLine("Отправка на сервер НЕО", settings.gprs_home_server_enabled == 0 ? "Отключена" : "Включена");
-                // Trim() on a null host, PIN or USSD string would throw, and the catch drops the
-                // whole settings sheet.
+                // Trim() on a null host, PIN or USSD string would throw, and the report is not
+                // saved.
                 drawLine("Адрес сервера и порт", settings.gprs.host.Trim().Length == 0 ? "Отсутствует" : settings.gprs.host.Trim());
                 drawLine("ПИН-код сим-карты", settings.gprs.pinCode.Trim().Length == 0 ? "Отсутствует" : settings.gprs.pinCode.Trim());
                 drawLine("USSD команда баланса", settings.gprs.ussd.Trim().Length == 0 ? "Отсутствует" : settings.gprs.ussd.Trim());
@@ -529,7 +529,7 @@ namespace CytaVel.Report
                     ws1.Row(row).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw; }
         }
     }
 }
