@@ -481,7 +481,7 @@ namespace CytaVel
             BtnSysUpload.IsEnabled = false;
             ProgressBarSysUpload.Visibility = Visibility.Visible;
 
-            mainViewModel.UploadSysSettings(BtnSysUploaded);
+            UploadParsed(() => mainViewModel.UploadSysSettings(BtnSysUploaded), BtnSysUploaded);
 
             void BtnSysUploaded(bool res)
             {
@@ -750,7 +750,7 @@ namespace CytaVel
             BtnSettingsUpload.IsEnabled = false;
             ProgressBarSettingsUpload.Visibility = Visibility.Visible;
 
-            mainViewModel.UploadSettings(BtnSettingsUploaded);
+            UploadParsed(() => mainViewModel.UploadSettings(BtnSettingsUploaded), BtnSettingsUploaded);
 
             void BtnSettingsUploaded(bool res)
             {
@@ -799,7 +799,7 @@ namespace CytaVel
 
             if (MsgBox.Show(this, "Вы уверены, что хотите установить смещение температуры платы?", "Подтверждение", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
             {
-                mainViewModel.TempIntOffset(null);
+                UploadParsed(() => mainViewModel.TempIntOffset(null), null);
             }
         }
 
@@ -1308,7 +1308,7 @@ namespace CytaVel
             BtnPovUpload.IsEnabled = false;
             ProgressBarPovUpload.Visibility = Visibility.Visible;
 
-            mainViewModel.UploadPoverkaSettings(BtnPovUploaded);
+            UploadParsed(() => mainViewModel.UploadPoverkaSettings(BtnPovUploaded), BtnPovUploaded);
 
             void BtnPovUploaded(bool res)
             {
@@ -1430,7 +1430,24 @@ namespace CytaVel
             if (!inited) return;
 
             if (!mainViewModel.IsConnected) return;
-            mainViewModel.RtcCalibSendCoef();
+            UploadParsed(() => mainViewModel.RtcCalibSendCoef(), null);
+        }
+
+        /// <summary>
+        /// The uploads parse their boxes as they start. A box that is empty or holds no number
+        /// is reported, and the upload ends at once through onFinished.
+        /// </summary>
+        private void UploadParsed(Action upload, Action<bool> onFinished)
+        {
+            try
+            {
+                upload();
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                MsgBox.Show(this, "Неверное значение: " + ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+                onFinished?.Invoke(false);
+            }
         }
 
         private void BtnSysArchReset_Click(object sender, RoutedEventArgs e)
