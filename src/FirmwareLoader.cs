@@ -43,6 +43,7 @@ namespace CytaVel
                 ushort v2 = (ushort)((fwver >> 16) & 0xff);
                 ushort v3 = (ushort)((fwver >> 8) & 0xff);
                 ushort v4 = (ushort)(fwver & 0xff);
+                // High and low 16 bits, as FirmwareUtils.FirmwareToString shows the meter's own version.
                 fwversion = ((v1 << 8) | v2).ToString() + "." + ((v3 << 8) | v4).ToString();
                 this.isBoot = isBoot;
             }
