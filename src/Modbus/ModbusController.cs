@@ -188,6 +188,13 @@ namespace CytaVel.Modbus
                             Logger1.LogMessage("Attempting to connect to BLE device...");
 
                             bleclient = FindBleDeviceAsync(this.bleDeviceName);
+                            // A device that is found but fails to connect is released and handled
+                            // like a device not found, so it is searched for again.
+                            if (bleclient != null && !ConnectAcii(bleclient, bleSendPartSize))
+                            {
+                                bleclient.Dispose();
+                                bleclient = null;
+                            }
                             if (bleclient == null)
                             {
                                 // Link callbacks run on the thread pool so a slow handler cannot
@@ -207,19 +214,6 @@ namespace CytaVel.Modbus
                             {
                                 Console.WriteLine("Connected to device: " + bleclient.Name);
                                 Logger1.LogMessage("Connected to device: " + bleclient.Name);
-                                // A failed connect is handled like a device not found: the device
-                                // is released and searched for again.
-                                if (!ConnectAcii(bleclient, bleSendPartSize))
-                                {
-                                    bleclient.Dispose();
-                                    bleclient = null;
-                                    Task.Run(() =>
-                                    {
-                                        connectCB(null, null, 0);
-                                    });
-                                    Thread.Sleep(1000);
-                                    continue;
-                                }
 
                                 // Setting this flag makes the next loop pass drop every request
                                 // still queued, including any queued before the link came back, so
