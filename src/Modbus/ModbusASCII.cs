@@ -211,6 +211,8 @@ namespace CytaVel.Modbus {
             int res = ParseCommand(receivedBuf, Params, command_end_pos + 1, out lcr);
 
             //do crc control
+            // The frame ends in two check chars and "\r\n", so Length - 4 is the index of the
+            // first check char; calc stops before that end index, as on the send side.
             byte LCR = CytaVel.Modbus.LCR.calc(receivedBuf, 1, receivedBuf.Length - 4);
             if (LCR == lcr) {
                packet.Addr = Addr;

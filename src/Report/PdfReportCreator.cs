@@ -1292,6 +1292,7 @@ namespace CytaVel.Report
                             break;
                         }
                         totalRec.Original.vsterr += arr[currentRec].Original.vsterr;
+                        // The overtime fields are unsigned, so every value is shown and counted.
                         totalRec.Original.magnetOvertime += arr[currentRec].Original.magnetOvertime;
                         totalRec.Original.flowOvertime += arr[currentRec].Original.flowOvertime;
                         totalRec.Original.tempOvertime += arr[currentRec].Original.tempOvertime;
