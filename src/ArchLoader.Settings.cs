@@ -55,7 +55,7 @@ namespace CytaVel
             target.userlic = Codes("mbr_user_lic_0");
             int year = I16("cd_year"), month = I16("cd_month"), day = I16("cd_day");
             int hour = I16("cd_hour"), minute = I16("cd_minute"), second = I16("cd_second");
-            target.dateiso = (uint)(year * 10000 + month * 100 + day);
+            target.dateiso = Utils.DateTimeUtils.DateTimeToIso(year, month, day);
             target.timeiso = (uint)(hour * 10000 + minute * 100 + second);
             target.dateTime = string.Format("{0:D2}.{1:D2}.{2:D4} {3:D2}:{4:D2}:{5:D2}", day, month, year, hour, minute, second);
 
