@@ -17,9 +17,9 @@ namespace CytaVel
         {
             List<MBPacket> answers = new List<MBPacket>();
             byte addr = mbController.getAddress();
-            bool ok = ModbusUtils.SendPacketsSync(mbController, addr, ModbusConsts.C_AD_ERR_INVALID_DAY, mbRegManager.GetRegs("reg_code_0", "mbr_fwupdate_set").ToList(), answers) == ModbusBase.MBState.mbOk
-                && ModbusUtils.SendPacketsSync(mbController, addr, ModbusConsts.C_AD_ERR_INVALID_DAY, mbRegManager.GetRegs("cd_day", "mbr_sup_pwd_retry_ctr").ToList(), answers) == ModbusBase.MBState.mbOk
-                && ModbusUtils.SendPacketsSync(mbController, addr, ModbusConsts.C_AD_ERR_INVALID_MONTH, mbRegManager.GetRegs("mb_p", "mb_gprs_log_success").ToList(), answers) == ModbusBase.MBState.mbOk;
+            bool ok = ModbusUtils.SendPacketsSync(mbController, addr, ModbusFunction.mbReadInputRegs, mbRegManager.GetRegs("reg_code_0", "mbr_fwupdate_set").ToList(), answers) == ModbusBase.MBState.mbOk
+                && ModbusUtils.SendPacketsSync(mbController, addr, ModbusFunction.mbReadInputRegs, mbRegManager.GetRegs("cd_day", "mbr_sup_pwd_retry_ctr").ToList(), answers) == ModbusBase.MBState.mbOk
+                && ModbusUtils.SendPacketsSync(mbController, addr, ModbusFunction.mbReadHoldRegs, mbRegManager.GetRegs("mb_p", "mb_gprs_log_success").ToList(), answers) == ModbusBase.MBState.mbOk;
             if (!ok)
                 return false;
 
@@ -39,10 +39,10 @@ namespace CytaVel
             double D(string tag) => mbRegManager.GetReg(tag).AsDouble();
             string Codes(string firstTag) => string.Join("-", mbRegManager.GetRegs(firstTag, 5).Select(r => r.AsLong().ToString()));
 
-            target.potreb = ReadString(ModbusConsts.C_INVALID_CHANNEL);
-            target.potrebAddr = ReadString(ModbusConsts.C_AD_ERR_NOT_LOGGED_IN);
+            target.potreb = ReadString(ModbusConsts.P_STRING_CONSUMER);
+            target.potrebAddr = ReadString(ModbusConsts.P_STRING_LOCATION);
             target.gprs.host = ReadString(ModbusConsts.P_STRING_HTTP_HOST);
-            target.gprs.pinCode = ReadString(ModbusConsts.C_INVALID_CMD_PARAM);
+            target.gprs.pinCode = ReadString(ModbusConsts.P_STRING_PIN_CODE);
             target.gprs.ussd = ReadString(ModbusConsts.P_STRING_USSD);
             target.gprs.hostMqtt = target.mqtt_hostAndPort = ReadString(ModbusConsts.P_STRING_MQTT_HOST);
             target.mqtt_cid = ReadString(ModbusConsts.P_STRING_MQTT_CLIENTID);

@@ -152,7 +152,7 @@ namespace CytaVel
             ll.Add(mbr_fwUpdateSize);
             List<MBPacket> pk1 = new List<MBPacket>();
             ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(),
-                ModbusConsts.C_AD_ERR_DATA_CRC, ll, pk1);
+                ModbusFunction.mbPresetHoldRegs, ll, pk1);
 
             // fwpos is shared with the answer callback below, and each chunk moves it forward.
             int fwpos = 0;
@@ -214,14 +214,14 @@ namespace CytaVel
                         regs.Add(reg);
                         List<MBPacket> packets = new List<MBPacket>();
                         ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(),
-                            ModbusConsts.C_AD_ERR_DATA_CRC, regs, packets);
+                            ModbusFunction.mbPresetHoldRegs, regs, packets);
 
                         Thread.Sleep(3000);
                         regs.Clear();
                         reg.SetInt16(1);
                         regs.Add(reg);
                         ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(),
-                            ModbusConsts.C_AD_ERR_DATA_CRC, regs, packets);
+                            ModbusFunction.mbPresetHoldRegs, regs, packets);
 
                         regs.Clear();
                         reg = mbRegManager.GetReg("mbr_fwupdate_error");
@@ -234,7 +234,7 @@ namespace CytaVel
                         // This read is asynchronous, so onAfterFinish can run after LoadFirmware
                         // has already returned.
                         ModbusUtils.SendPackets(mbController, mbController.getAddress(),
-                            ModbusConsts.C_AD_ERR_INVALID_DAY, regs, (errRequest, errAnswer, errUserData) =>
+                            ModbusFunction.mbReadInputRegs, regs, (errRequest, errAnswer, errUserData) =>
                             {
                                 MBReg errReg = mbRegManager.GetReg("mbr_fwupdate_error");
                                 onAfterFinish?.Invoke(errReg.AsInt());

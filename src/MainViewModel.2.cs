@@ -43,13 +43,10 @@ namespace CytaVel
                     StringsReadCallback(request, answer, user_data);
                     _win.Dispatcher.Invoke(() =>
                     {
-                        // The ModbusConsts names used here do not describe these fields. Use them
-                        // as they stand and match them against the string numbers read above, not
-                        // against their names.
-                        _win.tbApnName.Text = mbRegManager.GetPString(ModbusConsts.C_AD_ERR_INVALID_INPUT_CMD_SIZE);
-                        _win.tbApnUser.Text = mbRegManager.GetPString(ModbusConsts.C_AD_ERR_INVALID_YEAR);
-                        _win.tbApnPwd.Text = mbRegManager.GetPString(ModbusConsts.C_AD_ERR_INVALID_MONTH);
-                        _win.tbPinCode.Text = mbRegManager.GetPString(ModbusConsts.C_INVALID_CMD_PARAM);
+                        _win.tbApnName.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_APN_NAME);
+                        _win.tbApnUser.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_APN_USER);
+                        _win.tbApnPwd.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_APN_PWD);
+                        _win.tbPinCode.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_PIN_CODE);
                         _win.tbUssd.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_USSD);
                         _win.tbServerAddrPort.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_HTTP_HOST);
                         _win.tbServerAddrPortMqtt.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_MQTT_HOST);
@@ -69,7 +66,7 @@ namespace CytaVel
             regsToRead.Add(mbRegManager.GetReg("mb_gprs_mqtt_server_enabled"));
             regsToRead.Add(mbRegManager.GetReg("mb_gprs_force_use_gprs"));
             regsToRead.Add(mbRegManager.GetReg("mb_gprs_gascloud_enabled"));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, regsToRead, 
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, regsToRead, 
                 (request, answer, user_data) => 
                 {
                     // Dispatcher.Invoke is synchronous, so the controls are already filled when
@@ -135,7 +132,7 @@ namespace CytaVel
                         regsToWrite.Add(mbRegManager.GetReg("mb_gprs_force_use_gprs").SetInt16(_win.cbGprsNetMode.SelectedIndex));
                         regsToWrite.Add(mbRegManager.GetReg("mb_gprs_gascloud_enabled").SetInt16((_win.chBUseGasCloudServer.IsChecked.Value) ? 1 : 0));
 
-                        ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regsToWrite,
+                        ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regsToWrite,
                             (f, i, o) =>
                             {
                                 // The device is told to save only after the register batch has
@@ -161,7 +158,7 @@ namespace CytaVel
             mbController.Add(request2);
             var regsToRead = new List<MBReg>();
             regsToRead.AddRange(mbRegManager.GetRegs("mb_p", "user_lic_4"));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, regsToRead, (req, answer, user_data) => 
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, regsToRead, (req, answer, user_data) => 
             {                
                 _win.Dispatcher.Invoke(() =>
                 {
@@ -188,8 +185,8 @@ namespace CytaVel
                         _win.cbFlowMinOpt.SelectedIndex = mbRegManager.GetReg("mb_flowMinOption").AsInt();
                         _win.tbSetupConHour.Text = mbRegManager.GetReg("mb_contractHour").AsInt().ToString();
                         _win.tbSetupConDay.Text = mbRegManager.GetReg("mb_contractDay").AsInt().ToString();
-                        _win.tbSetupPotreb.Text = mbRegManager.GetPString(ModbusConsts.C_INVALID_CHANNEL);
-                        _win.tbSetupLocation.Text = mbRegManager.GetPString(ModbusConsts.C_AD_ERR_NOT_LOGGED_IN);
+                        _win.tbSetupPotreb.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_CONSUMER);
+                        _win.tbSetupLocation.Text = mbRegManager.GetPString(ModbusConsts.P_STRING_LOCATION);
                         // The device stores the time in its own units, not as a combo index. The
                         // value is converted with GetCbMeasTimeIdx.
                         _win.cbTMeasTime.SelectedIndex = GetCbMeasTimeIdx(mbRegManager.GetReg("mb_temperMeasTime").AsInt());
@@ -253,7 +250,7 @@ namespace CytaVel
             regsToWrite.Add(mbRegManager.GetReg("mb_temperMeasTime").SetInt16((int)GetTemperMeasTime(_win.cbTMeasTime.SelectedIndex)));
             regsToWrite.Add(mbRegManager.GetReg("mb_patm_meas").SetInt16((_win.chbPAtmMeas.IsChecked.Value) ? 1 : 0));
 
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regsToWrite, (req, answer, user_data) =>
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regsToWrite, (req, answer, user_data) =>
             {
                 // Saves after the register batch. onFinished is reported before the volume
                 // visibility refresh on the UI thread.
@@ -304,7 +301,7 @@ namespace CytaVel
             // Reads all 14 calibration registers, from mb_flowCalib_0_0 to mb_flowCalib_6_1, in
             // one batch.
             regsToRead.AddRange(mbRegManager.GetRegs("mb_flowCalib_0_0", "mb_flowCalib_6_1"));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, regsToRead, (request, answer, user_data) =>
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, regsToRead, (request, answer, user_data) =>
             {
                 // If the calibration window is not open, nothing is shown, but onFinished still
                 // runs.
@@ -344,7 +341,7 @@ namespace CytaVel
                 regsToWrite.Add(mbRegManager.GetReg("mb_flowCalib_" + i + "_0").SetFloat(coefs[i, 0]));
                 regsToWrite.Add(mbRegManager.GetReg("mb_flowCalib_" + i + "_1").SetFloat(coefs[i, 1]));
             }
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regsToWrite, (request, answer, user_data) =>
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regsToWrite, (request, answer, user_data) =>
             {
                 // Calibration uses its own save coil, separate from fSaveSettings. It is set only
                 // after all 14 values have been written.

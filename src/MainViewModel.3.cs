@@ -35,7 +35,7 @@ namespace CytaVel
             // The register range is read from the first name through the last, so every register
             // in between, including the cert sizes and auth type used below, must lie inside this
             // range.
-            Modbus.ModbusUtils.SendPackets(mbController, mbController.getAddress(), Modbus.ModbusConsts.C_AD_ERR_INVALID_MONTH, regs, delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
+            Modbus.ModbusUtils.SendPackets(mbController, mbController.getAddress(), Modbus.ModbusFunction.mbReadHoldRegs, regs, delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
             {
                 // Invoke blocks until the UI update is done, so onFinished below runs after the
                 // fields are filled in.
@@ -106,7 +106,7 @@ namespace CytaVel
             // SelectedIndex is -1 when nothing is selected, and that value would be written to the
             // device as is.
             regs.Add(mbRegManager.GetReg("mb_mqtt_authtype").SetInt16(_winMqtt.cbMqttAuthType.SelectedIndex));
-            Modbus.ModbusUtils.SendPackets(mbController, mbController.getAddress(), Modbus.ModbusConsts.C_AD_ERR_DATA_CRC, regs, delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
+            Modbus.ModbusUtils.SendPackets(mbController, mbController.getAddress(), Modbus.ModbusFunction.mbPresetHoldRegs, regs, delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
             {
                 // The save coil is forced only after the register write batch has completed, so
                 // the device stores the values just written; onFinished gets the save result, not
@@ -127,7 +127,7 @@ namespace CytaVel
             regs.AddRange(mbRegManager.GetRegs("mb_p", "user_lic_4"));      //запрос по слитку регистров
 
 
-            Modbus.ModbusUtils.SendPackets(mbController, mbController.getAddress(), Modbus.ModbusConsts.C_AD_ERR_INVALID_MONTH, regs,
+            Modbus.ModbusUtils.SendPackets(mbController, mbController.getAddress(), Modbus.ModbusFunction.mbReadHoldRegs, regs,
                delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
                {
                    _win.Dispatcher.Invoke(new Action(() =>
@@ -223,7 +223,7 @@ namespace CytaVel
 
             Modbus.ModbusUtils.SendPackets(mbController,
                 mbController.getAddress(),
-                Modbus.ModbusConsts.C_AD_ERR_DATA_CRC,
+                Modbus.ModbusFunction.mbPresetHoldRegs,
                 regs,
                 delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
            {
@@ -445,7 +445,7 @@ namespace CytaVel
             regs.AddRange(mbRegManager.GetRegs("reg_code_0", 10));
 
 
-            Modbus.ModbusUtils.SendPackets(mbController, mbController.getAddress(), Modbus.ModbusConsts.C_AD_ERR_INVALID_DAY, regs, delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
+            Modbus.ModbusUtils.SendPackets(mbController, mbController.getAddress(), Modbus.ModbusFunction.mbReadInputRegs, regs, delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
             {
                 _win.Dispatcher.Invoke(new Action(() =>
                 {
@@ -482,7 +482,7 @@ namespace CytaVel
 
             Modbus.ModbusUtils.SendPackets(mbController,
                 mbController.getAddress(),
-                Modbus.ModbusConsts.C_AD_ERR_DATA_CRC,
+                Modbus.ModbusFunction.mbPresetHoldRegs,
                 regs,
                 delegate (Modbus.MBPacket request, Modbus.MBPacket answer, object user_data)
                 {

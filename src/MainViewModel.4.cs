@@ -52,7 +52,7 @@ namespace CytaVel
                 packets.Add(mbRegManager.GetReg("user_lic_2").SetUInt32(uint.Parse(lic_list[2])));
                 packets.Add(mbRegManager.GetReg("user_lic_3").SetUInt32(uint.Parse(lic_list[3])));
                 packets.Add(mbRegManager.GetReg("user_lic_4").SetUInt32(uint.Parse(lic_list[4])));
-                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, packets,
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, packets,
                     delegate (MBPacket request, MBPacket answer, object user_data)
                     {
                         ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fProcessLic").addr, true,
@@ -60,7 +60,7 @@ namespace CytaVel
                             {
                                 List<MBReg> packets2 = new List<MBReg>();
                                 packets2.Add(mbRegManager.GetReg("mbr_licRegistered"));
-                                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_DAY, packets2,
+                                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadInputRegs, packets2,
                                     delegate (MBPacket e, MBPacket f, object i)
                                     {
                                         // A value of 0 means registered, and any other value means
@@ -103,7 +103,7 @@ namespace CytaVel
             // float.Parse uses the current culture, so the decimal separator must match it. Text
             // that does not parse throws here, and nothing is sent.
             packets.Add(mbRegManager.GetReg("mb_tempInternalOffset").SetFloat(float.Parse(_win.tbTempInternalOffset.Text)));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, packets,
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, packets,
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {
                     ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fSaveSystemSettings").addr, true,
@@ -492,7 +492,7 @@ namespace CytaVel
             packets.Add(mbRegManager.GetReg("mb_pov_timemax").SetInt16(Int16.Parse(_win.tbPovMinTime.Text)));
             packets.Add(mbRegManager.GetReg("mb_pov_vmax").SetFloat(float.Parse(_win.tbPovMinVol.Text)));
             Logger1.LogMessage("UploadPoverkaSettings: " + _win.cbPovMode.SelectedIndex + " " + _win.tbPovMinTime.Text + " " + _win.tbPovMinVol.Text);
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, packets,
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, packets,
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {
                     Logger1.LogMessage("UploadPoverkaSettings: fChangePoverka send");

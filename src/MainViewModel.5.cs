@@ -265,7 +265,7 @@ namespace CytaVel
             List<MBReg> listARegs = new List<MBReg>();
             listARegs.AddRange(mbRegManager.GetRegs("mbr_fwupdate_error", 1));
 
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_DAY, listARegs, delegate (MBPacket request, MBPacket answer, object user_data)
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadInputRegs, listARegs, delegate (MBPacket request, MBPacket answer, object user_data)
             {
                 // The callback reads the register from the manager, not from the answer packet.
                 int err = mbRegManager.GetReg("mbr_fwupdate_error").AsInt();

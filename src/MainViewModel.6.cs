@@ -107,9 +107,8 @@ namespace CytaVel
             // All cached-register reads in this callback depend on this batch having completed:
             // regsToRead spans every register from cd_day through mbr_sup_pwd_retry_ctr, so any
             // register read below must lie inside that range or it will show a stale cached value.
-            // C_AD_ERR_INVALID_DAY is the read input registers function code here (see
-            // ModbusConsts); SendPackets queues every request at DEFAULT_PRIORITY_CB.
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_DAY, regsToRead, delegate (MBPacket request, MBPacket answer, object user_data)
+            // SendPackets queues every request at DEFAULT_PRIORITY_CB.
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadInputRegs, regsToRead, delegate (MBPacket request, MBPacket answer, object user_data)
             {
                 int cd_year = mbRegManager.GetReg("cd_year").AsInt();
                 int cd_month = mbRegManager.GetReg("cd_month").AsInt();
@@ -387,9 +386,8 @@ namespace CytaVel
                     ivStatsText += Environment.NewLine;
                     ivStatsText += Environment.NewLine;
 
-                    // Line breaks are removed so the string fits on one label line. String id 4
-                    // (C_AD_ERR_INVALID_DAY) is the modem firmware text the poll reads above.
-                    string chatRes = mbRegManager.GetPString(ModbusConsts.C_AD_ERR_INVALID_DAY).Replace("\r", string.Empty).Replace("\n", string.Empty);
+                    // Line breaks are removed so the string fits on one label line.
+                    string chatRes = mbRegManager.GetPString(ModbusConsts.P_STRING_MODEM_FW).Replace("\r", string.Empty).Replace("\n", string.Empty);
                     string imei = mbRegManager.GetPString(ModbusConsts.P_STRING_IMEI);
                     mbRegManager.GetPString(ModbusConsts.P_STRING_IMEI2);
 

@@ -303,11 +303,11 @@ namespace CytaVel
                 regs.Add(mbRegManager.GetReg("auth_input_passw8").SetInt16(BitConverter.ToInt16(arr, 14)));
             }
             regs.Add(mbRegManager.GetReg("auth_apply_passw").SetInt16(1));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regs, (request, answer, user_data) =>
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regs, (request, answer, user_data) =>
             {
                 List<MBReg> REGS = new List<MBReg>();
                 REGS.AddRange(mbRegManager.GetRegs("auth_input_result", 4));
-                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, REGS, (reg, ansver, data) =>
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, REGS, (reg, ansver, data) =>
                 {
                     authCB(mbRegManager.GetReg("auth_input_result").AsInt(), mbRegManager.GetReg("auth_user_group").AsInt());
                     // Clears the cached result after the callback, so the register reads 0 until
@@ -366,11 +366,11 @@ namespace CytaVel
             regs.Add(mbRegManager.GetReg("auth_change_passw7").SetInt16(BitConverter.ToInt16(arr, 12)));
             regs.Add(mbRegManager.GetReg("auth_change_passw8").SetInt16(BitConverter.ToInt16(arr, 14)));
             regs.Add(mbRegManager.GetReg("auth_apply_change_passw").SetInt16(1));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regs, (request, answer, user_data) =>
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regs, (request, answer, user_data) =>
             {
                 List<MBReg> REGS = new List<MBReg>();
                 REGS.Add(mbRegManager.GetReg("auth_change_result"));
-                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, REGS, (reg, ansver, data) =>
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, REGS, (reg, ansver, data) =>
                 {
                     authChgRes(mbRegManager.GetReg("auth_change_result"));
                 });
@@ -394,11 +394,11 @@ namespace CytaVel
             regs.Add(mbRegManager.GetReg("dt_change_minute").SetInt16((short)selectedTime.Value.Minute));
             regs.Add(mbRegManager.GetReg("dt_change_second").SetInt16((short)selectedTime.Value.Second));
             regs.Add(mbRegManager.GetReg("dt_change_apply").SetInt16(1));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_DATA_CRC, regs, (request, answer, user_data) =>
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regs, (request, answer, user_data) =>
             {
                 List<MBReg> REGS = new List<MBReg>();
                 REGS.Add(mbRegManager.GetReg("dt_change_error"));
-                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, REGS, (reg, ansver, data) =>
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, REGS, (reg, ansver, data) =>
                 {
                     dateTimeChangeRes(mbRegManager.GetReg("dt_change_error").AsInt());
                 });
@@ -521,7 +521,7 @@ namespace CytaVel
         {
             List<MBReg> REGS = new List<MBReg>();
             REGS.AddRange(mbRegManager.GetRegs("mb_pov_mode", 4));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_MONTH, REGS, (reg, ansver, data) =>
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, REGS, (reg, ansver, data) =>
             {
                 poverkaState = mbRegManager.GetReg("mb_pov_state").AsInt();
                 _win.Dispatcher.Invoke(new Action(() =>

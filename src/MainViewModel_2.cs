@@ -305,8 +305,8 @@ namespace CytaVel
             Modbus.MBReg fullVersion = mbRegManager.GetReg("mbr_fullVersion");
             regs.Add(fullVersion);
             List<MBPacket> answers = new List<MBPacket>();
-            Modbus.ModbusBase.MBState state = Modbus.ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_DAY, regs, answers, 300);
-            Modbus.ModbusBase.MBState state1 = Modbus.ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_DAY, regs, answers, 300);
+            Modbus.ModbusBase.MBState state = Modbus.ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(), ModbusFunction.mbReadInputRegs, regs, answers, 300);
+            Modbus.ModbusBase.MBState state1 = Modbus.ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(), ModbusFunction.mbReadInputRegs, regs, answers, 300);
             if (Modbus.ModbusBase.MBState.mbOk == state1)
             {
                 Console.WriteLine("received ok 2");
@@ -356,8 +356,8 @@ namespace CytaVel
                     // state counts.
                     do
                     {
-                        Modbus.ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_DAY, regs, answers, 100);
-                        state1 = Modbus.ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(), ModbusConsts.C_AD_ERR_INVALID_DAY, regs, answers, 100);
+                        Modbus.ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(), ModbusFunction.mbReadInputRegs, regs, answers, 100);
+                        state1 = Modbus.ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(), ModbusFunction.mbReadInputRegs, regs, answers, 100);
                         if (Modbus.ModbusBase.MBState.mbOk == state1)
                         {
                             break;

@@ -87,7 +87,7 @@ namespace CytaVel.Tests
                 mgr.GetReg("mb_serialNum").SetUInt32(123456789u),
             };
             // mb_kimpA..mb_flowMax lie between, so the writes are two requests.
-            List<MBRequest> writes = ModbusUtils.CreateRegRequests(1, ModbusConsts.C_AD_ERR_DATA_CRC, regs, 60);
+            List<MBRequest> writes = ModbusUtils.CreateRegRequests(1, ModbusFunction.mbPresetHoldRegs, regs, 60);
             Assert.Equal(2, writes.Count);
             Assert.Equal(new byte[] { 0x9C, 0x52, 0x00, 0x04, 8 }, writes[0].packet.data.Take(5));
             // Int16 -3 goes high byte first.
@@ -95,7 +95,7 @@ namespace CytaVel.Tests
 
             // Clear the cache, then apply the writes' bytes as read answers.
             foreach (MBReg r in regs) Array.Clear(r.val);
-            List<MBRequest> reads = ModbusUtils.CreateRegRequests(1, ModbusConsts.C_AD_ERR_INVALID_MONTH, regs, 60);
+            List<MBRequest> reads = ModbusUtils.CreateRegRequests(1, ModbusFunction.mbReadHoldRegs, regs, 60);
             for (int i = 0; i < reads.Count; i++)
             {
                 Assert.Equal(writes[i].packet.data.Take(4), reads[i].packet.data);
@@ -113,7 +113,7 @@ namespace CytaVel.Tests
             MBRegManager mgr = new MBRegManager();
             ModbusController controller = new ModbusController(mgr.Table, null);
             List<MBReg> regs = mgr.GetRegs("cd_day", 2).ToList();
-            MBRequest read = ModbusUtils.CreateRegRequests(1, ModbusConsts.C_AD_ERR_INVALID_DAY, regs, 60)[0];
+            MBRequest read = ModbusUtils.CreateRegRequests(1, ModbusFunction.mbReadInputRegs, regs, 60)[0];
             MBPacket ans = new MBPacket { CommandNo = 4 };
             ans.data.AddRange(new byte[] { 4, 0x00, 0x1F, 0x01, 0x02 });
             controller.ProcessModbusRequest(read.packet, ans);
@@ -133,7 +133,7 @@ namespace CytaVel.Tests
         {
             MBRegManager mgr = new MBRegManager();
             List<MBReg> regs = mgr.GetRegs("cd_day", "mbr_sup_pwd_retry_ctr").ToList();
-            List<MBRequest> reqs = ModbusUtils.CreateRegRequests(1, ModbusConsts.C_AD_ERR_INVALID_DAY, regs, 60);
+            List<MBRequest> reqs = ModbusUtils.CreateRegRequests(1, ModbusFunction.mbReadInputRegs, regs, 60);
             int words = regs.Sum(r => r.GetBufSize());
             Assert.Equal(words, reqs.Sum(r => r.packet.data[2] << 8 | r.packet.data[3]));
             Assert.All(reqs, r => Assert.InRange(r.packet.data[2] << 8 | r.packet.data[3], 1, 60));

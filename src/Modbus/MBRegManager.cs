@@ -563,32 +563,32 @@ namespace CytaVel.Modbus
 
             // Each ModbusConsts id used with GetPString needs an entry here. Dictionary.Add throws
             // if an id is added twice.
-            _pstrings.Add((int) ModbusConsts.BleRotSeqConst, "");
-            _pstrings.Add((int) ModbusConsts.ErrorMemoryCond, "");
-            _pstrings.Add((int) ModbusConsts.ErrorFlowCalcCond, "");
-            _pstrings.Add((int) ModbusConsts.ErrorTemperatureCond, "");
-            _pstrings.Add((int) ModbusConsts.ErrorBoxOpenedCond, "");
-            _pstrings.Add((int) ModbusConsts.WarningTimeDiffCond1, "");
-            _pstrings.Add((int) ModbusConsts.WarningTimeDiffCond2, "");
-            _pstrings.Add((int) ModbusConsts.WarningTimeDiffCond3, "");
-            _pstrings.Add((int) ModbusConsts.WarningDepassCond, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_APN_NAME, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_APN_USER, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_APN_PWD, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MODEM_FW, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_CONSUMER, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_PIN_CODE, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_LOCATION, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_OWN_IP_ADDR, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_HTTP_HOST, "");
             _pstrings.Add((int) ModbusConsts.WarningTempDepassCond, "");
             _pstrings.Add((int) ModbusConsts.WarningTempBelowCond, "");
-            _pstrings.Add((int) ModbusConsts.WarningTimeRTCErrCond, "");
-            _pstrings.Add((int) ModbusConsts.WarningTimePoverkaCond, "");
-            _pstrings.Add((int) ModbusConsts.WarningTempPoverkaCond, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_IMEI, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_IMEI2, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_USSD, "");
             _pstrings.Add((int) ModbusConsts.WarningGasDetCond, "");
-            _pstrings.Add((int) ModbusConsts.ErrorClosedValveGasFlowCond, "");
-            _pstrings.Add((int) ModbusConsts.ErrorInvalidADCCond, "");
-            _pstrings.Add((int) ModbusConsts.ErrorSensCalibCond, "");
-            _pstrings.Add((int) ModbusConsts.ErrorPowerBoosterCond1, "");
-            _pstrings.Add((int) ModbusConsts.WarningChangePwd1, "");
-            _pstrings.Add((int) ModbusConsts.WarningChangePwd2, "");
-            _pstrings.Add((int) ModbusConsts.WarningChangePwdEnable, "");
-            _pstrings.Add((int) ModbusConsts.WarningBoxOpenedCond, "");
-            _pstrings.Add((int) ModbusConsts.ErrorInvalidPressCond, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MODEM_STAT, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MQTT_HOST, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MQTT_CLIENTID, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MQTT_USER, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MQTT_PWD, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_OPERATOR, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_BALANCE, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MQTT_CONNECT_REASON, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_GASCLOUD_HOST, "");
             _pstrings.Add((int) ModbusConsts.CaptMessageSetts, "");
-            _pstrings.Add((int) ModbusConsts.CaptMessageSetts3, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MQTT_CONNECT_STR, "");
         }
 
         /// <summary>

@@ -1,21 +1,18 @@
 namespace CytaVel.Modbus
 {
     /// <summary>
-    /// Function codes and device string ids. The names do not describe the values (see
-    /// MainViewModel.2.cs): C_AD_ERR_INVALID_MONTH, C_AD_ERR_INVALID_DAY and C_AD_ERR_DATA_CRC
-    /// are the read holding (3), read input (4) and write multiple registers (16) function codes;
-    /// the others are the ids of the strings the device keeps.
+    /// Ids of the strings the device keeps, read and written with the string commands (see
+    /// ModbusUtils) and cached in MBRegManager.PStrings.
     /// </summary>
     public enum ModbusConsts
     {
-        C_AD_ERR_INVALID_INPUT_CMD_SIZE = 1, // APN name
-        C_AD_ERR_INVALID_YEAR = 2,           // APN user
-        C_AD_ERR_INVALID_MONTH = 3,          // APN password; read holding registers
-        C_AD_ERR_INVALID_DAY = 4,            // modem firmware text; read input registers
-        C_INVALID_CHANNEL = 12,              // consumer name
-        C_INVALID_CMD_PARAM = 15,            // SIM PIN
-        C_AD_ERR_DATA_CRC = 16,              // write multiple registers
-        C_AD_ERR_NOT_LOGGED_IN = 17,         // installation address
+        P_STRING_APN_NAME = 1,
+        P_STRING_APN_USER = 2,
+        P_STRING_APN_PWD = 3,
+        P_STRING_MODEM_FW = 4,
+        P_STRING_CONSUMER = 12,
+        P_STRING_PIN_CODE = 15,
+        P_STRING_LOCATION = 17,
         P_STRING_HTTP_HOST = 19,
         P_STRING_USSD = 26,
         P_STRING_MQTT_HOST = 64,
@@ -33,33 +30,11 @@ namespace CytaVel.Modbus
         P_STRING_BALANCE = 69,
         P_STRING_MQTT_CONNECT_REASON = 70,
         P_STRING_MQTT_CONNECT_STR = 73,
-        // The ids StringsReadCallback caches, under the names MBRegManager registers them with.
-        BleRotSeqConst = 1,
-        ErrorMemoryCond = 2,
-        ErrorFlowCalcCond = 3,
-        ErrorTemperatureCond = 4,
-        ErrorBoxOpenedCond = 12,
-        WarningTimeDiffCond1 = 15,
-        WarningTimeDiffCond2 = 17,
-        WarningTimeDiffCond3 = 18,
-        WarningDepassCond = 19,
+        // Further ids MBRegManager keeps a cache entry for; the code does not tell what they hold.
         WarningTempDepassCond = 21,
         WarningTempBelowCond = 22,
-        WarningTimeRTCErrCond = 23,
-        WarningTimePoverkaCond = 24,
-        WarningTempPoverkaCond = 26,
         WarningGasDetCond = 62,
-        ErrorClosedValveGasFlowCond = 63,
-        ErrorInvalidADCCond = 64,
-        ErrorSensCalibCond = 65,
-        ErrorPowerBoosterCond1 = 66,
-        WarningChangePwd1 = 67,
-        WarningChangePwd2 = 68,
-        WarningChangePwdEnable = 69,
-        WarningBoxOpenedCond = 70,
-        ErrorInvalidPressCond = 71,
         CaptMessageSetts = 72,
-        CaptMessageSetts3 = 73,
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ namespace CytaVel.Modbus
         /// Splits the registers into requests of consecutive addresses, at most maxRegs words each.
         /// Reads carry [start, count]; writes (function 16) also the byte count and the values.
         /// </summary>
-        internal static List<MBRequest> CreateRegRequests(byte addr, ModbusConsts func, List<MBReg> regs, int maxRegs)
+        internal static List<MBRequest> CreateRegRequests(byte addr, ModbusFunction func, List<MBReg> regs, int maxRegs)
         {
             List<MBRequest> res = new List<MBRequest>();
             List<MBReg> sorted = regs.OrderBy(r => r.addr).ToList();
@@ -44,7 +44,7 @@ namespace CytaVel.Modbus
                 while (i < sorted.Count && sorted[i].addr == start + count && count + sorted[i].GetBufSize() <= maxRegs)
                 {
                     MBReg reg = sorted[i];
-                    if (func == ModbusConsts.C_AD_ERR_DATA_CRC)
+                    if (func == ModbusFunction.mbPresetHoldRegs)
                         values.AddRange(reg.dataType == MBReg.DataType.dtFloat ? reg.val : ReverseWords((byte[])reg.val.Clone()));
                     count += reg.GetBufSize();
                     i++;
@@ -53,7 +53,7 @@ namespace CytaVel.Modbus
                 req.packet.Addr = addr;
                 req.packet.CommandNo = (byte)func;
                 req.packet.data.AddRange(new byte[] { (byte)(start >> 8), (byte)start, (byte)(count >> 8), (byte)count });
-                if (func == ModbusConsts.C_AD_ERR_DATA_CRC)
+                if (func == ModbusFunction.mbPresetHoldRegs)
                 {
                     req.packet.data.Add((byte)values.Count);
                     req.packet.data.AddRange(values);
@@ -71,7 +71,7 @@ namespace CytaVel.Modbus
         /// <summary>
         /// Queues the reads or writes of the registers; cb runs once, with the last answer.
         /// </summary>
-        public static void SendPackets(ModbusController c, byte addr, ModbusConsts func, List<MBReg> regs, MBRequest.handleAnswer cb)
+        public static void SendPackets(ModbusController c, byte addr, ModbusFunction func, List<MBReg> regs, MBRequest.handleAnswer cb)
         {
             List<MBRequest> requests = CreateRegRequests(addr, func, regs, MaxRegsOf(c));
             for (int i = 0; i < requests.Count; i++)
@@ -87,7 +87,7 @@ namespace CytaVel.Modbus
         /// Sends the requests on the calling thread, past the controller's queue, and applies each
         /// answer to the register table. Stops at the first request that fails.
         /// </summary>
-        public static ModbusBase.MBState SendPacketsSync(ModbusController c, byte addr, ModbusConsts func, List<MBReg> regs, List<MBPacket> answers, int timeout = 4000)
+        public static ModbusBase.MBState SendPacketsSync(ModbusController c, byte addr, ModbusFunction func, List<MBReg> regs, List<MBPacket> answers, int timeout = 4000)
         {
             foreach (MBRequest req in CreateRegRequests(addr, func, regs, MaxRegsOf(c)))
             {
