@@ -335,12 +335,12 @@ namespace CytaVel
                         return;
                     }
 
-                    Logger1.LogMessage("Going to ConnectAcii");
-                    if (!mbController.ConnectAcii(device, BleSendPartSize))
+                    Logger1.LogMessage("Going to ConnectAscii");
+                    if (!mbController.ConnectAscii(device, BleSendPartSize))
                     {
-                        Logger1.LogMessage("ConnectAcii failed. Dispose and return.");
+                        Logger1.LogMessage("ConnectAscii failed. Dispose and return.");
                         device.Dispose();
-                        Logger1.LogMessage("ConnectAcii failed. Dispose and return. Done");
+                        Logger1.LogMessage("ConnectAscii failed. Dispose and return. Done");
                         MsgBox.Show(_win, "Не удалось установить BLE соединение", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }

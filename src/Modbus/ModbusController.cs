@@ -20,7 +20,7 @@ namespace CytaVel.Modbus
         object startStopSync = new object();
         Queue<MBRequest> requests = new Queue<MBRequest>();
         object requestsLock = new object();
-        BluetoothLEDevice bleclient;
+        BluetoothLEDevice boundDevice;
         byte address;
         int bleSendPartSize;
 
@@ -31,12 +31,10 @@ namespace CytaVel.Modbus
         /// </summary>
         public bool getConnected()
         {
-            bool tmp = false;
             lock (startStopSync)
             {
-                tmp = connected;
+                return connected;
             }
-            return tmp;
         }
         public void setConnected(bool v)
         {
@@ -97,7 +95,7 @@ namespace CytaVel.Modbus
         }
 
 
-        static BluetoothLEDevice FindBleDeviceAsync(string bleDevName)
+        static BluetoothLEDevice FindBleDevice(string bleDevName)
         {
             var tcs = new TaskCompletionSource<BluetoothLEDevice>();
 
@@ -154,7 +152,7 @@ namespace CytaVel.Modbus
                 // cleared again before it looked.
                 while (!isStopped && mbThread == Thread.CurrentThread)
                 {
-                    MBRequest cit = null;
+                    MBRequest current = null;
                     try
                     {
                         lock (requestsLock)
@@ -170,11 +168,11 @@ namespace CytaVel.Modbus
 
                         lock (requestsLock)
                         {
-                            cit = (requests.Count > 0) ? requests.Dequeue() : null;
+                            current = (requests.Count > 0) ? requests.Dequeue() : null;
                         }
                         // An empty queue is polled every 100 ms; the link is only checked or
                         // rebuilt when a request is waiting.
-                        if (cit == null)
+                        if (current == null)
                         {
                             Thread.Sleep(100);
                             continue;
@@ -182,20 +180,20 @@ namespace CytaVel.Modbus
 
                         // Connection is made lazily, when a request is waiting and the device is
                         // absent or no longer connected.
-                        if ((bleclient == null) || (bleclient.ConnectionStatus != BluetoothConnectionStatus.Connected))
+                        if ((boundDevice == null) || (boundDevice.ConnectionStatus != BluetoothConnectionStatus.Connected))
                         {
                             Console.WriteLine("Attempting to connect to BLE device...");
                             Logger1.LogMessage("Attempting to connect to BLE device...");
 
-                            bleclient = FindBleDeviceAsync(this.bleDeviceName);
+                            boundDevice = FindBleDevice(this.bleDeviceName);
                             // A device that is found but fails to connect is released and handled
                             // like a device not found, so it is searched for again.
-                            if (bleclient != null && !ConnectAcii(bleclient, bleSendPartSize))
+                            if (boundDevice != null && !ConnectAscii(boundDevice, bleSendPartSize))
                             {
-                                bleclient.Dispose();
-                                bleclient = null;
+                                boundDevice.Dispose();
+                                boundDevice = null;
                             }
-                            if (bleclient == null)
+                            if (boundDevice == null)
                             {
                                 // Link callbacks run on the thread pool so a slow handler cannot
                                 // stall this loop. Status 0 means no link, 1 a good exchange, -1
@@ -212,8 +210,8 @@ namespace CytaVel.Modbus
                             }
                             else
                             {
-                                Console.WriteLine("Connected to device: " + bleclient.Name);
-                                Logger1.LogMessage("Connected to device: " + bleclient.Name);
+                                Console.WriteLine("Connected to device: " + boundDevice.Name);
+                                Logger1.LogMessage("Connected to device: " + boundDevice.Name);
 
                                 // Setting this flag makes the next loop pass drop every request
                                 // still queued, including any queued before the link came back, so
@@ -224,7 +222,7 @@ namespace CytaVel.Modbus
 
                         MBPacket ans = new MBPacket();
                         // The exchange blocks this thread for up to 4000 ms.
-                        ModbusBase.MBState result = modbus.SendAndReadSync(cit.Packet, ans, 4000);
+                        ModbusBase.MBState result = modbus.SendAndReadSync(current.Packet, ans, 4000);
                         if (result != ModbusBase.MBState.mbOk)
                         {
                             // The post-increment means three failed exchanges in a row pass
@@ -252,10 +250,10 @@ namespace CytaVel.Modbus
                             }
 
                             // перекладываем в очеред снова
-                            cit.answered = false;
+                            current.answered = false;
                             lock (requestsLock)
                             {
-                                requests.Enqueue(cit);
+                                requests.Enqueue(current);
                             }
                             Thread.Sleep(100);
                             continue;
@@ -270,8 +268,8 @@ namespace CytaVel.Modbus
 
                         // The request is cloned before the answer is processed and handed to the
                         // callback, which runs later on the thread pool.
-                        MBPacket req = (MBPacket)cit.Packet.Clone();
-                        var cb = cit.Callback;
+                        MBPacket req = (MBPacket)current.Packet.Clone();
+                        var cb = current.Callback;
 
                         // An answer carrying an error goes back to the tail of the queue without
                         // touching the register table or calling the callback, so the same request
@@ -279,10 +277,10 @@ namespace CytaVel.Modbus
                         if (ans.HasError())
                         {
                             // перекладываем в очеред снова
-                            cit.answered = false;
+                            current.answered = false;
                             lock (requestsLock)
                             {
-                                requests.Enqueue(cit);
+                                requests.Enqueue(current);
                             }
                             Thread.Sleep(100);
                             continue;
@@ -293,13 +291,13 @@ namespace CytaVel.Modbus
                         // the new values.
                         ProcessModbusRequest(req, ans);
 
-                        cit.answered = true;
+                        current.answered = true;
 
                         if (cb != null)
                         {
                             Task.Run(() =>
                             {
-                                cb(req, ans, cit.user_data);
+                                cb(req, ans, current.user_data);
                             });
                         }
                     }
@@ -307,12 +305,12 @@ namespace CytaVel.Modbus
                     {
                         // After an unexpected error the request being handled is put back rather
                         // than lost; an error before dequeue leaves nothing to re-queue.
-                        if (cit != null)
+                        if (current != null)
                         {
-                            cit.answered = false;
+                            current.answered = false;
                             lock (requestsLock)
                             {
-                                requests.Enqueue(cit);
+                                requests.Enqueue(current);
                             }
                             Thread.Sleep(100);
                         }
@@ -345,10 +343,10 @@ namespace CytaVel.Modbus
         {
             // The device in use is the one the last connect bound, whether it was handed to the
             // start or found by the worker.
-            if (bleclient != null)
+            if (boundDevice != null)
             {
                 // Each service's session is told to stop holding the link before it is disposed.
-                IReadOnlyList<GattDeviceService> services = bleclient.GattServices;
+                IReadOnlyList<GattDeviceService> services = boundDevice.GattServices;
                 chWrite?.Characteristics[0].Service.Dispose();
                 chWrite = null;
                 chRead = null;
@@ -363,8 +361,8 @@ namespace CytaVel.Modbus
                     session.Dispose();
                     session = null;
                 }
-                bleclient.Dispose();
-                bleclient = null;
+                boundDevice.Dispose();
+                boundDevice = null;
                 GC.Collect();
             }
         }
@@ -382,8 +380,6 @@ namespace CytaVel.Modbus
 
             if (mb_exception)
             {
-                command &= ~0x80;
-                command &= 0xFF;
                 return;
             }
 
@@ -415,38 +411,38 @@ namespace CytaVel.Modbus
                     break;
             }
 
-            VichExecuteSlaveAnswer(command, ans.data, StartReg, Count, Value, mbTable);
+            ExecuteSlaveAnswer(command, ans.data, StartReg, Count, Value, mbTable);
         }
 
-        private void VichExecuteSlaveAnswer(int command, List<byte> inparams, UInt16 StartReg, UInt16 Count, Int16 Value, MBTable table)
+        private void ExecuteSlaveAnswer(int command, List<byte> inparams, UInt16 StartReg, UInt16 Count, Int16 Value, MBTable table)
         {
             switch (command)
             {
                 case (int)ModbusFunction.mbReadHoldRegs:
-                    VichReadHoldingRegistersSlaveAnswer(inparams, StartReg, Count, table.Holdings);
+                    ReadHoldingRegistersSlaveAnswer(inparams, StartReg, Count, table.Holdings);
                     break;
                 case (int)ModbusFunction.mbReadInputRegs:
-                    VichReadInputRegistersSlaveAnswer(inparams, StartReg, Count, table.Inputs);
+                    ReadInputRegistersSlaveAnswer(inparams, StartReg, Count, table.Inputs);
                     break;
                 case (int)ModbusFunction.mbReadInputDiscreteStatus:
-                    VichReadDiscreteRegisterSlaveAnswer(inparams, StartReg, Count, table.Discretes);
+                    ReadDiscreteRegisterSlaveAnswer(inparams, StartReg, Count, table.Discretes);
                     break;
                 case (int)ModbusFunction.mbPresetHoldReg:
-                    VichPresetSingleRegisterSlaveAnswer(inparams, StartReg, Value);
+                    PresetSingleRegisterSlaveAnswer(inparams, StartReg, Value);
                     break;
                 case (int)ModbusFunction.mbPresetHoldRegs:
-                    VichPresetHoldRegistersSlaveAnswer(inparams, StartReg, Count);
+                    PresetHoldRegistersSlaveAnswer(inparams, StartReg, Count);
                     break;
                 case (int)ModbusFunction.mbForceCoil:
-                    VichForceCoilRegisterSlaveAnswer(inparams, StartReg, Value);
+                    ForceCoilRegisterSlaveAnswer(inparams, StartReg, Value);
                     break;
                 case (int)ModbusFunction.mbReadCoilsStatus:
-                    VichGetCoilRegisterSlaveAnswer(inparams, StartReg, Count, table.Coils);
+                    GetCoilRegisterSlaveAnswer(inparams, StartReg, Count, table.Coils);
                     break;
             }
         }
 
-        private void VichGetCoilRegisterSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> Coils)
+        private void GetCoilRegisterSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> Coils)
         {
             int numbytes = inparams[0];    //номер байт в поле ответа
             int numRegisters;
@@ -485,7 +481,7 @@ namespace CytaVel.Modbus
             }
         }
 
-        private void VichForceCoilRegisterSlaveAnswer(List<byte> inparams, UInt16 startReg, Int16 value)
+        private void ForceCoilRegisterSlaveAnswer(List<byte> inparams, UInt16 startReg, Int16 value)
         {
             int answAdr = (inparams[0] & 0xFF) | ((inparams[1] << 8) & 0xFF00);
             int answValue = (inparams[2] & 0xFF) | ((inparams[3] << 8) & 0xFF00);
@@ -496,7 +492,7 @@ namespace CytaVel.Modbus
 
         }
 
-        private void VichPresetHoldRegistersSlaveAnswer(List<byte> inparams, ushort startReg, ushort count)
+        private void PresetHoldRegistersSlaveAnswer(List<byte> inparams, ushort startReg, ushort count)
         {
             int answAdr = (inparams[0] & 0xFF) | ((inparams[1] << 8) & 0xFF00);
             int answValue = (inparams[2] & 0xFF) | ((inparams[3] << 8) & 0xFF00);
@@ -507,7 +503,7 @@ namespace CytaVel.Modbus
 
         }
 
-        private void VichPresetSingleRegisterSlaveAnswer(List<byte> inparams, ushort startReg, Int16 value)
+        private void PresetSingleRegisterSlaveAnswer(List<byte> inparams, ushort startReg, Int16 value)
         {
             int answAdr = (inparams[0] & 0xFF) | ((inparams[1] << 8) & 0xFF00);
             int answValue = (inparams[2] & 0xFF) | ((inparams[3] << 8) & 0xFF00);
@@ -518,7 +514,7 @@ namespace CytaVel.Modbus
 
         }
 
-        private void VichReadDiscreteRegisterSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> discretes)
+        private void ReadDiscreteRegisterSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> discretes)
         {
             int numbytes = inparams[0];    //номер байт в поле ответа
             int numRegisters;
@@ -539,7 +535,7 @@ namespace CytaVel.Modbus
             }
         }
 
-        private void VichReadInputRegistersSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> inputs)
+        private void ReadInputRegistersSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> inputs)
         {
             int i;
             // The leading byte count is dropped so register words start at offset 0 of the buffer.
@@ -551,7 +547,7 @@ namespace CytaVel.Modbus
             SetRegisterValues(StartReg, Count, shortBuffer, inputs);
         }
 
-        private void VichReadHoldingRegistersSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> holdings)
+        private void ReadHoldingRegistersSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> holdings)
         {
             int i;
             byte[] shortBuffer = new byte[inparams.Count];
@@ -564,24 +560,23 @@ namespace CytaVel.Modbus
 
         private void SetRegisterValues(ushort BaseReg, ushort Count, byte[] shortBuffer, List<TableEntry> registers)
         {
-            int iL;
             // Every register in the range advances the buffer offset by 2, even when the register
             // is not in the table, so later values keep their positions. For start 100 and count
             // 3, registers 100, 101 and 102 read offsets 0, 2 and 4.
             int endReg = BaseReg + Count;
-            int count = 0;
-            for (iL = (int)BaseReg; iL < (int)endReg; iL++)
+            int offset = 0;
+            for (int reg = BaseReg; reg < endReg; reg++)
             {
                 TableEntry te = new TableEntry();
-                te.regNum = (ushort)iL;
+                te.regNum = (ushort)reg;
                 int registerNum = registers.BinarySearch(te);
                 if (registerNum >= 0)
                 {
                     // BitConverter reads the word in host byte order, which leaves the on-wire
                     // order unchanged on a little-endian host.
-                    SetRegFromData(registers[registerNum], BitConverter.ToInt16(shortBuffer, count));
+                    SetRegFromData(registers[registerNum], BitConverter.ToInt16(shortBuffer, offset));
                 }
-                count += 2;
+                offset += 2;
             }
         }
 
@@ -595,7 +590,7 @@ namespace CytaVel.Modbus
         public GattCharacteristicsResult chWrite { get; private set; }
         public GattSession session { get; private set; }
 
-        #region public memebers
+        #region public members
 
         public byte getAddress()
         {
@@ -615,12 +610,12 @@ namespace CytaVel.Modbus
                 isStopped = false;
                 if (this.modbus == null)
                 {
-                    // The protocol object is created only once here; ConnectAcii replaces it with
+                    // The protocol object is created only once here; ConnectAscii replaces it with
                     // one bound to the freshly found characteristics.
                     modbus = new ModbusASCII(this.chRead, this.chWrite, this.session, address, bleSendPartSize);
                 }
 
-                mbThread = new System.Threading.Thread(call);
+                mbThread = new Thread(call);
                 mbThread.Start();
                 mbThread.IsBackground = true;
             }
@@ -636,9 +631,9 @@ namespace CytaVel.Modbus
             return true;
         }
 
-        public bool ConnectAcii(BluetoothLEDevice client, int bleSendPartSize)
+        public bool ConnectAscii(BluetoothLEDevice client, int bleSendPartSize)
         {
-            this.bleclient = client;
+            this.boundDevice = client;
             // The device address is fixed to 1 on every connect, overriding any value set through
             // setAddress.
             this.address = 1;
@@ -648,15 +643,15 @@ namespace CytaVel.Modbus
             {
                 // Every wait on a Windows Runtime call has its own timeout, so the worker thread
                 // cannot block forever on a stalled device.
-                Task<DeviceAccessStatus> accessRequestTask = bleclient.RequestAccessAsync().AsTask();
+                Task<DeviceAccessStatus> accessRequestTask = boundDevice.RequestAccessAsync().AsTask();
                 if (accessRequestTask.Wait(3000) == false)
                 {
-                    Logger1.LogMessage($"bleclient.RequestAccessAsync() failed by timeout");
+                    Logger1.LogMessage($"boundDevice.RequestAccessAsync() failed by timeout");
                     return false;
                 }
 
                 var accessStatus = accessRequestTask.Result;
-                Logger1.LogMessage($"bleclient.RequestAccessAsync() finished with result: {accessStatus.ToString()}");
+                Logger1.LogMessage($"boundDevice.RequestAccessAsync() finished with result: {accessStatus.ToString()}");
 
                 if (accessStatus == DeviceAccessStatus.Allowed)
                 {
@@ -666,10 +661,10 @@ namespace CytaVel.Modbus
                     // at once, while a non-success status only ends the loop after the last try.
                     do
                     {
-                        Task<GattDeviceServicesResult> task = bleclient.GetGattServicesForUuidAsync(Guid.Parse("0000ffe0-0000-1000-8000-00805f9b34fb")).AsTask();
+                        Task<GattDeviceServicesResult> task = boundDevice.GetGattServicesForUuidAsync(Guid.Parse("0000ffe0-0000-1000-8000-00805f9b34fb")).AsTask();
                         if (task.Wait(20000) == false)
                         {
-                            Logger1.LogMessage($"bleclient.GetGattServicesForUuidAsync 0 failed by timeout");
+                            Logger1.LogMessage($"boundDevice.GetGattServicesForUuidAsync 0 failed by timeout");
                             return false;
                         }
                         cts = task.Result;
@@ -679,7 +674,7 @@ namespace CytaVel.Modbus
                         }
 
                     } while (retry++ < 3);
-                    Logger1.LogMessage($"bleclient.GetGattServicesForUuidAsync 0 finished with result: {cts.Status} {cts.ProtocolError}, retry = {retry}");
+                    Logger1.LogMessage($"boundDevice.GetGattServicesForUuidAsync 0 finished with result: {cts.Status} {cts.ProtocolError}, retry = {retry}");
 
 
                     retry = 0;
@@ -759,7 +754,6 @@ namespace CytaVel.Modbus
                     {
                         Logger1.LogMessage($"chWrite success");
                         chRead = chWrite;
-                        chWrite = chWrite;
                     }
                     else
                     {
