@@ -11,15 +11,12 @@ namespace CytaVel.Modbus
         /// 2. Subtract the final field from FF hex (all 1's),to produce the ones-complement. 
         /// 3. Add 1 to produce the two's-complement.
         /// </remarks>
-        public static byte calc(byte[] buf, int offset, int len)
+        public static byte calc(byte[] buf, int offset, int end)
         {
-            // Each byte is taken from a pair of hex characters, so i steps by 2. len is used as
-            // the end index, not a count.
+            // Each byte is taken from a pair of hex characters, so i steps by 2.
             int byte_sum = 0;
-            int buf_pos = 0;
-            for (int i = offset; i < len; i+=2) {
-                buf_pos = ModbusASCII.GetByteFromHex(buf, i);
-                byte_sum += buf_pos;
+            for (int i = offset; i < end; i+=2) {
+                byte_sum += ModbusASCII.GetByteFromHex(buf, i);
             }
             // Negating and then truncating to a byte gives the two's complement of the sum mod
             // 256. For example, a sum of 0x1F3 becomes 0x0D.

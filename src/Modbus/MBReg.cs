@@ -100,7 +100,7 @@ namespace CytaVel.Modbus
             {
                 // Works on a clone so that the word reordering never changes the stored bytes in
                 // val.
-                return BitConverter.ToInt16(ModbusUtils.ReverseWords((byte[])val.Clone()), 0); ;
+                return BitConverter.ToInt16(ModbusUtils.ReverseWords((byte[])val.Clone()), 0);
             }
             return BitConverter.ToInt32(ModbusUtils.ReverseWords((byte[])val.Clone()), 0);
         }

@@ -153,11 +153,9 @@ namespace CytaVel.Modbus
 
             List<MBReg> res = new List<MBReg>();
 
-            // The range variable is also named regs and hides the field inside the query.
-            // this.regs refers to the field.
-            var selRegs = from regs in this.regs
-            where regs.Key >= addrStart && regs.Key <= addrEnd
-                          select regs.Value;
+            var selRegs = from entry in this.regs
+            where entry.Key >= addrStart && entry.Key <= addrEnd
+                          select entry.Value;
 
             // The end bound checks only the start address of toTag's register. A multi-word
             // register at addrEnd is included whole.

@@ -33,14 +33,13 @@ namespace CytaVel.Modbus {
       private AutoResetEvent synchronizationEvent;
 
       /// <summary>
-      /// The loop bound is an absolute end index, not a length, so startIdx is not added to it.
       /// Each step reads two hex chars into one byte, e.g. "0A1F" gives 0x0A, 0x1F.
       /// </summary>
-      private int GetParamsFromCommand(List<byte> Params, byte[] buf, int startIdx, int params_size) {
+      private int GetParamsFromCommand(List<byte> Params, byte[] buf, int startIdx, int endIdx) {
          Params.Clear();
 
          // parse in params HEX->byte array
-         for (int i = startIdx; i < params_size; i += 2) {
+         for (int i = startIdx; i < endIdx; i += 2) {
             Params.Add(GetByteFromHex(buf, i));
          }
 
@@ -118,7 +117,7 @@ namespace CytaVel.Modbus {
       }
 
       //method builds the ASCII frame, appends LCR and sends it
-      private MBState simpleSendAsync(byte Addr, byte CommandNo, List<byte> data) {
+      private MBState SendFrame(byte Addr, byte CommandNo, List<byte> data) {
          StringBuilder sb = new StringBuilder();
          sb.Append(':');
          // BitConverter gives "0A" style uppercase pairs, with dashes between bytes of longer
@@ -132,9 +131,9 @@ namespace CytaVel.Modbus {
          byte[] checkBuf = Encoding.ASCII.GetBytes(h);
          // The check value covers the hex text after ':' and before the check value itself. For
          // ":0103" it runs over "0103".
-         byte LCR = CytaVel.Modbus.LCR.calc(checkBuf, 1, checkBuf.Length - 1);
+         byte lcr = LCR.calc(checkBuf, 1, checkBuf.Length - 1);
 
-         sb.Append(BitConverter.ToString(new byte[] { LCR }, 0));
+         sb.Append(BitConverter.ToString(new byte[] { lcr }, 0));
 
          sb.Append("\r\n");
          // The check byte and CRLF are appended to the same builder, so the frame is ':' + hex
@@ -168,7 +167,7 @@ namespace CytaVel.Modbus {
 
          dataString.Clear();
 
-         return simpleSendAsync(packet.Addr, packet.CommandNo, packet.data);
+         return SendFrame(packet.Addr, packet.CommandNo, packet.data);
       }
 
       public override MBState Read(MBPacket packet, int timeout = 6000) {
@@ -190,7 +189,7 @@ namespace CytaVel.Modbus {
             Logger1.LogMessage($"id: {ID} RX: {dataString.ToString()}");
 
             //command is not received
-            if ((buffer.Count == 0) || (buffer.Count < 4)) {
+            if (buffer.Count < 4) {
                Console.WriteLine($"{currenttime.ToString()}.{currenttime.TimeOfDay.Milliseconds.ToString()}. id: {ID} RX: size failed");
                Logger1.LogMessage($"id: {ID} RX: size failed");
                return MBState.mbReadFailed;
@@ -213,8 +212,8 @@ namespace CytaVel.Modbus {
             //do crc control
             // The frame ends in two check chars and "\r\n", so Length - 4 is the index of the
             // first check char; calc stops before that end index, as on the send side.
-            byte LCR = CytaVel.Modbus.LCR.calc(receivedBuf, 1, receivedBuf.Length - 4);
-            if (LCR == lcr) {
+            byte expected = LCR.calc(receivedBuf, 1, receivedBuf.Length - 4);
+            if (expected == lcr) {
                packet.Addr = Addr;
                packet.CommandNo = CommandNo;
                packet.data.Clear();
