@@ -26,7 +26,7 @@ namespace CytaVel
             string ReadString(ModbusConsts id)
             {
                 MBPacket answer = new MBPacket();
-                if (ModbusUtils.SendRequestSync(mbController, ModbusUtils.CreateReadStringPacket(addr, (byte)id, PriorityConsts.DEFAULT_PRIORITY_CB, null), answer) != ModbusBase.MBState.mbOk)
+                if (ModbusUtils.SendRequestSync(mbController, ModbusUtils.CreateReadStringPacket(addr, id, PriorityConsts.DEFAULT_PRIORITY_CB, null), answer) != ModbusBase.MBState.mbOk)
                 {
                     ok = false;
                     return "";

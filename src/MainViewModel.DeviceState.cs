@@ -20,7 +20,7 @@ namespace CytaVel
             // callbacks fill cached strings that the batch callback later reads through
             // GetPString.
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 25,
+                mbController.getAddress(), ModbusConsts.P_STRING_SRV_LOG,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {
@@ -30,7 +30,7 @@ namespace CytaVel
 
 
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 62,
+                mbController.getAddress(), ModbusConsts.P_STRING_MODEM_LOG,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {
@@ -41,7 +41,7 @@ namespace CytaVel
                     {
                         int prevPos = this._win.tbGprsState.CaretIndex;
                         int oldLength = this._win.tbGprsState.Text.Length;
-                        // Text from string 62 is appended, not replaced, so this box keeps growing
+                        // The modem log is appended, not replaced, so this box keeps growing
                         // for as long as polling runs.
                         this._win.tbGprsState.Text += ModbusUtils.ConvertAnswerToString(answer.data);
                         // Auto-scroll only when the caret sat at the end of the old text, so a
@@ -59,47 +59,47 @@ namespace CytaVel
                 ));
 
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 23,
+                mbController.getAddress(), ModbusConsts.P_STRING_IMEI,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
                 ));
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 24,
+                mbController.getAddress(), ModbusConsts.P_STRING_IMEI2,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
                 ));
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 4,
+                mbController.getAddress(), ModbusConsts.P_STRING_MODEM_FW,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
                 ));
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 18,
+                mbController.getAddress(), ModbusConsts.P_STRING_OWN_IP_ADDR,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
             ));
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 73,
+                mbController.getAddress(), ModbusConsts.P_STRING_MQTT_CONNECT_STR,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
             ));
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 68,
+                mbController.getAddress(), ModbusConsts.P_STRING_OPERATOR,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
             ));
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 69,
+                mbController.getAddress(), ModbusConsts.P_STRING_BALANCE,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
             ));
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 70,
+                mbController.getAddress(), ModbusConsts.P_STRING_MQTT_CONNECT_REASON,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
             ));
             mbController.Add(ModbusUtils.CreateReadStringPacket(
-                mbController.getAddress(), 63,
+                mbController.getAddress(), ModbusConsts.P_STRING_MODEM_STAT,
                 PriorityConsts.DEFAULT_PRIORITY_CB,
                 StringsReadCallback
             ));

@@ -15,29 +15,29 @@ namespace CytaVel
         /// </summary>
         internal void DownloadGprsSettings(Action onFinished)
         {
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 1, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 2, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 3, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 15, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 26, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 4, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 18, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 73, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 68, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 69, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 70, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 63, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), GPRS_ERROR_NO_NETWORK_REG, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 65, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 66, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 67, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 71, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 72, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_APN_NAME, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_APN_USER, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_APN_PWD, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_PIN_CODE, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_USSD, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MODEM_FW, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_OWN_IP_ADDR, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MQTT_CONNECT_STR, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_OPERATOR, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_BALANCE, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MQTT_CONNECT_REASON, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MODEM_STAT, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MQTT_HOST, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MQTT_CLIENTID, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MQTT_USER, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MQTT_PWD, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_GASCLOUD_HOST, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.CaptMessageSetts, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
 
             // This read is queued last, and its callback fills every string text box at once.
             // Those boxes get their values from the earlier reads, so this request should stay
             // after them in the queue.
-            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 19, PriorityConsts.DEFAULT_PRIORITY_CB, 
+            mbController.Add(ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_HTTP_HOST, PriorityConsts.DEFAULT_PRIORITY_CB, 
                 (request, answer, user_data) => 
                 {
                     StringsReadCallback(request, answer, user_data);
@@ -101,17 +101,17 @@ namespace CytaVel
         /// </summary>
         internal void UploadGprsSettings(Action<bool> onFinished)
         {
-            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 1, _win.tbApnName.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
-            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 2, _win.tbApnUser.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
-            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 3, _win.tbApnPwd.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
-            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 15, _win.tbPinCode.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
-            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 26, _win.tbUssd.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
-            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), GPRS_ERROR_NO_NETWORK_REG, _win.tbServerAddrPortMqtt.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
-            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 71, _win.tbServerAddrPortGasCloud.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
+            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_APN_NAME, _win.tbApnName.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
+            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_APN_USER, _win.tbApnUser.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
+            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_APN_PWD, _win.tbApnPwd.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
+            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_PIN_CODE, _win.tbPinCode.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
+            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_USSD, _win.tbUssd.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
+            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_MQTT_HOST, _win.tbServerAddrPortMqtt.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
+            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_GASCLOUD_HOST, _win.tbServerAddrPortGasCloud.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
             // The server address is written last, and only its callback starts the register
             // writes. If this string write is moved, the register writes would start at a
             // different point in the sequence.
-            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 19, _win.tbServerAddrPort.Text, PriorityConsts.DEFAULT_PRIORITY_CB, 
+            mbController.Add(ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_HTTP_HOST, _win.tbServerAddrPort.Text, PriorityConsts.DEFAULT_PRIORITY_CB, 
                 (request, answer, user_data)=> 
                 {
                     _win.Dispatcher.Invoke(() =>
@@ -152,8 +152,8 @@ namespace CytaVel
         /// </summary>
         internal void DownloadSettings(Action onFinished)
         {
-            var request = ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 12, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback);
-            var request2 = ModbusUtils.CreateReadStringPacket(mbController.getAddress(), 17, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback);
+            var request = ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_CONSUMER, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback);
+            var request2 = ModbusUtils.CreateReadStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_LOCATION, PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback);
             mbController.Add(request);
             mbController.Add(request2);
             var regsToRead = new List<MBReg>();
@@ -221,8 +221,8 @@ namespace CytaVel
         {
             // The two strings are queued before the register batch. The register values themselves
             // are parsed on the calling thread, which must be allowed to read the controls.
-            var request = ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 12, _win.tbSetupPotreb.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback);
-            var request2 = ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), 17, _win.tbSetupLocation.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback);
+            var request = ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_CONSUMER, _win.tbSetupPotreb.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback);
+            var request2 = ModbusUtils.CreateWriteStringPacket(mbController.getAddress(), ModbusConsts.P_STRING_LOCATION, _win.tbSetupLocation.Text, PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback);
             mbController.Add(request);
             mbController.Add(request2);
             var regsToWrite = new List<MBReg>();

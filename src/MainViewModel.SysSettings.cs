@@ -18,15 +18,15 @@ namespace CytaVel
         {
             //заполнить стрингреги
             mbController.Add(Modbus.ModbusUtils.CreateReadStringPacket(mbController.getAddress(),
-               65,
+               Modbus.ModbusConsts.P_STRING_MQTT_CLIENTID,
                 Modbus.PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
 
             mbController.Add(Modbus.ModbusUtils.CreateReadStringPacket(mbController.getAddress(),
-               66,
+               Modbus.ModbusConsts.P_STRING_MQTT_USER,
                 Modbus.PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
 
             mbController.Add(Modbus.ModbusUtils.CreateReadStringPacket(mbController.getAddress(),
-              67,
+              Modbus.ModbusConsts.P_STRING_MQTT_PWD,
                Modbus.PriorityConsts.DEFAULT_PRIORITY_CB, StringsReadCallback));
 
             var regs = new List<Modbus.MBReg>();
@@ -89,15 +89,15 @@ namespace CytaVel
 
 
             mbController.Add(Modbus.ModbusUtils.CreateWriteStringPacket(mbController.getAddress(),
-              65, _winMqtt.tbMqttClientId.Text,
+              Modbus.ModbusConsts.P_STRING_MQTT_CLIENTID, _winMqtt.tbMqttClientId.Text,
                Modbus.PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
 
             mbController.Add(Modbus.ModbusUtils.CreateWriteStringPacket(mbController.getAddress(),
-               66, _winMqtt.tbMqttLogin.Text, 
+               Modbus.ModbusConsts.P_STRING_MQTT_USER, _winMqtt.tbMqttLogin.Text, 
                Modbus.PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
 
             mbController.Add(Modbus.ModbusUtils.CreateWriteStringPacket(mbController.getAddress(),
-              67, _winMqtt.tbMqttPwd.Text, 
+              Modbus.ModbusConsts.P_STRING_MQTT_PWD, _winMqtt.tbMqttPwd.Text, 
               Modbus.PriorityConsts.DEFAULT_PRIORITY_CB, StringsWriteCallback));
 
             var regs = new List<Modbus.MBReg>();

@@ -414,85 +414,85 @@ namespace CytaVel
         /// </summary>
         private void StringsReadCallback(MBPacket request, MBPacket answer, object user_data)
         {
-            switch(request.data[0])
+            switch((ModbusConsts)request.data[0])
             {
-                case 1:
-                    mbRegManager.PStrings[1] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_APN_NAME:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_APN_NAME] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 2:
-                    mbRegManager.PStrings[2] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_APN_USER:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_APN_USER] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 3:
-                    mbRegManager.PStrings[3] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_APN_PWD:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_APN_PWD] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 12:
-                    mbRegManager.PStrings[12] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_CONSUMER:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_CONSUMER] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 15:
-                    mbRegManager.PStrings[15] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_PIN_CODE:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_PIN_CODE] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 17:
-                    mbRegManager.PStrings[17] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_LOCATION:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_LOCATION] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 18:
-                    mbRegManager.PStrings[18] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_OWN_IP_ADDR:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_OWN_IP_ADDR] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 73:
-                    mbRegManager.PStrings[73] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MQTT_CONNECT_STR:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MQTT_CONNECT_STR] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 68:
-                    mbRegManager.PStrings[68] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_OPERATOR:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_OPERATOR] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 69:
-                    mbRegManager.PStrings[69] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_BALANCE:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_BALANCE] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 70:
-                    mbRegManager.PStrings[70] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MQTT_CONNECT_REASON:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MQTT_CONNECT_REASON] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 19:
-                    mbRegManager.PStrings[19] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_HTTP_HOST:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_HTTP_HOST] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 64:
-                    mbRegManager.PStrings[64] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MQTT_HOST:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MQTT_HOST] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 71:
-                    mbRegManager.PStrings[71] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_GASCLOUD_HOST:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_GASCLOUD_HOST] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 72:
-                    mbRegManager.PStrings[72] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.CaptMessageSetts:
+                    mbRegManager.PStrings[(int)ModbusConsts.CaptMessageSetts] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 65:
-                    mbRegManager.PStrings[65] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MQTT_CLIENTID:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MQTT_CLIENTID] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 66:
-                    mbRegManager.PStrings[66] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MQTT_USER:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MQTT_USER] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 67:
-                    mbRegManager.PStrings[67] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MQTT_PWD:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MQTT_PWD] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 21:
-                    mbRegManager.PStrings[21] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.WarningTempDepassCond:
+                    mbRegManager.PStrings[(int)ModbusConsts.WarningTempDepassCond] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 22:
-                    mbRegManager.PStrings[22] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.WarningTempBelowCond:
+                    mbRegManager.PStrings[(int)ModbusConsts.WarningTempBelowCond] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 23:
-                    mbRegManager.PStrings[23] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_IMEI:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_IMEI] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 24:
-                    mbRegManager.PStrings[24] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_IMEI2:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_IMEI2] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 26:
-                    mbRegManager.PStrings[26] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_USSD:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_USSD] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 62:
-                    mbRegManager.PStrings[62] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MODEM_LOG:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MODEM_LOG] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 63:
-                    mbRegManager.PStrings[63] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MODEM_STAT:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MODEM_STAT] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
-                case 4:
-                    mbRegManager.PStrings[4] = ModbusUtils.ConvertAnswerToString(answer.data);
+                case ModbusConsts.P_STRING_MODEM_FW:
+                    mbRegManager.PStrings[(int)ModbusConsts.P_STRING_MODEM_FW] = ModbusUtils.ConvertAnswerToString(answer.data);
                     break;
             }
         }

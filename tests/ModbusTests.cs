@@ -153,10 +153,10 @@ namespace CytaVel.Tests
         [Fact]
         public void StringPacketsAgreeWithTheReadCallback()
         {
-            MBRequest read = ModbusUtils.CreateReadStringPacket(1, 12, PriorityConsts.DEFAULT_PRIORITY_CB, null);
+            MBRequest read = ModbusUtils.CreateReadStringPacket(1, ModbusConsts.P_STRING_CONSUMER, PriorityConsts.DEFAULT_PRIORITY_CB, null);
             Assert.Equal(12, read.packet.data[0]);
             // A write carries what a read answer carries: id, length, text.
-            MBRequest write = ModbusUtils.CreateWriteStringPacket(1, 12, "Иванов И.И.", PriorityConsts.DEFAULT_PRIORITY_CB, null);
+            MBRequest write = ModbusUtils.CreateWriteStringPacket(1, ModbusConsts.P_STRING_CONSUMER, "Иванов И.И.", PriorityConsts.DEFAULT_PRIORITY_CB, null);
             Assert.Equal(12, write.packet.data[0]);
             Assert.Equal("Иванов И.И.", ModbusUtils.ConvertAnswerToString(write.packet.data));
             Assert.Equal("", ModbusUtils.ConvertAnswerToString(new List<byte> { 12, 0 }));

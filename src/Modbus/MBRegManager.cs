@@ -575,7 +575,7 @@ namespace CytaVel.Modbus
             _pstrings.Add((int) ModbusConsts.P_STRING_IMEI, "");
             _pstrings.Add((int) ModbusConsts.P_STRING_IMEI2, "");
             _pstrings.Add((int) ModbusConsts.P_STRING_USSD, "");
-            _pstrings.Add((int) ModbusConsts.WarningGasDetCond, "");
+            _pstrings.Add((int) ModbusConsts.P_STRING_MODEM_LOG, "");
             _pstrings.Add((int) ModbusConsts.P_STRING_MODEM_STAT, "");
             _pstrings.Add((int) ModbusConsts.P_STRING_MQTT_HOST, "");
             _pstrings.Add((int) ModbusConsts.P_STRING_MQTT_CLIENTID, "");

@@ -20,6 +20,8 @@ namespace CytaVel.Modbus
         P_STRING_MQTT_USER = 66,
         P_STRING_MQTT_PWD = 67,
         P_STRING_GASCLOUD_HOST = 71,
+        P_STRING_SRV_LOG = 25,               // server send log, parsed by ParseGprsSrvLog
+        P_STRING_MODEM_LOG = 62,             // modem log, appended to the GPRS state box
         // The status strings polled with every device status read. The code does not tell which
         // of the ids 18, 23, 24, 63, 68, 69, 70 and 73 holds which text.
         P_STRING_OWN_IP_ADDR = 18,
@@ -33,7 +35,6 @@ namespace CytaVel.Modbus
         // Further ids MBRegManager keeps a cache entry for; the code does not tell what they hold.
         WarningTempDepassCond = 21,
         WarningTempBelowCond = 22,
-        WarningGasDetCond = 62,
         CaptMessageSetts = 72,
     }
 

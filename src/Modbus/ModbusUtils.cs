@@ -140,21 +140,21 @@ namespace CytaVel.Modbus
             return SendRequestSync(c, CreateForceCoilRequest(c.getAddress(), coilAddr, value), new MBPacket()) == ModbusBase.MBState.mbOk;
         }
 
-        public static MBRequest CreateReadStringPacket(byte addr, byte strId, int priority, MBRequest.handleAnswer cb)
+        public static MBRequest CreateReadStringPacket(byte addr, ModbusConsts strId, int priority, MBRequest.handleAnswer cb)
         {
             MBPacket packet = new MBPacket();
             packet.Addr = addr;
             packet.CommandNo = CMD_READ_STRING;
-            packet.data.Add(strId);
+            packet.data.Add((byte)strId);
             return new MBRequest(packet, priority, cb);
         }
 
-        public static MBRequest CreateWriteStringPacket(byte addr, byte strId, string text, int priority, MBRequest.handleAnswer cb)
+        public static MBRequest CreateWriteStringPacket(byte addr, ModbusConsts strId, string text, int priority, MBRequest.handleAnswer cb)
         {
             MBPacket packet = new MBPacket();
             packet.Addr = addr;
             packet.CommandNo = CMD_WRITE_STRING;
-            packet.data.Add(strId);
+            packet.data.Add((byte)strId);
             AddText(packet.data, text);
             return new MBRequest(packet, priority, cb);
         }
