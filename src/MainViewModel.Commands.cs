@@ -107,7 +107,7 @@ namespace CytaVel
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {
                     ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fSaveSystemSettings").addr, true,
-                        delegate (MBPacket d, MBPacket e, object f)
+                        delegate (MBPacket coilRequest, MBPacket coilAnswer, object coilData)
                         {
                             _win.Dispatcher.Invoke(() =>
                             {
@@ -163,7 +163,7 @@ namespace CytaVel
             ushort addr = (ushort)mbRegManager.GetReg("fTestLCD").addr;
             // Odd testNum values set the fTestLCD coil and even values clear it, so successive
             // test numbers switch the test on and off.
-            ModbusUtils.ForceSingleCoilAsync(mbController, addr, ((testNum % 2) != 0) ? true : false,
+            ModbusUtils.ForceSingleCoilAsync(mbController, addr, (testNum % 2) != 0,
                 delegate (MBPacket request, MBPacket answer, object user_data) { onFinished(true); }, PriorityConsts.DEFAULT_PRIORITY_CB);
         }
 
@@ -261,7 +261,7 @@ namespace CytaVel
                 return false;
             }
 
-            JObject obj = (JObject)sets["settings"].ToObject<JObject>();
+            JObject obj = sets["settings"].ToObject<JObject>();
 
             return true;
         }
@@ -471,7 +471,7 @@ namespace CytaVel
 
         internal void PoverkaManualStop(Action<bool> onFinished)
         {
-            Logger1.LogMessage("PoverkaManualStop ACK");
+            Logger1.LogMessage("PoverkaManualStop send");
             ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fPoverkaManualStop").addr, true,
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {

@@ -115,7 +115,6 @@ namespace CytaVel
                 int cd_day = mbRegManager.GetReg("cd_day").AsInt();
                 int cd_hour = mbRegManager.GetReg("cd_hour").AsInt();
                 int cd_minute = mbRegManager.GetReg("cd_minute").AsInt();
-                mbRegManager.GetReg("cd_second").AsInt();
                 uint iv_errors = mbRegManager.GetReg("iv_errors").AsLong();
                 uint mbr_storeErrorsSaved = mbRegManager.GetReg("mbr_storeErrorsSaved").AsLong();
                 archHoursCount = mbRegManager.GetReg("mbr_archHourlyDaysCount").AsInt();
@@ -182,7 +181,6 @@ namespace CytaVel
                     Logger1.LogMessage(ex.StackTrace);
                 }
 
-#region old mainwindow stuff
                 _win.Dispatcher.Invoke(new Action(() =>
                 {
 #region RBs
@@ -260,9 +258,7 @@ namespace CytaVel
                     _win.BtnValveClose.IsEnabled = authLvl >= 4;
 
                     _win.ppBtnArchCustom.IsEnabled = authLvl >= 2;
-                    // This compares the access level with an error-code constant rather than a
-                    // level number, so the threshold follows that constant's value.
-                    _win.BtnSystemSupRetryCtrReset.IsEnabled = authLvl >= GPRS_ERROR_SIM_ERROR;
+                    _win.BtnSystemSupRetryCtrReset.IsEnabled = authLvl >= 16;
                     _win.tbSupPwdRetryCtr.Text = mbRegManager.GetReg("mbr_sup_pwd_retry_ctr").AsInt().ToString();
 #endregion
                     _win.BtnGprsTestConnection.Content = IsGprsWorking() ? "Остановить отправку" : "Соединиться с сервером";
@@ -294,7 +290,6 @@ namespace CytaVel
                     RefreshPovBtn(povMode, false, poverkaState);
                     double iv_vst_start = mbRegManager.GetReg("mbr_vstStart").AsDouble();
                     double iv_vst_end = mbRegManager.GetReg("mbr_vstEnd").AsDouble();
-                    mbRegManager.GetReg("iv_p").AsFloat();
                     // Volume accumulated over the last measurement, e.g. start 12.500000 and end
                     // 12.750000 give 0.250000.
                     double vst_delta = iv_vst_end - iv_vst_start;
@@ -387,9 +382,8 @@ namespace CytaVel
                     ivStatsText += Environment.NewLine;
 
                     // Line breaks are removed so the string fits on one label line.
-                    string chatRes = mbRegManager.GetPString(ModbusConsts.P_STRING_MODEM_FW).Replace("\r", string.Empty).Replace("\n", string.Empty);
+                    string modemFw = mbRegManager.GetPString(ModbusConsts.P_STRING_MODEM_FW).Replace("\r", string.Empty).Replace("\n", string.Empty);
                     string imei = mbRegManager.GetPString(ModbusConsts.P_STRING_IMEI);
-                    mbRegManager.GetPString(ModbusConsts.P_STRING_IMEI2);
 
                     string ivStatsTextNames = "";
                     ivStatsTextNames += "Время работы после замены батареи, ч" + Environment.NewLine;
@@ -422,7 +416,7 @@ namespace CytaVel
                     ivStatsTextNames += "Дата последней депассивации" + Environment.NewLine;
                     ivStatsTextNames += "Статус последней депассивации" + Environment.NewLine;
                     ivStatsTextNames += "Время последней депассивации, сек" + Environment.NewLine;
-                    ivStatsTextNames += "Версия прошивки LTE " + chatRes + Environment.NewLine;
+                    ivStatsTextNames += "Версия прошивки LTE " + modemFw + Environment.NewLine;
                     ivStatsTextNames += "IMEI " + imei + Environment.NewLine;
                     ivStatsTextNames += "ID " + mbRegManager.GetReg("mbr_procId0").AsUInt32() + "-"
                           + mbRegManager.GetReg("mbr_procId1").AsUInt32() + "-"
@@ -434,7 +428,6 @@ namespace CytaVel
                     
                     _win.ivStats.Text = ivStatsText;
                 }));
-#endregion
                 }
                 catch (Exception ex)
                 {

@@ -22,22 +22,22 @@ namespace CytaVel
         {
             switch (error)
             {
-                case 1: return "LTE_ERROR_PINCODE_REQ";
-                case 2: return "LTE_ERROR_NOSIM";
-                case 4: return "LTE_ERROR_LOWBAT";
-                case 8: return "LTE_ERROR_PINCODE_INVALID";
-                case 16: return "LTE_ERROR_SIM_ERROR";
-                case 32: return "LTE_ERROR_DISABLED";
-                case 64: return "LTE_ERROR_NO_NETWORK_REG";
-                case 128: return "LTE_ERROR_LOW_SIGNAL";
-                case 256: return "LTE_ERROR_BALANCE_TASK_NO_USSD";
-                case 512: return "LTE_ERROR_SEND_MD";
-                case 1024: return "LTE_ERROR_MAX_RET";
-                case 2048: return "LTE_ERROR_SEND_PREP";
-                case 4096: return "LTE_ERROR_SEND_DATA";
-                case 8192: return "LTE_ERROR_SEND_FINISH";
-                case 16384: return "LTE_ERROR_START_FAIL";
-                case 32768: return "LTE_ERROR_BOOST_FAIL";
+                case GPRS_ERROR_PINCODE_REQ: return "LTE_ERROR_PINCODE_REQ";
+                case GPRS_ERROR_NOSIM: return "LTE_ERROR_NOSIM";
+                case GPRS_ERROR_LOWBAT: return "LTE_ERROR_LOWBAT";
+                case GPRS_ERROR_PINCODE_INVALID: return "LTE_ERROR_PINCODE_INVALID";
+                case GPRS_ERROR_SIM_ERROR: return "LTE_ERROR_SIM_ERROR";
+                case GPRS_ERROR_DISABLED: return "LTE_ERROR_DISABLED";
+                case GPRS_ERROR_NO_NETWORK_REG: return "LTE_ERROR_NO_NETWORK_REG";
+                case GPRS_ERROR_LOW_SIGNAL: return "LTE_ERROR_LOW_SIGNAL";
+                case GPRS_ERROR_BALANCE_TASK_NO_USSD: return "LTE_ERROR_BALANCE_TASK_NO_USSD";
+                case GPRS_ERROR_SEND_MD: return "LTE_ERROR_SEND_MD";
+                case GPRS_ERROR_MAX_RET: return "LTE_ERROR_MAX_RET";
+                case GPRS_ERROR_SEND_PREP: return "LTE_ERROR_SEND_PREP";
+                case GPRS_ERROR_SEND_DATA: return "LTE_ERROR_SEND_DATA";
+                case GPRS_ERROR_SEND_FINISH: return "LTE_ERROR_SEND_FINISH";
+                case GPRS_ERROR_START_FAIL: return "LTE_ERROR_START_FAIL";
+                case GPRS_ERROR_BOOST_FAIL: return "LTE_ERROR_BOOST_FAIL";
             }
             return error.ToString();
         }
@@ -113,7 +113,7 @@ namespace CytaVel
 
             try
             {
-                next_dt = DateTimeOffset.FromUnixTimeSeconds((long)next_ts);
+                next_dt = DateTimeOffset.FromUnixTimeSeconds(next_ts);
             }
             catch (Exception e)
             {

@@ -133,7 +133,7 @@ namespace CytaVel
                         regsToWrite.Add(mbRegManager.GetReg("mb_gprs_gascloud_enabled").SetInt16((_win.chBUseGasCloudServer.IsChecked.Value) ? 1 : 0));
 
                         ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regsToWrite,
-                            (f, i, o) =>
+                            (writeRequest, writeAnswer, writeData) =>
                             {
                                 // The device is told to save only after the register batch has
                                 // completed. The result of this coil write is what onFinished
@@ -247,7 +247,7 @@ namespace CytaVel
             regsToWrite.Add(mbRegManager.GetReg("mb_contractHour").SetInt16(Int16.Parse(_win.tbSetupConHour.Text))); //contract start hour
             regsToWrite.Add(mbRegManager.GetReg("mb_contractDay").SetInt16(Int16.Parse(_win.tbSetupConDay.Text))); //contract start day
             // Converts the combo index back to a device value. For example, index 2 gives 60.
-            regsToWrite.Add(mbRegManager.GetReg("mb_temperMeasTime").SetInt16((int)GetTemperMeasTime(_win.cbTMeasTime.SelectedIndex)));
+            regsToWrite.Add(mbRegManager.GetReg("mb_temperMeasTime").SetInt16(GetTemperMeasTime(_win.cbTMeasTime.SelectedIndex)));
             regsToWrite.Add(mbRegManager.GetReg("mb_patm_meas").SetInt16((_win.chbPAtmMeas.IsChecked.Value) ? 1 : 0));
 
             ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regsToWrite, (req, answer, user_data) =>
@@ -320,7 +320,7 @@ namespace CytaVel
                     }
                     catch (Exception ex)
                     {
-                        Logger1.LogMessage("DownloadSysSettings failed: " + ex.Message);
+                        Logger1.LogMessage("DownloadFlowCalib failed: " + ex.Message);
                         Logger1.LogMessage(ex.StackTrace);
                     }
                 });

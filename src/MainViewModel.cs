@@ -175,12 +175,12 @@ namespace CytaVel
             // a timeout falls back to the file; a reply with Item1 false leaves the empty
             // TokenInfo in place. If the task faults within the wait, Wait throws
             // AggregateException out of the constructor.
-            Task<Tuple<bool,TokenStorage.TokenInfo>> tt = TokenStorage.LoadTokenFromNet(TokenStorage.GetAppId());
-            if (tt.Wait(3000))
+            Task<Tuple<bool,TokenStorage.TokenInfo>> tokenTask = TokenStorage.LoadTokenFromNet(TokenStorage.GetAppId());
+            if (tokenTask.Wait(3000))
             {
-                if (tt.Result.Item1 == true)
+                if (tokenTask.Result.Item1 == true)
                 {
-                    SwToken = tt.Result.Item2;
+                    SwToken = tokenTask.Result.Item2;
                 }
             }
             else
@@ -305,9 +305,9 @@ namespace CytaVel
             regs.Add(mbRegManager.GetReg("auth_apply_passw").SetInt16(1));
             ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regs, (request, answer, user_data) =>
             {
-                List<MBReg> REGS = new List<MBReg>();
-                REGS.AddRange(mbRegManager.GetRegs("auth_input_result", 4));
-                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, REGS, (reg, ansver, data) =>
+                List<MBReg> readRegs = new List<MBReg>();
+                readRegs.AddRange(mbRegManager.GetRegs("auth_input_result", 4));
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, readRegs, (readRequest, readAnswer, readData) =>
                 {
                     authCB(mbRegManager.GetReg("auth_input_result").AsInt(), mbRegManager.GetReg("auth_user_group").AsInt());
                     // Clears the cached result after the callback, so the register reads 0 until
@@ -332,7 +332,7 @@ namespace CytaVel
                 {
                     return res;
                 }
-                res = (short)((int)res << 1);
+                res = (short)(res << 1);
             }
             return res;
         }
@@ -368,9 +368,9 @@ namespace CytaVel
             regs.Add(mbRegManager.GetReg("auth_apply_change_passw").SetInt16(1));
             ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regs, (request, answer, user_data) =>
             {
-                List<MBReg> REGS = new List<MBReg>();
-                REGS.Add(mbRegManager.GetReg("auth_change_result"));
-                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, REGS, (reg, ansver, data) =>
+                List<MBReg> readRegs = new List<MBReg>();
+                readRegs.Add(mbRegManager.GetReg("auth_change_result"));
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, readRegs, (readRequest, readAnswer, readData) =>
                 {
                     authChgRes(mbRegManager.GetReg("auth_change_result"));
                 });
@@ -396,9 +396,9 @@ namespace CytaVel
             regs.Add(mbRegManager.GetReg("dt_change_apply").SetInt16(1));
             ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, regs, (request, answer, user_data) =>
             {
-                List<MBReg> REGS = new List<MBReg>();
-                REGS.Add(mbRegManager.GetReg("dt_change_error"));
-                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, REGS, (reg, ansver, data) =>
+                List<MBReg> readRegs = new List<MBReg>();
+                readRegs.Add(mbRegManager.GetReg("dt_change_error"));
+                ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, readRegs, (readRequest, readAnswer, readData) =>
                 {
                     dateTimeChangeRes(mbRegManager.GetReg("dt_change_error").AsInt());
                 });
@@ -519,9 +519,9 @@ namespace CytaVel
         /// </summary>
         internal void DownloadPoverkaSettings(Action onFinished)
         {
-            List<MBReg> REGS = new List<MBReg>();
-            REGS.AddRange(mbRegManager.GetRegs("mb_pov_mode", 4));
-            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, REGS, (reg, ansver, data) =>
+            List<MBReg> readRegs = new List<MBReg>();
+            readRegs.AddRange(mbRegManager.GetRegs("mb_pov_mode", 4));
+            ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbReadHoldRegs, readRegs, (readRequest, readAnswer, readData) =>
             {
                 poverkaState = mbRegManager.GetReg("mb_pov_state").AsInt();
                 _win.Dispatcher.Invoke(new Action(() =>
