@@ -35,9 +35,9 @@ namespace CytaVel
                     MsgBox.Show("Файл просто не существует", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
-            System.IO.FileStream gk = System.IO.File.OpenRead(fileName);
+            System.IO.FileStream file = System.IO.File.OpenRead(fileName);
             // An empty file or one over 4096 bytes is rejected here before any request is queued.
-            if (gk.Length < 1 || gk.Length > 4096)
+            if (file.Length < 1 || file.Length > 4096)
             {
                 if (owner != null)
                     MsgBox.Show(owner, "Неверный размер файла", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -48,9 +48,9 @@ namespace CytaVel
             // Set before the first request is queued, since the callback stops the chain as soon
             // as this flag is false.
             certLdr.isCrtLoading = true;
-            dataBytes = new byte[gk.Length];
-            gk.Read(dataBytes, 0, (int)gk.Length);
-            gk.Close();
+            dataBytes = new byte[file.Length];
+            file.Read(dataBytes, 0, (int)file.Length);
+            file.Close();
             Logger1.LogMessage(dataBytes.Length.ToString());
             // The fUpdateCert coil for this index is raised before the first request and raised
             // again once the last chunk is acknowledged.
@@ -63,17 +63,17 @@ namespace CytaVel
 
             // This first request carries the slot index, offset 0 and no data. Its answer starts
             // the chunk chain through the same callback.
-            Modbus.MBRequest removeRegsCreatorRequest;
-            removeRegsCreatorRequest = new Modbus.MBRequest();
-            removeRegsCreatorRequest.packet.Addr = mbController.getAddress();
-            removeRegsCreatorRequest.packet.CommandNo = 115;
-            removeRegsCreatorRequest.packet.data.Clear();
-            removeRegsCreatorRequest.packet.data.Add((byte)certLdr.index);
-            removeRegsCreatorRequest.packet.data.AddRange(BitConverter.GetBytes((short)0));
-            removeRegsCreatorRequest.priority = Modbus.PriorityConsts.HOLDING_PRIORITY;
+            Modbus.MBRequest firstRequest;
+            firstRequest = new Modbus.MBRequest();
+            firstRequest.packet.Addr = mbController.getAddress();
+            firstRequest.packet.CommandNo = 115;
+            firstRequest.packet.data.Clear();
+            firstRequest.packet.data.Add((byte)certLdr.index);
+            firstRequest.packet.data.AddRange(BitConverter.GetBytes((short)0));
+            firstRequest.priority = Modbus.PriorityConsts.HOLDING_PRIORITY;
             // Runs once per answered request. The chunk offset fwpos and the file bytes are
             // captured locals, so each call continues where the last chunk ended.
-            void parsePoverkaValues(Modbus.MBPacket request, Modbus.MBPacket answer, Object user_data)
+            void sendNextChunk(Modbus.MBPacket request, Modbus.MBPacket answer, Object user_data)
             {
                 // Cancellation is only observed here, so one request already in flight may still
                 // be answered after the user cancels.
@@ -81,7 +81,7 @@ namespace CytaVel
                 // A non-zero first answer byte ends the upload with an error box and sends no
                 // further chunks. isCrtLoading stays true, so the next button click takes the
                 // cancel path.
-                byte result = (byte)(answer.data[0]);
+                byte result = answer.data[0];
                 if(result != 0)
                 {
                     string mes = "Ошибка загрузки сертификата " + certLdr.index.ToString() + ". Код ошибки: " + result.ToString();
@@ -129,12 +129,12 @@ namespace CytaVel
                         }
                     }
                     req.priority = Modbus.PriorityConsts.HOLDING_PRIORITY;
-                    req.callback = parsePoverkaValues;
+                    req.callback = sendNextChunk;
                     mbController.Add(req);
                 }
             }
-            removeRegsCreatorRequest.callback = parsePoverkaValues;
-            mbController.Add(removeRegsCreatorRequest);
+            firstRequest.callback = sendNextChunk;
+            mbController.Add(firstRequest);
         }
 
         /// <summary>
@@ -144,22 +144,22 @@ namespace CytaVel
         /// </summary>
         public void UploadPrMode(int mode, Action<bool> onFinished)
         {
-            Modbus.MBRequest removeRegsCreatorRequest;
-            removeRegsCreatorRequest = new Modbus.MBRequest();
-            removeRegsCreatorRequest.packet.Addr = mbController.getAddress();
-            removeRegsCreatorRequest.packet.CommandNo = 59;
-            removeRegsCreatorRequest.packet.data.Clear();
-            removeRegsCreatorRequest.packet.data.AddRange(BitConverter.GetBytes((ushort)mbRegManager.GetReg("mb_povmode").addr));
-            removeRegsCreatorRequest.packet.data.AddRange(BitConverter.GetBytes((ushort)2));
-            removeRegsCreatorRequest.packet.data.Add(4);
-            removeRegsCreatorRequest.packet.data.AddRange(BitConverter.GetBytes((uint)mode));
-            removeRegsCreatorRequest.priority = Modbus.PriorityConsts.HOLDING_PRIORITY;
-            removeRegsCreatorRequest.callback = new Modbus.MBRequest.handleAnswer(delegate(Modbus.MBPacket request, Modbus.MBPacket answer, Object user_data)
+            Modbus.MBRequest modeRequest;
+            modeRequest = new Modbus.MBRequest();
+            modeRequest.packet.Addr = mbController.getAddress();
+            modeRequest.packet.CommandNo = 59;
+            modeRequest.packet.data.Clear();
+            modeRequest.packet.data.AddRange(BitConverter.GetBytes((ushort)mbRegManager.GetReg("mb_povmode").addr));
+            modeRequest.packet.data.AddRange(BitConverter.GetBytes((ushort)2));
+            modeRequest.packet.data.Add(4);
+            modeRequest.packet.data.AddRange(BitConverter.GetBytes((uint)mode));
+            modeRequest.priority = Modbus.PriorityConsts.HOLDING_PRIORITY;
+            modeRequest.callback = new Modbus.MBRequest.handleAnswer(delegate(Modbus.MBPacket request, Modbus.MBPacket answer, Object user_data)
             {
-                Logger1.LogMessage("POVERKA: PoverkaFlagCounter ACK");
+                Logger1.LogMessage("POVERKA: UploadPrMode ACK");
                 onFinished(true);
             });
-            mbController.Add(removeRegsCreatorRequest);
+            mbController.Add(modeRequest);
         }
         /// <summary>
         /// Sets the measurement buttons from the mode flag and state. States 0 and 4, or mode off,

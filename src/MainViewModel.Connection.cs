@@ -292,7 +292,7 @@ namespace CytaVel
             }
             // -2 also runs the teardown branch of Connect. A non-OK state with the link up skips
             // the connect branch.
-            if ((int)user_data == -2)
+            if (state == -2)
             {
                 Connect(null, ModbusBase.MBState.mbPortClosed);
             }
@@ -350,8 +350,8 @@ namespace CytaVel
                     regs.Add(fullVersion);
                     List<MBPacket> answers = new List<MBPacket>();
                     Modbus.ModbusBase.MBState state1 = Modbus.ModbusBase.MBState.mbReadFailed;
-                    int startInfo = 0;
-                    // Up to 6 attempts, because the post-increment check lets startInfo run 0..5.
+                    int attempt = 0;
+                    // Up to 6 attempts, because the post-increment check lets attempt run 0..5.
                     // Each attempt sends the version request twice, and only the second reply's
                     // state counts.
                     do
@@ -362,17 +362,17 @@ namespace CytaVel
                         {
                             break;
                         }
-                    } while (startInfo++ < 5);
+                    } while (attempt++ < 5);
                     if (Modbus.ModbusBase.MBState.mbOk == state1)
                     {
                         Console.WriteLine("received ok");
-                        uint g_fullVersion = mbRegManager.GetReg("mbr_fullVersion").AsUInt32();
+                        uint deviceVersion = mbRegManager.GetReg("mbr_fullVersion").AsUInt32();
                         // The firmware check is posted back to the dispatcher from another thread.
                         // It therefore runs only after this Connect call releases the UI thread.
                         new Thread(() => {
                             _win.Dispatcher.Invoke(() =>
                             {
-                                CheckFirmwareUpdates(false, false, g_fullVersion);
+                                CheckFirmwareUpdates(false, false, deviceVersion);
                             });
                         }) { IsBackground = true }.Start();
                             
