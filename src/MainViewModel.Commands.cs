@@ -448,8 +448,8 @@ namespace CytaVel
             // Asks the firmware tab's server for its main firmware ("version;length"). The request is
             // awaited, so the UI thread stays free, and the messages are shown back on it.
             string response = await _win.SendGetRequestAsync("https://device-portal.example/api/getActualFw.php", (res) => { });
-            string[] verVerLen = response.Split(';');
-            if (response.Contains("Ошибка") || verVerLen.Length != 2 || !UInt32.TryParse(verVerLen[0], out uint srvVer) || !UInt32.TryParse(verVerLen[1], out _))
+            string[] verLen = response.Split(';');
+            if (response.Contains("Ошибка") || verLen.Length != 2 || !UInt32.TryParse(verLen[0], out uint srvVer) || !UInt32.TryParse(verLen[1], out _))
             {
                 if (!silentOnErrors)
                 {

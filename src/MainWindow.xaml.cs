@@ -663,12 +663,12 @@ namespace CytaVel
 
             if (MsgBox.Show(this, "Вы уверены, что хотите сбросить системные ошибки?", "Подтверждение", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
             {
-                mainViewModel.SysErrorsReset(ErrorsResetFinsh);
+                mainViewModel.SysErrorsReset(ErrorsResetFinish);
             }
             else
-                ErrorsResetFinsh(false);
+                ErrorsResetFinish(false);
 
-            void ErrorsResetFinsh(bool res)
+            void ErrorsResetFinish(bool res)
             {
                 this.Dispatcher.Invoke(() => {
                     BtnSysErrorsReset.IsEnabled = true;
@@ -961,9 +961,9 @@ namespace CytaVel
         {
             if(!inited) return;
             
-            tbApnName.IsReadOnly = cbApn.SelectedIndex == cbApn.Items.Count - 1? false : true;
-            tbApnUser.IsReadOnly = cbApn.SelectedIndex == cbApn.Items.Count - 1? false : true;
-            tbApnPwd.IsReadOnly = cbApn.SelectedIndex == cbApn.Items.Count - 1? false : true;
+            tbApnName.IsReadOnly = cbApn.SelectedIndex != cbApn.Items.Count - 1;
+            tbApnUser.IsReadOnly = cbApn.SelectedIndex != cbApn.Items.Count - 1;
+            tbApnPwd.IsReadOnly = cbApn.SelectedIndex != cbApn.Items.Count - 1;
             
             if (gprsLastOperatorIndex == cbApn.Items.Count - 1)
             {
@@ -1820,11 +1820,11 @@ namespace CytaVel
                 {
                     string url = "https://device-portal.example/api/getActualFw.php";
 
-                    string response = await SendGetRequestAsync(url, Call);
+                    string response = await SendGetRequestAsync(url, CheckUpdatesFinished);
 
                     url = "https://device-portal.example/api/getActualBoot.php";
 
-                    string responseb = await SendGetRequestAsync(url, Call);
+                    string responseBoot = await SendGetRequestAsync(url, CheckUpdatesFinished);
 
 
                     if (response.Contains("Ошибка"))
@@ -1837,35 +1837,35 @@ namespace CytaVel
                         return;
                     }
 
-                    if(responseb.Contains("Ошибка"))
+                    if(responseBoot.Contains("Ошибка"))
                     {
                         this.Dispatcher.Invoke(() => {
-                            tbFwInfo.Text = "Ошибка соединения с сервером: " + responseb;
+                            tbFwInfo.Text = "Ошибка соединения с сервером: " + responseBoot;
                             BtnDoUpdateSrvMain.Visibility = Visibility.Collapsed;
                             BtnDoUpdateSrvBoot.Visibility = Visibility.Collapsed;
                         });
                         return;
                     }
 
-                    string[] verVerLen = response.Split(';');
+                    string[] verLen = response.Split(';');
 
                     bool showMainBtn = false;
-                    if (verVerLen.Count() == 2)
+                    if (verLen.Count() == 2)
                     {
                         UInt32 fullVersion = mainViewModel.MbRegManager.GetReg("mbr_fullVersion").AsUInt32();
                         UInt32 srvVer = 0;
                         UInt32 srvVerLength = 0;
-                        UInt32.TryParse(verVerLen[0], out srvVer);
-                        UInt32.TryParse(verVerLen[1], out srvVerLength);
+                        UInt32.TryParse(verLen[0], out srvVer);
+                        UInt32.TryParse(verLen[1], out srvVerLength);
 
                         /* download new version */
                         if (srvVer != 0 && srvVer > fullVersion && srvVerLength != 0)
                         {
                             DateTimeOffset now = DateTimeOffset.UtcNow;
                             long timestamp = now.ToUnixTimeSeconds();
-                            string md5 = ModbusBase.ByteArrayToString(MD5.CreateMD5(verVerLen[0] + "-" + timestamp.ToString() + "neo"));
+                            string md5 = ModbusBase.ByteArrayToString(MD5.CreateMD5(verLen[0] + "-" + timestamp.ToString() + "neo"));
                             string crc = timestamp.ToString() + "." + md5;
-                            string urlFwApp = "https://device-portal.example/api/getFwApp.php?vers=" + verVerLen[0] + "&crc=" + crc;
+                            string urlFwApp = "https://device-portal.example/api/getFwApp.php?vers=" + verLen[0] + "&crc=" + crc;
 
                             byte[] responseBytesFw = await SendGetRequestFwAsync(urlFwApp);
 
@@ -1893,23 +1893,23 @@ namespace CytaVel
 
                     }
 
-                    string[] verVerLenb = responseb.Split(';');
-                    if (verVerLenb.Count() == 2)
+                    string[] bootVerLen = responseBoot.Split(';');
+                    if (bootVerLen.Count() == 2)
                     {
                         UInt32 bootVersion = mainViewModel.MbRegManager.GetReg("mbr_bootVer").AsUInt32();
                         UInt32 srvVer = 0;
                         UInt32 srvVerLength = 0;
-                        UInt32.TryParse(verVerLenb[0], out srvVer);
-                        UInt32.TryParse(verVerLenb[1], out srvVerLength);
+                        UInt32.TryParse(bootVerLen[0], out srvVer);
+                        UInt32.TryParse(bootVerLen[1], out srvVerLength);
 
                         /* download new version */
                         if (srvVer > bootVersion)
                         {
                             DateTimeOffset now = DateTimeOffset.UtcNow;
                             long timestamp = now.ToUnixTimeSeconds();
-                            string md5 = ModbusBase.ByteArrayToString(MD5.CreateMD5(verVerLenb[0] + "-" + timestamp.ToString() + "neo"));
+                            string md5 = ModbusBase.ByteArrayToString(MD5.CreateMD5(bootVerLen[0] + "-" + timestamp.ToString() + "neo"));
                             string crc = timestamp.ToString() + "." + md5;
-                            string urlFwBoot = "https://device-portal.example/api/getBootApp.php?vers=" + verVerLenb[0] + "&crc=" + crc;
+                            string urlFwBoot = "https://device-portal.example/api/getBootApp.php?vers=" + bootVerLen[0] + "&crc=" + crc;
 
                             byte[] responseBytesBoot = await SendGetRequestFwAsync(urlFwBoot);
 
@@ -1956,7 +1956,7 @@ namespace CytaVel
 
             });
 
-            void Call(bool res)
+            void CheckUpdatesFinished(bool res)
             {
                 this.Dispatcher.Invoke(() => {
                     BtnCheckUpdates.IsEnabled = true;
