@@ -184,7 +184,7 @@ namespace CytaVel
             {
                 // Example: at offset 1000 of 1200 bytes the bar shows about 83.3. The bar never
                 // reaches 100 here, since the finish callback resets it to 0.
-                bars[index].Value = ((float)(pos) / (float)(maxCnt)) * 100d;
+                bars[index].Value = ((float)pos / maxCnt) * 100d;
             });
         }
 
