@@ -411,38 +411,38 @@ namespace CytaVel.Modbus
                     break;
             }
 
-            ExecuteSlaveAnswer(command, ans.data, StartReg, Count, Value, mbTable);
+            VichExecuteSlaveAnswer(command, ans.data, StartReg, Count, Value, mbTable);
         }
 
-        private void ExecuteSlaveAnswer(int command, List<byte> inparams, UInt16 StartReg, UInt16 Count, Int16 Value, MBTable table)
+        private void VichExecuteSlaveAnswer(int command, List<byte> inparams, UInt16 StartReg, UInt16 Count, Int16 Value, MBTable table)
         {
             switch (command)
             {
                 case (int)ModbusFunction.mbReadHoldRegs:
-                    ReadHoldingRegistersSlaveAnswer(inparams, StartReg, Count, table.Holdings);
+                    VichReadHoldingRegistersSlaveAnswer(inparams, StartReg, Count, table.Holdings);
                     break;
                 case (int)ModbusFunction.mbReadInputRegs:
-                    ReadInputRegistersSlaveAnswer(inparams, StartReg, Count, table.Inputs);
+                    VichReadInputRegistersSlaveAnswer(inparams, StartReg, Count, table.Inputs);
                     break;
                 case (int)ModbusFunction.mbReadInputDiscreteStatus:
-                    ReadDiscreteRegisterSlaveAnswer(inparams, StartReg, Count, table.Discretes);
+                    VichReadDiscreteRegisterSlaveAnswer(inparams, StartReg, Count, table.Discretes);
                     break;
                 case (int)ModbusFunction.mbPresetHoldReg:
-                    PresetSingleRegisterSlaveAnswer(inparams, StartReg, Value);
+                    VichPresetSingleRegisterSlaveAnswer(inparams, StartReg, Value);
                     break;
                 case (int)ModbusFunction.mbPresetHoldRegs:
-                    PresetHoldRegistersSlaveAnswer(inparams, StartReg, Count);
+                    VichPresetHoldRegistersSlaveAnswer(inparams, StartReg, Count);
                     break;
                 case (int)ModbusFunction.mbForceCoil:
-                    ForceCoilRegisterSlaveAnswer(inparams, StartReg, Value);
+                    VichForceCoilRegisterSlaveAnswer(inparams, StartReg, Value);
                     break;
                 case (int)ModbusFunction.mbReadCoilsStatus:
-                    GetCoilRegisterSlaveAnswer(inparams, StartReg, Count, table.Coils);
+                    VichGetCoilRegisterSlaveAnswer(inparams, StartReg, Count, table.Coils);
                     break;
             }
         }
 
-        private void GetCoilRegisterSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> Coils)
+        private void VichGetCoilRegisterSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> Coils)
         {
             int numbytes = inparams[0];    //номер байт в поле ответа
             int numRegisters;
@@ -481,7 +481,7 @@ namespace CytaVel.Modbus
             }
         }
 
-        private void ForceCoilRegisterSlaveAnswer(List<byte> inparams, UInt16 startReg, Int16 value)
+        private void VichForceCoilRegisterSlaveAnswer(List<byte> inparams, UInt16 startReg, Int16 value)
         {
             int answAdr = (inparams[0] & 0xFF) | ((inparams[1] << 8) & 0xFF00);
             int answValue = (inparams[2] & 0xFF) | ((inparams[3] << 8) & 0xFF00);
@@ -492,7 +492,7 @@ namespace CytaVel.Modbus
 
         }
 
-        private void PresetHoldRegistersSlaveAnswer(List<byte> inparams, ushort startReg, ushort count)
+        private void VichPresetHoldRegistersSlaveAnswer(List<byte> inparams, ushort startReg, ushort count)
         {
             int answAdr = (inparams[0] & 0xFF) | ((inparams[1] << 8) & 0xFF00);
             int answValue = (inparams[2] & 0xFF) | ((inparams[3] << 8) & 0xFF00);
@@ -503,7 +503,7 @@ namespace CytaVel.Modbus
 
         }
 
-        private void PresetSingleRegisterSlaveAnswer(List<byte> inparams, ushort startReg, Int16 value)
+        private void VichPresetSingleRegisterSlaveAnswer(List<byte> inparams, ushort startReg, Int16 value)
         {
             int answAdr = (inparams[0] & 0xFF) | ((inparams[1] << 8) & 0xFF00);
             int answValue = (inparams[2] & 0xFF) | ((inparams[3] << 8) & 0xFF00);
@@ -514,7 +514,7 @@ namespace CytaVel.Modbus
 
         }
 
-        private void ReadDiscreteRegisterSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> discretes)
+        private void VichReadDiscreteRegisterSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> discretes)
         {
             int numbytes = inparams[0];    //номер байт в поле ответа
             int numRegisters;
@@ -535,7 +535,7 @@ namespace CytaVel.Modbus
             }
         }
 
-        private void ReadInputRegistersSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> inputs)
+        private void VichReadInputRegistersSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> inputs)
         {
             int i;
             // The leading byte count is dropped so register words start at offset 0 of the buffer.
@@ -547,7 +547,7 @@ namespace CytaVel.Modbus
             SetRegisterValues(StartReg, Count, shortBuffer, inputs);
         }
 
-        private void ReadHoldingRegistersSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> holdings)
+        private void VichReadHoldingRegistersSlaveAnswer(List<byte> inparams, ushort StartReg, ushort Count, List<TableEntry> holdings)
         {
             int i;
             byte[] shortBuffer = new byte[inparams.Count];
