@@ -211,7 +211,7 @@ namespace CytaVel
         /// <summary>
         /// Unsubscribing here stops the view model from calling into a closed window.
         /// </summary>
-        private void flowCalibFrom_Closed(object sender, EventArgs e)
+        private void flowCalibForm_Closed(object sender, EventArgs e)
         {
             // A window opened meanwhile has already registered itself, and keeps its registration.
             if (mainViewModel._winCalib == this)

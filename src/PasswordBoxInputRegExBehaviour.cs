@@ -11,17 +11,17 @@ namespace CytaVel
 {
     public class PasswordBoxInputRegExBehaviour : Behavior<PasswordBox>
     {
-        public static readonly DependencyProperty RegularExpression1Property =
+        public static readonly DependencyProperty RegularExpressionProperty =
             DependencyProperty
-            .Register(nameof(RegularExpression1),
+            .Register(nameof(RegularExpression),
                              typeof(string),
                              typeof(PasswordBoxInputRegExBehaviour),
                              new FrameworkPropertyMetadata(".*"));
 
-        public string RegularExpression1
+        public string RegularExpression
         {
-            get => (string)GetValue(RegularExpression1Property);
-            set => SetValue(RegularExpression1Property, value);
+            get => (string)GetValue(RegularExpressionProperty);
+            set => SetValue(RegularExpressionProperty, value);
         }
 
         protected override void OnAttached()
@@ -72,7 +72,7 @@ namespace CytaVel
         /// </summary>
         private bool ValidateText(string text)
         {
-            return new Regex(RegularExpression1).IsMatch(text);
+            return new Regex(RegularExpression).IsMatch(text);
         }
     }
 }

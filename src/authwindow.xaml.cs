@@ -236,7 +236,7 @@ namespace CytaVel
             if (AuthPwd1 == null)
                 return;
 
-            AuthPwd1.IsEnabled = cbAuth1.SelectedIndex == 0 ? false : true;
+            AuthPwd1.IsEnabled = cbAuth1.SelectedIndex != 0;
 
             if (cbAuth1.SelectedIndex == 2)
             {

@@ -35,7 +35,7 @@ namespace CytaVel
         /// Watcher_Received can run on several threads at once; this lock serialises the
         /// check-then-add on devs.
         /// </summary>
-        object                                  devTimesLock;
+        object                                  devsLock;
 
         ObservableCollection<string>            items;
         string                                  selectedItemName;
@@ -61,7 +61,7 @@ namespace CytaVel
         public BleSelector( int bleSendBufSize )
         {
             devs        = new Dictionary<string, BluetoothLEDevice>();
-            devTimesLock= new object();
+            devsLock= new object();
 
             InitializeComponent();
 
@@ -98,7 +98,7 @@ namespace CytaVel
                 // be held across an await.
                 var dev     = await BluetoothLEDevice.FromBluetoothAddressAsync( args.BluetoothAddress );
 
-                lock( devTimesLock )
+                lock( devsLock )
                 {
                     if ( dev != null )
                     {
@@ -113,7 +113,7 @@ namespace CytaVel
                             while ( macAddress.StartsWith( "00:" ) && macAddress.Length > 17 )
                                 macAddress = macAddress.Remove( 0, 3 );
 
-                            var tn = dev.Name + "\r\n" + macAddress;
+                            var listName = dev.Name + "\r\n" + macAddress;
 
                             // Only devices whose names contain these substrings are listed; the
                             // rest are ignored.
@@ -122,16 +122,16 @@ namespace CytaVel
                             {
                                 // Advertisements repeat, so the key check stops a device from
                                 // being added or listed twice.
-                                if ( devs.ContainsKey( tn ) == false )
+                                if ( devs.ContainsKey( listName ) == false )
                                 {
-                                    devs.Add( tn, dev );
+                                    devs.Add( listName, dev );
                                     // items is bound to bleList, so it must be changed on the UI
                                     // thread.
                                     this.Dispatcher.Invoke
                                     (
                                         () =>
                                         {
-                                            items.Add( tn );
+                                            items.Add( listName );
                                         }
                                     );
                                 }

@@ -40,7 +40,7 @@ namespace CytaVel
 
             TimePicker1.SelectedTime            = mainViewModel.CurrentTime;
 
-            ButtonDateTimeChg.IsEnabled         = mainViewModel.AuthLvl >= 4 ? true : false;
+            ButtonDateTimeChg.IsEnabled         = mainViewModel.AuthLvl >= 4;
 
             LocaleDatePicker1.SelectedDate      = DateTime.Now;
             ProgressBarDateTimeChg.Visibility   = Visibility.Hidden;
