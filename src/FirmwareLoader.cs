@@ -146,13 +146,13 @@ namespace CytaVel
             if (data == null || data.Length <= 0)
                 return false;
             // The total image size is written first, before any chunk is sent.
-            MBReg mbr_fwUpdateSize = mbRegManager.GetReg("mb_fwUpdateSize");
-            mbr_fwUpdateSize.SetInt32(data.Length);
-            List<MBReg> ll = new List<MBReg>();
-            ll.Add(mbr_fwUpdateSize);
-            List<MBPacket> pk1 = new List<MBPacket>();
+            MBReg fwUpdateSize = mbRegManager.GetReg("mb_fwUpdateSize");
+            fwUpdateSize.SetInt32(data.Length);
+            List<MBReg> sizeRegs = new List<MBReg>();
+            sizeRegs.Add(fwUpdateSize);
+            List<MBPacket> sizeAnswers = new List<MBPacket>();
             ModbusUtils.SendPacketsSync(mbController, mbController.getAddress(),
-                ModbusFunction.mbPresetHoldRegs, ll, pk1);
+                ModbusFunction.mbPresetHoldRegs, sizeRegs, sizeAnswers);
 
             // fwpos is shared with the answer callback below, and each chunk moves it forward.
             int fwpos = 0;
@@ -160,9 +160,9 @@ namespace CytaVel
 
             bool result = false;
             AutoResetEvent waitHandle = new AutoResetEvent(false);
-            MBRequest r = new MBRequest();
-            r.packet.Addr = mbController.getAddress();
-            r.packet.CommandNo = 114;
+            MBRequest firstRequest = new MBRequest();
+            firstRequest.packet.Addr = mbController.getAddress();
+            firstRequest.packet.CommandNo = 114;
 
             // Each command 114 payload is a 4-byte offset followed by up to 500 bytes. For
             // example, a 1234-byte image goes in three chunks: 500 bytes at 0, 500 at 500 and 234
@@ -171,12 +171,12 @@ namespace CytaVel
             if (bufsize > 500)
                 bufsize = 500;
 
-            r.packet.data.Clear();
-            r.packet.data.AddRange(BitConverter.GetBytes(fwpos));
+            firstRequest.packet.data.Clear();
+            firstRequest.packet.data.AddRange(BitConverter.GetBytes(fwpos));
             for (int i = 0; i < bufsize; i++)
-                r.packet.data.Add(data[fwpos++]);
+                firstRequest.packet.data.Add(data[fwpos++]);
 
-            r.priority = PriorityConsts.HOLDING_PRIORITY;
+            firstRequest.priority = PriorityConsts.HOLDING_PRIORITY;
             result = false;
 
             MBRequest.handleAnswer onAnswer = null;
@@ -269,21 +269,21 @@ namespace CytaVel
                     }
                 }
             };
-            r.callback = onAnswer;
+            firstRequest.callback = onAnswer;
 
-            mbController.Add(r);
+            mbController.Add(firstRequest);
             waitHandle.WaitOne();
             return result;
         }
 
-        System.Action onStart;
+        Action onStart;
         Action<double, double> onUpdate;
         Action<bool, int> onFinish;
-        System.Action<int> onAfterFinish;
+        Action<int> onAfterFinish;
         /// <summary>
         /// Calling this during a load only requests a stop and returns.
         /// </summary>
-        internal void StartLoad(System.Action onStart, Action<double, double> onUpdate, Action<bool, int> onFinish, System.Action<int> onAfterFinish)
+        internal void StartLoad(Action onStart, Action<double, double> onUpdate, Action<bool, int> onFinish, Action<int> onAfterFinish)
         {
             if (IsLoading)
             {

@@ -134,21 +134,21 @@ namespace CytaVel
             }
         }
 
-        public static string GetSrvCurrentStage(GprsSrvLog gprs_mog_log)
+        public static string GetSrvCurrentStage(GprsSrvLog srvLog)
         {
-            return CytaVel.GprsSrvLog.GetCodeDescription((GprsStat)gprs_mog_log.stage);
+            return GetCodeDescription((GprsStat)srvLog.stage);
         }
 
-        public static string GetSrvCurrentStatus(GprsSrvLog gprs_mog_log)
+        public static string GetSrvCurrentStatus(GprsSrvLog srvLog)
         {
             string st = "";
             // The code text is added only when it differs from the stage or the state is an error,
             // so the stage text is not repeated.
-            if (gprs_mog_log.stage != gprs_mog_log.code || gprs_mog_log.state == (int)SrvGssState.gssError)
+            if (srvLog.stage != srvLog.code || srvLog.state == (int)SrvGssState.gssError)
             {
-                st = GetCodeDescription((GprsStat)gprs_mog_log.code);
+                st = GetCodeDescription((GprsStat)srvLog.code);
             }
-            switch ((SrvGssState)gprs_mog_log.state)
+            switch ((SrvGssState)srvLog.state)
             {
                 case SrvGssState.gssNone:
                     st += " ---";
@@ -156,7 +156,7 @@ namespace CytaVel
                 case SrvGssState.gssError:
                     // In the error state, pos holds the error number rather than a progress
                     // position.
-                    st += " ошибка " + gprs_mog_log.pos.ToString();
+                    st += " ошибка " + srvLog.pos.ToString();
                     break;
                 case SrvGssState.gssWorking:
                     st += " выполняется";
@@ -168,12 +168,12 @@ namespace CytaVel
             // Progress is shown only for buffer transfer (1, 2) and downloads (20 to 24). For
             // example, code 20, working, pos 1000 and total 5000 gives " выполняется (1000,
             // 5000)".
-            if (gprs_mog_log.code == 1 || gprs_mog_log.code == 2 ||
-                gprs_mog_log.code >= 20 && gprs_mog_log.code <= 24)
+            if (srvLog.code == (byte)GprsStat.GPRS_STAT_READ_BUFFER || srvLog.code == (byte)GprsStat.GPRS_STAT_SEND_BUFFER ||
+                srvLog.code >= (byte)GprsStat.GPRS_STAT_LOAD_FW && srvLog.code <= (byte)GprsStat.GPRS_STAT_START_C2)
             {
-                if (gprs_mog_log.pos >= 0 && gprs_mog_log.total >= 0)
+                if (srvLog.pos >= 0 && srvLog.total >= 0)
                 {
-                    st += " (" + gprs_mog_log.pos.ToString() + ", " + gprs_mog_log.total.ToString() + ")";
+                    st += " (" + srvLog.pos.ToString() + ", " + srvLog.total.ToString() + ")";
                 }
             }
             return st;

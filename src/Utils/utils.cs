@@ -169,7 +169,7 @@ namespace CytaVel.Utils
         public static int FirmwareFromString(string ver)
         {
             var dtParts = ver.Split('.');
-            if (dtParts.Length == 0 || dtParts.Length<2)
+            if (dtParts.Length < 2)
             {
                 return -1;
             }
