@@ -427,7 +427,7 @@ namespace CytaVel
             }
             catch (Exception e)
             {
-                Logger1.LogMessage("SaveToTransportFile error: " + e.Message);
+                Logger.LogMessage("SaveToTransportFile error: " + e.Message);
                 return false;
             }
         }
@@ -461,7 +461,7 @@ namespace CytaVel
             }
             catch (Exception e)
             {
-                Logger1.LogMessage("LoadFromTransportFile error: " + e.Message);
+                Logger.LogMessage("LoadFromTransportFile error: " + e.Message);
                 return false;
             }
         }

@@ -82,7 +82,7 @@ namespace CytaVel
         private void ButtonCancel_Click( object sender, RoutedEventArgs e )
         {
             selectedItemName = null;
-            Logger1.LogMessage( "BleSelector Cancelled" );
+            Logger.LogMessage( "BleSelector Cancelled" );
             Close();
         }
 
@@ -104,7 +104,7 @@ namespace CytaVel
                     {
                         try
                         {
-                            Logger1.LogMessage( "Watcher_Received: dev found: " + dev.Name + " " + dev.BluetoothAddress.ToString() );
+                            Logger.LogMessage( "Watcher_Received: dev found: " + dev.Name + " " + dev.BluetoothAddress.ToString() );
                             // The 64-bit address is reversed to most-significant-first and
                             // dash-joined, then the two unused leading "00:" groups are removed; a
                             // 48-bit address thus ends as six groups such as AA:BB:CC:DD:EE:FF.
@@ -142,15 +142,15 @@ namespace CytaVel
                         }
                         catch( Exception ex )
                         {
-                            Logger1.LogMessage( "Watcher_Received: unexpected error: " + ex.Message );
-                            Logger1.LogMessage( ex.StackTrace );
+                            Logger.LogMessage( "Watcher_Received: unexpected error: " + ex.Message );
+                            Logger.LogMessage( ex.StackTrace );
                         }
                     }
                 }
             }
             catch( Exception ex )
             {
-              Logger1.LogMessage( "Watcher_Received error: " + ex.Message );
+              Logger.LogMessage( "Watcher_Received error: " + ex.Message );
             }
         }
 
@@ -159,12 +159,12 @@ namespace CytaVel
             try
             {
                 watcher.Stop();
-                Logger1.LogMessage( "BleSelector_Closed" );
+                Logger.LogMessage( "BleSelector_Closed" );
             }
             catch ( Exception ex)
             {
                 Console.WriteLine( "BleSelector_Closed: " + ex.Message );
-                Logger1.LogMessage( "BleSelector_Closed: " + ex.Message );
+                Logger.LogMessage( "BleSelector_Closed: " + ex.Message );
             }
         }
 
@@ -172,13 +172,13 @@ namespace CytaVel
         {
             try
             {
-                Logger1.LogMessage( "bleList_SelectionChanged enter" );
+                Logger.LogMessage( "bleList_SelectionChanged enter" );
                 foreach (var item in e.AddedItems)
                 {
                     if ( item is string selItemName )
                     {
                         selectedItemName = selItemName;
-                        Logger1.LogMessage( "bleList_SelectionChanged selected: " + selectedItemName );
+                        Logger.LogMessage( "bleList_SelectionChanged selected: " + selectedItemName );
                         break;
                     }
                 }
@@ -188,12 +188,12 @@ namespace CytaVel
                 if ( selectedItemName != null )
                     this.Close();
                 else
-                    Logger1.LogMessage( "bleList_SelectionChanged skip null" );
+                    Logger.LogMessage( "bleList_SelectionChanged skip null" );
             }
             catch( Exception ex )
             {
-                Logger1.LogMessage( "bleList_SelectionChanged: unexpected error: " + ex.Message );
-                Logger1.LogMessage( ex.StackTrace );
+                Logger.LogMessage( "bleList_SelectionChanged: unexpected error: " + ex.Message );
+                Logger.LogMessage( ex.StackTrace );
             }
         }
 
@@ -205,7 +205,7 @@ namespace CytaVel
             }
             catch ( Exception ex )
             {
-                Logger1.LogMessage( "BleSelector_Loaded error: " + ex );
+                Logger.LogMessage( "BleSelector_Loaded error: " + ex );
                 MessageBox.Show(this, "Проверьте наличие и включен ли BLE модуль на ПК.\r\n" + ex.Message, "Ошибка!", MessageBoxButton.OK, MessageBoxImage.Error);
 
                 Close();

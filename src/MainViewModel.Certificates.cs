@@ -51,7 +51,7 @@ namespace CytaVel
             dataBytes = new byte[file.Length];
             file.Read(dataBytes, 0, (int)file.Length);
             file.Close();
-            Logger1.LogMessage(dataBytes.Length.ToString());
+            Logger.LogMessage(dataBytes.Length.ToString());
             // The fUpdateCert coil for this index is raised before the first request and raised
             // again once the last chunk is acknowledged.
             Modbus.ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fUpdateCert" + certLdr.index.ToString()).addr, true);
@@ -156,7 +156,7 @@ namespace CytaVel
             modeRequest.priority = Modbus.PriorityConsts.HOLDING_PRIORITY;
             modeRequest.callback = new Modbus.MBRequest.handleAnswer(delegate(Modbus.MBPacket request, Modbus.MBPacket answer, Object user_data)
             {
-                Logger1.LogMessage("POVERKA: UploadPrMode ACK");
+                Logger.LogMessage("POVERKA: UploadPrMode ACK");
                 onFinished(true);
             });
             mbController.Add(modeRequest);

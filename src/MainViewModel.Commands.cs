@@ -137,16 +137,16 @@ namespace CytaVel
         /// </summary>
         internal void PoverkaFlagCounter(Action<bool> onFinished)
         {
-            Logger1.LogMessage("POVERKA: PoverkaFlagCounter send: " + poverkaState);
+            Logger.LogMessage("POVERKA: PoverkaFlagCounter send: " + poverkaState);
             if ((poverkaState == 0) || (poverkaState == 4))
             {
-                Logger1.LogMessage("POVERKA: PoverkaFlagCounter fStartPoverkaCounter");
+                Logger.LogMessage("POVERKA: PoverkaFlagCounter fStartPoverkaCounter");
                 ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fStartPoverkaCounter").addr, true,
                 delegate (MBPacket request, MBPacket answer, object user_data) { onFinished(true); }, PriorityConsts.DEFAULT_PRIORITY_CB);
             }
             else
             {
-                Logger1.LogMessage("POVERKA: PoverkaFlagCounter fCancelPoverkaCounter");
+                Logger.LogMessage("POVERKA: PoverkaFlagCounter fCancelPoverkaCounter");
                 ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fCancelPoverkaCounter").addr, true,
                 delegate (MBPacket request, MBPacket answer, object user_data) { onFinished(true); }, PriorityConsts.DEFAULT_PRIORITY_CB);
             }
@@ -471,11 +471,11 @@ namespace CytaVel
 
         internal void PoverkaManualStop(Action<bool> onFinished)
         {
-            Logger1.LogMessage("PoverkaManualStop send");
+            Logger.LogMessage("PoverkaManualStop send");
             ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fPoverkaManualStop").addr, true,
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {
-                    Logger1.LogMessage("PoverkaManualStop ACK");
+                    Logger.LogMessage("PoverkaManualStop ACK");
                     onFinished(true);
                 }, PriorityConsts.DEFAULT_PRIORITY_CB);
         }
@@ -491,11 +491,11 @@ namespace CytaVel
             // case nothing is sent.
             packets.Add(mbRegManager.GetReg("mb_pov_timemax").SetInt16(Int16.Parse(_win.tbPovMinTime.Text)));
             packets.Add(mbRegManager.GetReg("mb_pov_vmax").SetFloat(float.Parse(_win.tbPovMinVol.Text)));
-            Logger1.LogMessage("UploadPoverkaSettings: " + _win.cbPovMode.SelectedIndex + " " + _win.tbPovMinTime.Text + " " + _win.tbPovMinVol.Text);
+            Logger.LogMessage("UploadPoverkaSettings: " + _win.cbPovMode.SelectedIndex + " " + _win.tbPovMinTime.Text + " " + _win.tbPovMinVol.Text);
             ModbusUtils.SendPackets(mbController, mbController.getAddress(), ModbusFunction.mbPresetHoldRegs, packets,
                 delegate (MBPacket request, MBPacket answer, object user_data)
                 {
-                    Logger1.LogMessage("UploadPoverkaSettings: fChangePoverka send");
+                    Logger.LogMessage("UploadPoverkaSettings: fChangePoverka send");
                     // This runs inside the write's answer callback and blocks that callback until
                     // the coil write finishes. Only after that is onFinished called.
                     ModbusUtils.ForceSingleCoilSync(mbController, (ushort)mbRegManager.GetReg("fChangePoverka").addr, true);
@@ -506,11 +506,11 @@ namespace CytaVel
 
         internal void PoverkaReset(Action<bool> onFinished)
         {            
-            Logger1.LogMessage("PoverkaReset send");
+            Logger.LogMessage("PoverkaReset send");
             ModbusUtils.ForceSingleCoilAsync(mbController, (ushort)mbRegManager.GetReg("fForcePoverka").addr, true,
                 delegate (MBPacket request, MBPacket answer, object user_data) 
                 {
-                    Logger1.LogMessage("PoverkaReset ACK");
+                    Logger.LogMessage("PoverkaReset ACK");
                     // After the forced reset, the verification settings are read back from the
                     // device, so the UI shows what the device now holds. A null onFinished is
                     // allowed here.

@@ -335,12 +335,12 @@ namespace CytaVel
                         return;
                     }
 
-                    Logger1.LogMessage("Going to ConnectAscii");
+                    Logger.LogMessage("Going to ConnectAscii");
                     if (!mbController.ConnectAscii(device, BleSendPartSize))
                     {
-                        Logger1.LogMessage("ConnectAscii failed. Dispose and return.");
+                        Logger.LogMessage("ConnectAscii failed. Dispose and return.");
                         device.Dispose();
-                        Logger1.LogMessage("ConnectAscii failed. Dispose and return. Done");
+                        Logger.LogMessage("ConnectAscii failed. Dispose and return. Done");
                         MsgBox.Show(_win, "Не удалось установить BLE соединение", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
@@ -419,8 +419,8 @@ namespace CytaVel
                     }
                     catch (Exception ex)
                     {
-                        Logger1.LogMessage("Connect establish failed on inital data load: " + ex.Message);
-                        Logger1.LogMessage(ex.StackTrace);
+                        Logger.LogMessage("Connect establish failed on inital data load: " + ex.Message);
+                        Logger.LogMessage(ex.StackTrace);
                     }
 
                     _win.BtnAuth.IsEnabled = true;

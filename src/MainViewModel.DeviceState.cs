@@ -177,8 +177,8 @@ namespace CytaVel
                 }
                 catch (Exception ex)
                 {
-                    Logger1.LogMessage("requestDateTimeAndStates 1 failed: " + ex.Message);
-                    Logger1.LogMessage(ex.StackTrace);
+                    Logger.LogMessage("requestDateTimeAndStates 1 failed: " + ex.Message);
+                    Logger.LogMessage(ex.StackTrace);
                 }
 
                 _win.Dispatcher.Invoke(new Action(() =>
@@ -328,8 +328,8 @@ namespace CytaVel
                         + povMode.ToString()                                                                    + " "
                         + poverkaState.ToString();
 
-                    Logger1.LogMessage("POVERKA STATE: " + (tbResultsText + tbResultsValuesText).Replace(Environment.NewLine, " "));
-                    Logger1.LogMessage("POVERKA STATE2: " + csvString);
+                    Logger.LogMessage("POVERKA STATE: " + (tbResultsText + tbResultsValuesText).Replace(Environment.NewLine, " "));
+                    Logger.LogMessage("POVERKA STATE2: " + csvString);
                     int licRegistered = mbRegManager.GetReg("mbr_licRegistered").AsInt();
                     // A non-zero mbr_licRegistered is shown as "not registered" and zero as
                     // "registered".
@@ -432,8 +432,8 @@ namespace CytaVel
                 catch (Exception ex)
                 {
                     DeviceDateTime = "--:--\r\n--.--.----";
-                    Logger1.LogMessage("requestDateTimeAndStates 2 failed: " + ex.Message);
-                    Logger1.LogMessage(ex.StackTrace);
+                    Logger.LogMessage("requestDateTimeAndStates 2 failed: " + ex.Message);
+                    Logger.LogMessage(ex.StackTrace);
                 }
 
                 // Runs even when the display update failed, so the current access level is always

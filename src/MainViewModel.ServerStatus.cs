@@ -117,7 +117,7 @@ namespace CytaVel
             }
             catch (Exception e)
             {
-                Logger1.LogMessage("GetServerSendStatus failed: " + e.Message);
+                Logger.LogMessage("GetServerSendStatus failed: " + e.Message);
 
                 next_dt = DateTimeOffset.FromUnixTimeSeconds(0);
             }
@@ -160,7 +160,7 @@ namespace CytaVel
             }
             catch (Exception e)
             {
-                Logger1.LogMessage("GetServerSendStatus failed s1: " + e.Message);
+                Logger.LogMessage("GetServerSendStatus failed s1: " + e.Message);
 
                 // Any failure while building the report yields an empty string instead of a
                 // partial report.

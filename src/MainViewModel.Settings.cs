@@ -197,8 +197,8 @@ namespace CytaVel
                     }
                     catch (Exception ex)
                     {
-                        Logger1.LogMessage("DownloadSettings failed:" + ex.Message);
-                        Logger1.LogMessage(ex.StackTrace);
+                        Logger.LogMessage("DownloadSettings failed:" + ex.Message);
+                        Logger.LogMessage(ex.StackTrace);
                     }
                 });
                 onFinished?.Invoke();
@@ -320,8 +320,8 @@ namespace CytaVel
                     }
                     catch (Exception ex)
                     {
-                        Logger1.LogMessage("DownloadFlowCalib failed: " + ex.Message);
-                        Logger1.LogMessage(ex.StackTrace);
+                        Logger.LogMessage("DownloadFlowCalib failed: " + ex.Message);
+                        Logger.LogMessage(ex.StackTrace);
                     }
                 });
                 onFinished?.Invoke();

@@ -65,8 +65,8 @@ namespace CytaVel
                     }
                     catch (Exception ex)
                     {
-                        Logger1.LogMessage("DownloadMqttSettings failed:" + ex.Message);
-                        Logger1.LogMessage(ex.StackTrace);
+                        Logger.LogMessage("DownloadMqttSettings failed:" + ex.Message);
+                        Logger.LogMessage(ex.StackTrace);
                     }
                 }));
                 // onFinished runs even when filling the fields threw, because the exception is
@@ -168,8 +168,8 @@ namespace CytaVel
                        }
                        catch (Exception ex)
                        {
-                           Logger1.LogMessage("DownloadSysSettings failed: " + ex.Message);
-                           Logger1.LogMessage(ex.StackTrace);
+                           Logger.LogMessage("DownloadSysSettings failed: " + ex.Message);
+                           Logger.LogMessage(ex.StackTrace);
                        }
                    }));
 

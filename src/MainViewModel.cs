@@ -193,8 +193,8 @@ namespace CytaVel
                 // Dots separate the time parts because a colon is not allowed in a Windows file
                 // name.
                 string filename = Path.GetTempPath() + "neo_" + DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log";
-                Logger1.LogFileName = filename;
-                Logger1.LogMessage("NEO-Config started. Version: " + SoftwareSettings.G_ver + " " + SoftwareSettings.G_verDate.ToString());
+                Logger.LogFileName = filename;
+                Logger.LogMessage("NEO-Config started. Version: " + SoftwareSettings.G_ver + " " + SoftwareSettings.G_verDate.ToString());
             }
         }
 

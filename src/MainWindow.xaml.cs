@@ -395,26 +395,26 @@ namespace CytaVel
         {
             try
             {
-                Logger1.LogMessage("BtnConnect_Click enter");
+                Logger.LogMessage("BtnConnect_Click enter");
                 /* on connect button pressed */
                 if (mainViewModel.IsConnected == false)
                 {
                     /* open broadcast and select serial  */
                     try
                     {
-                        Logger1.LogMessage("BtnConnect: try to open BleSelector");
+                        Logger.LogMessage("BtnConnect: try to open BleSelector");
                         BleSelector com = new BleSelector(mainViewModel.BleSendPartSize);
                         com.Owner = this;
                         com.ShowDialog();
                         
-                        Logger1.LogMessage("BtnConnect: BleSelector closed");
+                        Logger.LogMessage("BtnConnect: BleSelector closed");
 
                         Windows.Devices.Bluetooth.BluetoothLEDevice bleDevice = com.SelectedDevice;
                         string bleName = com.SelectedDeviceName;
 
                         if (bleDevice != null)
                         {
-                            Logger1.LogMessage("BtnConnect: try connect to: " + bleDevice.Name + " " + bleDevice.DeviceId + " " + com.SelectedBleSendPartSize);
+                            Logger.LogMessage("BtnConnect: try connect to: " + bleDevice.Name + " " + bleDevice.DeviceId + " " + com.SelectedBleSendPartSize);
                             mainViewModel.SelectedBleName = bleName;
                             mainViewModel.SelectedBleDevice = bleDevice;
                             mainViewModel.BleSendPartSize = com.SelectedBleSendPartSize;
@@ -423,8 +423,8 @@ namespace CytaVel
                     }
                     catch (Exception err)
                     {
-                        Logger1.LogMessage("BtnConnect: on connect error: " + err.Message);
-                        Logger1.LogMessage(err.StackTrace);
+                        Logger.LogMessage("BtnConnect: on connect error: " + err.Message);
+                        Logger.LogMessage(err.StackTrace);
                     }
                 }
                 else
@@ -432,21 +432,21 @@ namespace CytaVel
                     /* close connection */
                     try
                     {
-                        Logger1.LogMessage("BtnConnect: Close connection to " + mainViewModel.SelectedBleName);
+                        Logger.LogMessage("BtnConnect: Close connection to " + mainViewModel.SelectedBleName);
                         mainViewModel.Connect(null, ModbusBase.MBState.mbOk);
                     }
                     catch (Exception err)
                     {
-                        Logger1.LogMessage("BtnConnect: on disconnect error: " + err.Message);
-                        Logger1.LogMessage(err.StackTrace);
+                        Logger.LogMessage("BtnConnect: on disconnect error: " + err.Message);
+                        Logger.LogMessage(err.StackTrace);
                     }
                 }
-                Logger1.LogMessage("BtnConnect_Click exit");
+                Logger.LogMessage("BtnConnect_Click exit");
             }
             catch(Exception err)
             {
-                Logger1.LogMessage("mainViewModel.IsConnected check failed");
-                Logger1.LogMessage(err.StackTrace);
+                Logger.LogMessage("mainViewModel.IsConnected check failed");
+                Logger.LogMessage(err.StackTrace);
             }
         }
 
@@ -1491,20 +1491,20 @@ namespace CytaVel
         {
             try
             {
-                Logger1.LogMessage("BtnTokens_Click open tokens form");
+                Logger.LogMessage("BtnTokens_Click open tokens form");
                 TokensForm dlg = new TokensForm();
                 dlg.Owner = this;
                 string ID = TokenStorage.GetAppId();
                 dlg.SetID(ID);
                 dlg.SetLocalTokenInfo(mainViewModel.SwToken);
                 dlg.ShowDialog();
-                Logger1.LogMessage("BtnTokens_Click tokens form closed");
+                Logger.LogMessage("BtnTokens_Click tokens form closed");
                 mainViewModel.SwToken = dlg.GetLocalTokenInfo();
             }
             catch(Exception err)
             {
-                Logger1.LogMessage("BtnTokens_Click error: " + err.Message);
-                Logger1.LogMessage(err.StackTrace);
+                Logger.LogMessage("BtnTokens_Click error: " + err.Message);
+                Logger.LogMessage(err.StackTrace);
             }
         }
 
@@ -1523,7 +1523,7 @@ namespace CytaVel
 
         private void mainWindow_Closed(object sender, EventArgs e)
         {
-            if (SoftwareSettings.G_EnableLog) Logger1.LogMessage("NEO-Config closed. Version: " + SoftwareSettings.G_ver + " " + SoftwareSettings.G_verDate.ToString());
+            if (SoftwareSettings.G_EnableLog) Logger.LogMessage("NEO-Config closed. Version: " + SoftwareSettings.G_ver + " " + SoftwareSettings.G_verDate.ToString());
         }
 
 

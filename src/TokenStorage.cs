@@ -141,8 +141,8 @@ namespace CytaVel
             }
             catch (Exception ex)
             {
-                Logger1.LogMessage("Save appid file error: " + ex.Message);
-                Logger1.LogMessage(ex.StackTrace);
+                Logger.LogMessage("Save appid file error: " + ex.Message);
+                Logger.LogMessage(ex.StackTrace);
             }
         }
 
@@ -158,8 +158,8 @@ namespace CytaVel
                 s = File.ReadAllText(appIdFilePath, Encoding.ASCII);
             }
             catch (Exception ex) {
-                Logger1.LogMessage("LoadAppIdFile error: " + ex.Message);
-                Logger1.LogMessage(ex.StackTrace);
+                Logger.LogMessage("LoadAppIdFile error: " + ex.Message);
+                Logger.LogMessage(ex.StackTrace);
             }
             
             string[] res = s.Split('\n');
@@ -220,7 +220,7 @@ namespace CytaVel
             bool b = await CheckForInternetConnectionAsync(BaseUrl);
             if(!b)
             {
-                Logger1.LogMessage("LoadTokenFromNet: not connected 1");
+                Logger.LogMessage("LoadTokenFromNet: not connected 1");
                 return new Tuple<bool, TokenInfo>(false, new TokenInfo());
             }
 
@@ -235,7 +235,7 @@ namespace CytaVel
 
                     if (responseBody.Length == 0)
                     {
-                        Logger1.LogMessage("LoadTokenFromNet: not connected 2");
+                        Logger.LogMessage("LoadTokenFromNet: not connected 2");
                         return new Tuple<bool, TokenInfo>(false, new TokenInfo());
                     }
 
@@ -244,7 +244,7 @@ namespace CytaVel
 
                     if (tokensArray == null || tokensArray.Count == 0)
                     {
-                        Logger1.LogMessage("LoadTokenFromNet: not connected 3");
+                        Logger.LogMessage("LoadTokenFromNet: not connected 3");
                         return new Tuple<bool, TokenInfo>(true, new TokenInfo());
                     }
 
@@ -260,8 +260,8 @@ namespace CytaVel
             // A body that is not JSON or a token entry that lacks a field fails like the request.
             catch (Exception e)
             {
-                Logger1.LogMessage("LoadTokenFromNet: error " + e.Message);
-                Logger1.LogMessage(e.StackTrace);
+                Logger.LogMessage("LoadTokenFromNet: error " + e.Message);
+                Logger.LogMessage(e.StackTrace);
                 return new Tuple<bool, TokenInfo>(false, new TokenInfo());
             }
         }
@@ -285,7 +285,7 @@ namespace CytaVel
             catch (Exception ex)
             {
                 Console.WriteLine("An error occurred: " + ex.Message);
-                Logger1.LogMessage("GetAppId an error occurred: " + ex.Message);
+                Logger.LogMessage("GetAppId an error occurred: " + ex.Message);
                 mbSN = "";
             }
 

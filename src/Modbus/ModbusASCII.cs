@@ -87,7 +87,7 @@ namespace CytaVel.Modbus {
 
                GattCommunicationStatus w = t.Result;
                if (w != GattCommunicationStatus.Success) {
-                  Logger1.LogMessage($"Ascii ble send failed: {w.ToString()}");
+                  Logger.LogMessage($"Ascii ble send failed: {w.ToString()}");
                   throw new Exception($"Ascii ble send failed: {w.ToString()}");
                }
 
@@ -99,17 +99,17 @@ namespace CytaVel.Modbus {
 
             DateTime currenttime = DateTime.Now;
             Console.WriteLine($"{currenttime.ToString()}.{currenttime.TimeOfDay.Milliseconds.ToString()}. id: {ID} TX: {s}");
-            Logger1.LogMessage($"id: {ID} TX: {s}");
+            Logger.LogMessage($"id: {ID} TX: {s}");
          }
          catch (Exception err) {
            
             int ID = Thread.CurrentThread.ManagedThreadId;
             DateTime currenttime = DateTime.Now;
             Console.WriteLine($"error: {currenttime.ToString()}.{currenttime.TimeOfDay.Milliseconds.ToString()}. id: {ID} TX: {s}");
-            Logger1.LogMessage($"error id: {ID} TX: {s}");
+            Logger.LogMessage($"error id: {ID} TX: {s}");
 
             Console.WriteLine($"{err.Message} {err.InnerException?.Message}");
-            Logger1.LogMessage($"{err.Message} {err.InnerException?.Message}");
+            Logger.LogMessage($"{err.Message} {err.InnerException?.Message}");
             return MBState.mbSendFailed;
          }
          return MBState.mbOk;
@@ -178,7 +178,7 @@ namespace CytaVel.Modbus {
                DateTime currenttime1 = DateTime.Now;
                int ID1 = Thread.CurrentThread.ManagedThreadId;
                Console.WriteLine($"{currenttime1.ToString()}.{currenttime1.TimeOfDay.Milliseconds.ToString()}. id: {ID1} RX: timeout failed");
-               Logger1.LogMessage($"id: {ID1} RX: timeout failed");
+               Logger.LogMessage($"id: {ID1} RX: timeout failed");
                return MBState.mbReadFailed;
             }
             
@@ -186,12 +186,12 @@ namespace CytaVel.Modbus {
             int ID = Thread.CurrentThread.ManagedThreadId;
 
             Console.WriteLine($"{currenttime.ToString()}.{currenttime.TimeOfDay.Milliseconds.ToString()}. id: {ID} RX: {dataString.ToString()}");
-            Logger1.LogMessage($"id: {ID} RX: {dataString.ToString()}");
+            Logger.LogMessage($"id: {ID} RX: {dataString.ToString()}");
 
             //command is not received
             if (buffer.Count < 4) {
                Console.WriteLine($"{currenttime.ToString()}.{currenttime.TimeOfDay.Milliseconds.ToString()}. id: {ID} RX: size failed");
-               Logger1.LogMessage($"id: {ID} RX: size failed");
+               Logger.LogMessage($"id: {ID} RX: size failed");
                return MBState.mbReadFailed;
             }
 
@@ -228,7 +228,7 @@ namespace CytaVel.Modbus {
 
                Console.WriteLine($"{currenttime.ToString()}.{currenttime.TimeOfDay.Milliseconds.ToString()}. id: {ID} RX: CRC failed");
 
-               Logger1.LogMessage($"id: {ID} RX: CRC failed");
+               Logger.LogMessage($"id: {ID} RX: CRC failed");
                return MBState.mbReadFailed;
 
             }
@@ -236,7 +236,7 @@ namespace CytaVel.Modbus {
          }
          catch (Exception err) {
             Console.WriteLine($"Read Error: {err.Message} {err.InnerException?.Message}");
-            Logger1.LogMessage($"Read Error: {err.Message} {err.InnerException?.Message}");
+            Logger.LogMessage($"Read Error: {err.Message} {err.InnerException?.Message}");
             return MBState.mbReadFailed;
          }
       }
@@ -256,14 +256,14 @@ namespace CytaVel.Modbus {
             }
             catch (System.InvalidOperationException opE) {
                Console.WriteLine($"SendAndReadSync InvOp Error: {opE.Message}");
-               Logger1.LogMessage($"SendAndReadSync InvOp Error: {opE.Message}");
+               Logger.LogMessage($"SendAndReadSync InvOp Error: {opE.Message}");
                // An InvalidOperationException is reported as a closed port; any other error keeps
                // the last status.
                status = MBState.mbPortClosed;
             }
             catch (Exception e) {
                Console.WriteLine($"SendAndReadSync Error: {e.Message}");
-               Logger1.LogMessage($"SendAndReadSync Error: {e.Message}");
+               Logger.LogMessage($"SendAndReadSync Error: {e.Message}");
             }
          }
 

@@ -183,7 +183,7 @@ namespace CytaVel.Modbus
                         if ((boundDevice == null) || (boundDevice.ConnectionStatus != BluetoothConnectionStatus.Connected))
                         {
                             Console.WriteLine("Attempting to connect to BLE device...");
-                            Logger1.LogMessage("Attempting to connect to BLE device...");
+                            Logger.LogMessage("Attempting to connect to BLE device...");
 
                             boundDevice = FindBleDevice(this.bleDeviceName);
                             // A device that is found but fails to connect is released and handled
@@ -204,14 +204,14 @@ namespace CytaVel.Modbus
                                 });
 
                                 Console.WriteLine("No BLE devices found. Retrying in 1 second...");
-                                Logger1.LogMessage("No BLE devices found. Retrying in 1 second...");
+                                Logger.LogMessage("No BLE devices found. Retrying in 1 second...");
                                 Thread.Sleep(1000);
                                 continue;
                             }
                             else
                             {
                                 Console.WriteLine("Connected to device: " + boundDevice.Name);
-                                Logger1.LogMessage("Connected to device: " + boundDevice.Name);
+                                Logger.LogMessage("Connected to device: " + boundDevice.Name);
 
                                 // Setting this flag makes the next loop pass drop every request
                                 // still queued, including any queued before the link came back, so
@@ -316,7 +316,7 @@ namespace CytaVel.Modbus
                         }
 
                         Console.WriteLine("ModbusController::call Error: " + exc.Message);
-                        Logger1.LogMessage("ModbusController::call Error: " + exc.Message);
+                        Logger.LogMessage("ModbusController::call Error: " + exc.Message);
                     }
 
                 }
@@ -646,12 +646,12 @@ namespace CytaVel.Modbus
                 Task<DeviceAccessStatus> accessRequestTask = boundDevice.RequestAccessAsync().AsTask();
                 if (accessRequestTask.Wait(3000) == false)
                 {
-                    Logger1.LogMessage($"boundDevice.RequestAccessAsync() failed by timeout");
+                    Logger.LogMessage($"boundDevice.RequestAccessAsync() failed by timeout");
                     return false;
                 }
 
                 var accessStatus = accessRequestTask.Result;
-                Logger1.LogMessage($"boundDevice.RequestAccessAsync() finished with result: {accessStatus.ToString()}");
+                Logger.LogMessage($"boundDevice.RequestAccessAsync() finished with result: {accessStatus.ToString()}");
 
                 if (accessStatus == DeviceAccessStatus.Allowed)
                 {
@@ -664,7 +664,7 @@ namespace CytaVel.Modbus
                         Task<GattDeviceServicesResult> task = boundDevice.GetGattServicesForUuidAsync(Guid.Parse("0000ffe0-0000-1000-8000-00805f9b34fb")).AsTask();
                         if (task.Wait(20000) == false)
                         {
-                            Logger1.LogMessage($"boundDevice.GetGattServicesForUuidAsync 0 failed by timeout");
+                            Logger.LogMessage($"boundDevice.GetGattServicesForUuidAsync 0 failed by timeout");
                             return false;
                         }
                         cts = task.Result;
@@ -674,7 +674,7 @@ namespace CytaVel.Modbus
                         }
 
                     } while (retry++ < 3);
-                    Logger1.LogMessage($"boundDevice.GetGattServicesForUuidAsync 0 finished with result: {cts.Status} {cts.ProtocolError}, retry = {retry}");
+                    Logger.LogMessage($"boundDevice.GetGattServicesForUuidAsync 0 finished with result: {cts.Status} {cts.ProtocolError}, retry = {retry}");
 
 
                     retry = 0;
@@ -684,7 +684,7 @@ namespace CytaVel.Modbus
                         Task<GattCharacteristicsResult> taska = cts.Services[0].GetCharacteristicsForUuidAsync(Guid.Parse("0000ffe1-0000-1000-8000-00805f9b34fb")).AsTask();
                         if (taska.Wait(20000) == false)
                         {
-                            Logger1.LogMessage($"service.Services[0].GetCharacteristicsForUuidAsync 1 failed by timeout");
+                            Logger.LogMessage($"service.Services[0].GetCharacteristicsForUuidAsync 1 failed by timeout");
                             return false;
                         }
                         chWrite = taska.Result;
@@ -695,7 +695,7 @@ namespace CytaVel.Modbus
                         }
 
                     } while (retry++ < 3);
-                    Logger1.LogMessage($"service.Services[0].GetCharacteristicsForUuidAsync finished with result: {chWrite.Status} {chWrite.ProtocolError}, retry = {retry}");
+                    Logger.LogMessage($"service.Services[0].GetCharacteristicsForUuidAsync finished with result: {chWrite.Status} {chWrite.ProtocolError}, retry = {retry}");
 
                     retry = 0;
                     
@@ -705,7 +705,7 @@ namespace CytaVel.Modbus
                         Task<GattReadClientCharacteristicConfigurationDescriptorResult> task = chWrite.Characteristics[0].ReadClientCharacteristicConfigurationDescriptorAsync().AsTask();
                         if (task.Wait(20000) == false)
                         {
-                            Logger1.LogMessage($"chWrite.Characteristics[0].ReadClientCharacteristicConfigurationDescriptorAsync failed by timeout");
+                            Logger.LogMessage($"chWrite.Characteristics[0].ReadClientCharacteristicConfigurationDescriptorAsync failed by timeout");
                             return false;
                         }
 
@@ -717,7 +717,7 @@ namespace CytaVel.Modbus
 
                     } while (retry++ < 3);
 
-                    Logger1.LogMessage($"chWrite.Characteristics[0].ReadClientCharacteristicConfigurationDescriptorAsync finished with result: {cccd.Status} {cccd.ProtocolError}, retry = {retry}");
+                    Logger.LogMessage($"chWrite.Characteristics[0].ReadClientCharacteristicConfigurationDescriptorAsync finished with result: {cccd.Status} {cccd.ProtocolError}, retry = {retry}");
 
                     retry = 0;
 
@@ -728,7 +728,7 @@ namespace CytaVel.Modbus
                     bool hasIndicate = ((cccd.ClientCharacteristicConfigurationDescriptor & GattClientCharacteristicConfigurationDescriptorValue.Indicate)
                                                 == GattClientCharacteristicConfigurationDescriptorValue.Indicate);
 
-                    Logger1.LogMessage($"chWrite has notify = {hasNotify}, has indicate = {hasIndicate}, characteristicsCount = {chWrite.Characteristics.Count()}");
+                    Logger.LogMessage($"chWrite has notify = {hasNotify}, has indicate = {hasIndicate}, characteristicsCount = {chWrite.Characteristics.Count()}");
 
 
                     GattCommunicationStatus status = GattCommunicationStatus.Unreachable;
@@ -740,7 +740,7 @@ namespace CytaVel.Modbus
 
                         if (task.Wait(6000) == false)
                         {
-                            Logger1.LogMessage($"chWrite.Characteristics[0].WriteClientCharacteristicConfigurationDescriptorAsync failed by timeout");
+                            Logger.LogMessage($"chWrite.Characteristics[0].WriteClientCharacteristicConfigurationDescriptorAsync failed by timeout");
                             return false;
                         }
                         status = task.Result;
@@ -749,21 +749,21 @@ namespace CytaVel.Modbus
                             break;
                         }
                     } while (retry++ < 3);
-                    Logger1.LogMessage($"chWrite.Characteristics[0].WriteClientCharacteristicConfigurationDescriptorAsync finished with result: {status}, retry = {retry}");
+                    Logger.LogMessage($"chWrite.Characteristics[0].WriteClientCharacteristicConfigurationDescriptorAsync finished with result: {status}, retry = {retry}");
                     if (status == GattCommunicationStatus.Success)
                     {
-                        Logger1.LogMessage($"chWrite success");
+                        Logger.LogMessage($"chWrite success");
                         chRead = chWrite;
                     }
                     else
                     {
-                        Logger1.LogMessage($"chWrite failed");
+                        Logger.LogMessage($"chWrite failed");
                         chRead = null;
                         chWrite = null;
                     }
                     session = cts.Services[0].Session;
                     int maxPduSize = cts.Services[0].Session.MaxPduSize;
-                    Logger1.LogMessage($"maxPduSize = {maxPduSize}, bleSendPartSize = {bleSendPartSize}");
+                    Logger.LogMessage($"maxPduSize = {maxPduSize}, bleSendPartSize = {bleSendPartSize}");
                     Console.WriteLine($"maxPduSize = {maxPduSize}, bleSendPartSize = {bleSendPartSize}");
                     // The part size is clamped to the session's maximum PDU less 5. For a PDU of
                     // 23 and a requested part of 100, each part becomes 18 bytes.
@@ -771,7 +771,7 @@ namespace CytaVel.Modbus
                     {
                         this.bleSendPartSize = maxPduSize - 5;
 
-                        Logger1.LogMessage($"bleSendPartSize forced to {bleSendPartSize}");
+                        Logger.LogMessage($"bleSendPartSize forced to {bleSendPartSize}");
                         Console.WriteLine($"bleSendPartSize forced to {bleSendPartSize}");
                     }
 
@@ -801,7 +801,7 @@ namespace CytaVel.Modbus
 
         private void Session_MaxPduSizeChanged(GattSession sender, object args)
         {
-            Logger1.LogMessage("BLE MaxPduSize was changed to " + sender.MaxPduSize);
+            Logger.LogMessage("BLE MaxPduSize was changed to " + sender.MaxPduSize);
             Console.WriteLine("BLE MaxPduSize was changed to " + sender.MaxPduSize);
             if (this.modbus != null)
             {

@@ -3,7 +3,7 @@ using System;
 
 namespace CytaVel
 {
-    public static class Logger1
+    public static class Logger
     {
         public static string LogFileName { get; set; }
 
