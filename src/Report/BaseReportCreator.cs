@@ -43,8 +43,8 @@ namespace CytaVel.Report
         {
             if (useAllPeriodData) return;
             // Dates as yyyymmdd; an archive key is yyyymmddhh.
-            uint from = (uint)(dtRangeFrom.Year * 10000 + dtRangeFrom.Month * 100 + dtRangeFrom.Day);
-            uint to = (uint)(dtRangeTo.Year * 10000 + dtRangeTo.Month * 100 + dtRangeTo.Day);
+            uint from = DateTimeUtils.DateTimeToIso(dtRangeFrom.Year, dtRangeFrom.Month, dtRangeFrom.Day);
+            uint to = DateTimeUtils.DateTimeToIso(dtRangeTo.Year, dtRangeTo.Month, dtRangeTo.Day);
             bool inPeriod(uint date) => date >= from && date <= to;
             hours = hours.Where(p => inPeriod(p.Original.key / 100)).ToList();
             days = days.Where(p => inPeriod(p.Original.key / 100)).ToList();

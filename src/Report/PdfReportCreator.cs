@@ -49,25 +49,25 @@ namespace CytaVel.Report
                 // Only initialised records that carry a min-flow, temperature-limit or magnet flag
                 // go onto the disturbed-volume page. If no record matches, that page is skipped
                 // completely instead of being printed with an empty table.
-                IEnumerable<ArchGridViewModel> hoursWithMagnet = hours.Where(p => p.IsInited && (p.Original.events & (ErrorCodes.EC_MIN_FLOW_EXCEEDED | ErrorCodes.EC_TEMPER_LIMIT_EXCEEDED | ErrorCodes.EC_MAGNETIC_ON)) != 0);
-                if (hoursWithMagnet.Count() > 0)
-                    printArchEventsPdf(document, settings, hoursWithMagnet, 0, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
+                IEnumerable<ArchGridViewModel> hoursDisturbed = hours.Where(p => p.IsInited && (p.Original.events & (ErrorCodes.EC_MIN_FLOW_EXCEEDED | ErrorCodes.EC_TEMPER_LIMIT_EXCEEDED | ErrorCodes.EC_MAGNETIC_ON)) != 0);
+                if (hoursDisturbed.Count() > 0)
+                    printArchEventsPdf(document, settings, hoursDisturbed, 0, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
             }
 
             if (useDay)
             {
                 printArchPdf(document, settings, days, 1, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
-                IEnumerable<ArchGridViewModel> daysWithMagnet = days.Where(p => p.IsInited && (p.Original.events & (ErrorCodes.EC_MIN_FLOW_EXCEEDED | ErrorCodes.EC_TEMPER_LIMIT_EXCEEDED | ErrorCodes.EC_MAGNETIC_ON)) != 0);
-                if (daysWithMagnet.Count() > 0)
-                    printArchEventsPdf(document, settings, daysWithMagnet, 1, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
+                IEnumerable<ArchGridViewModel> daysDisturbed = days.Where(p => p.IsInited && (p.Original.events & (ErrorCodes.EC_MIN_FLOW_EXCEEDED | ErrorCodes.EC_TEMPER_LIMIT_EXCEEDED | ErrorCodes.EC_MAGNETIC_ON)) != 0);
+                if (daysDisturbed.Count() > 0)
+                    printArchEventsPdf(document, settings, daysDisturbed, 1, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
             }
 
             if (useMonth)
             {
                 printArchPdf(document, settings, months, 2, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
-                IEnumerable<ArchGridViewModel> monthsWithMagnet = months.Where(p => p.IsInited && (p.Original.events & (ErrorCodes.EC_MIN_FLOW_EXCEEDED | ErrorCodes.EC_TEMPER_LIMIT_EXCEEDED | ErrorCodes.EC_MAGNETIC_ON)) != 0);
-                if (monthsWithMagnet.Count() > 0)
-                    printArchEventsPdf(document, settings, monthsWithMagnet, 2, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
+                IEnumerable<ArchGridViewModel> monthsDisturbed = months.Where(p => p.IsInited && (p.Original.events & (ErrorCodes.EC_MIN_FLOW_EXCEEDED | ErrorCodes.EC_TEMPER_LIMIT_EXCEEDED | ErrorCodes.EC_MAGNETIC_ON)) != 0);
+                if (monthsDisturbed.Count() > 0)
+                    printArchEventsPdf(document, settings, monthsDisturbed, 2, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
             }
 
             if (useEvents)
@@ -77,8 +77,8 @@ namespace CytaVel.Report
                 // Type 0 is events, 1 is alarms, and 2 is the combined log.
                 if (useSeparateEvents)
                 {
-                    IEnumerable<EventGridViewModel> onlyEvents = events.Where(p => p.Original.IsAlarm == false);
-                    IEnumerable<EventGridViewModel> onlyAlarms = events.Where(p => p.Original.IsAlarm == true);
+                    IEnumerable<EventGridViewModel> onlyEvents = events.Where(p => !p.Original.IsAlarm);
+                    IEnumerable<EventGridViewModel> onlyAlarms = events.Where(p => p.Original.IsAlarm);
 
                     printEventsPdf(document, settings, onlyEvents, 0, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
                     printEventsPdf(document, settings, onlyAlarms, 1, useAllPeriodData, dtRangeFrom, dtRangeTo, ref pageNum);
@@ -259,8 +259,8 @@ namespace CytaVel.Report
                     centerAlignForHeaders.LineAlignment = XLineAlignment.Center;
                     centerAlignForHeaders.Alignment = XStringAlignment.Center;
 
-                    var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
-                    tfPublicType.Alignment = XParagraphAlignment.Center;
+                    var textFormatter = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
+                    textFormatter.Alignment = XParagraphAlignment.Center;
                     XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
                     XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
 
@@ -280,7 +280,7 @@ namespace CytaVel.Report
                     int i = 0;
                     double ypos = tableTopYpos;
                     double lineByX = xstart;
-                    bool flag = true;
+                    bool moreRows = true;
                     double headerHeight = 17f;
                     do
                     {
@@ -295,9 +295,9 @@ namespace CytaVel.Report
                                     XRect xRectH = new XRect(lineByX, tableTopYpos, columnWidthThousands[j], headerHeight);
                                     int linesFitted = -1;
                                     double heightH = 0;
-                                    tfPublicType.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
                                     double yHOffset = (headerHeight - heightH) / 2f;
-                                    tfPublicType.DrawString(headersThousands[j], headerFont, XBrush4Table,
+                                    textFormatter.DrawString(headersThousands[j], headerFont, XBrush4Table,
                                         new XRect(lineByX, tableTopYpos + yHOffset, columnWidthThousands[j], heightH),
                                         XStringFormats.Center);
                                     lineByX += columnWidthThousands[j];
@@ -332,8 +332,8 @@ namespace CytaVel.Report
 
                         // A row is started only when another 17-high row would still end above y =
                         // 715, which leaves room for the signature block beginning at 730.
-                        flag = (tableTopYpos + headerHeight < 715f) && currentRec < totalParams;
-                    } while (flag);
+                        moreRows = (tableTopYpos + headerHeight < 715f) && currentRec < totalParams;
+                    } while (moreRows);
 
                     // вертикальные линии таблицы
                     ypos = tableTopYpos - ypos;
@@ -448,8 +448,8 @@ namespace CytaVel.Report
                     centerAlignForHeaders.LineAlignment = XLineAlignment.Center;
                     centerAlignForHeaders.Alignment = XStringAlignment.Center;
 
-                    var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
-                    tfPublicType.Alignment = XParagraphAlignment.Center;
+                    var textFormatter = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
+                    textFormatter.Alignment = XParagraphAlignment.Center;
                     XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
                     XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
 
@@ -469,7 +469,7 @@ namespace CytaVel.Report
                     int i = 0;
                     double ypos = tableTopYpos;
                     double lineByX = xstart;
-                    bool flag = true;
+                    bool moreRows = true;
                     double headerHeight = 17f;
                     do
                     {
@@ -484,9 +484,9 @@ namespace CytaVel.Report
                                     XRect xRectH = new XRect(lineByX, tableTopYpos, columnWidthThousands[j], headerHeight);
                                     int linesFitted = -1;
                                     double heightH = 0;
-                                    tfPublicType.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
                                     double yHOffset = (headerHeight - heightH) / 2f;
-                                    tfPublicType.DrawString(headersThousands[j], headerFont, XBrush4Table,
+                                    textFormatter.DrawString(headersThousands[j], headerFont, XBrush4Table,
                                         new XRect(lineByX, tableTopYpos + yHOffset, columnWidthThousands[j], heightH),
                                         XStringFormats.Center);
 
@@ -515,7 +515,7 @@ namespace CytaVel.Report
                                 double heightH = 0;
                                 if (curr[j].Length > 0)
                                 {
-                                    tfPublicType.PrepareDrawString(curr[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(curr[j], headerFont, xRectH, out linesFitted, out heightH);
                                     // The height is capped at two lines: a cell whose text wraps
                                     // always gives 34 and never more. Cells that are empty are
                                     // left out of the measurement, and they are not drawn either.
@@ -532,11 +532,11 @@ namespace CytaVel.Report
                                 XRect xRectH = new XRect(lineByX, tableTopYpos, columnWidthThousands[j], maxHeightRow);
                                 int linesFitted = -1;
                                 double heightH = 0;
-                                tfPublicType.PrepareDrawString(curr[j], headerFont, xRectH, out linesFitted, out heightH);
+                                textFormatter.PrepareDrawString(curr[j], headerFont, xRectH, out linesFitted, out heightH);
                                 // Text is centred vertically within the row's final height, so
                                 // cells in the same row line up even when only one of them wraps.
                                 double yHOffset = (maxHeightRow - heightH) / 2f;
-                                tfPublicType.DrawString(curr[j], headerFont, XBrush4Table,
+                                textFormatter.DrawString(curr[j], headerFont, XBrush4Table,
                                     new XRect(lineByX, tableTopYpos + yHOffset, columnWidthThousands[j], heightH),
                                     XStringFormats.Center);
                             }
@@ -549,8 +549,8 @@ namespace CytaVel.Report
 
                         // A row is started only when a wrapped 34-high row would still end above
                         // y = 715, clear of the signature rule at 730.
-                        flag = (tableTopYpos + 2 * headerHeight < 715f) && currentRec < totalRecs;
-                    } while (flag);
+                        moreRows = (tableTopYpos + 2 * headerHeight < 715f) && currentRec < totalRecs;
+                    } while (moreRows);
 
                     // вертикальные линии таблицы
                     ypos = tableTopYpos - ypos;
@@ -652,8 +652,8 @@ namespace CytaVel.Report
                     centerAlignForHeaders.LineAlignment = XLineAlignment.Center;
                     centerAlignForHeaders.Alignment = XStringAlignment.Center;
 
-                    var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
-                    tfPublicType.Alignment = XParagraphAlignment.Center;
+                    var textFormatter = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 10, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
+                    textFormatter.Alignment = XParagraphAlignment.Center;
                     XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
                     XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
 
@@ -673,7 +673,7 @@ namespace CytaVel.Report
                     int i = 0;
                     double ypos = tableTopYpos;
                     double lineByX = xstart;
-                    bool flag = true;
+                    bool moreRows = true;
                     double headerHeight = 17f;
                     do
                     {
@@ -688,9 +688,9 @@ namespace CytaVel.Report
                                     XRect xRectH = new XRect(lineByX, tableTopYpos, columnWidthThousands[j], headerHeight);
                                     int linesFitted = -1;
                                     double heightH = 0;
-                                    tfPublicType.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
                                     double yHOffset = (headerHeight - heightH) / 2f;
-                                    tfPublicType.DrawString(headersThousands[j], headerFont, XBrush4Table,
+                                    textFormatter.DrawString(headersThousands[j], headerFont, XBrush4Table,
                                         new XRect(lineByX, tableTopYpos + yHOffset, columnWidthThousands[j], heightH),
                                         XStringFormats.Center);
 
@@ -718,7 +718,7 @@ namespace CytaVel.Report
                                 double heightH = 0;
                                 if (curr[j].Length > 0)
                                 {
-                                    tfPublicType.PrepareDrawString(curr[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(curr[j], headerFont, xRectH, out linesFitted, out heightH);
                                     maxHeightRow = Math.Max(((linesFitted < 0 ? 1 : 2) * headerHeight), maxHeightRow);
                                 }
                                 lineByX += columnWidthThousands[j];
@@ -732,9 +732,9 @@ namespace CytaVel.Report
                                 XRect xRectH = new XRect(lineByX, tableTopYpos, columnWidthThousands[j], maxHeightRow);
                                 int linesFitted = -1;
                                 double heightH = 0;
-                                tfPublicType.PrepareDrawString(curr[j], headerFont, xRectH, out linesFitted, out heightH);
+                                textFormatter.PrepareDrawString(curr[j], headerFont, xRectH, out linesFitted, out heightH);
                                 double yHOffset = (maxHeightRow - heightH) / 2f;
-                                tfPublicType.DrawString(curr[j], headerFont, XBrush4Table,
+                                textFormatter.DrawString(curr[j], headerFont, XBrush4Table,
                                     new XRect(lineByX, tableTopYpos + yHOffset, columnWidthThousands[j], heightH),
                                     XStringFormats.Center);
                             }
@@ -746,8 +746,8 @@ namespace CytaVel.Report
                         currentRec++;
 
                         // Wrapped rows are 34 high, as in the event log.
-                        flag = (tableTopYpos + 2 * headerHeight < 715f) && currentRec < totalRecs;
-                    } while (flag);
+                        moreRows = (tableTopYpos + 2 * headerHeight < 715f) && currentRec < totalRecs;
+                    } while (moreRows);
 
                     // вертикальные линии таблицы
                     ypos = tableTopYpos - ypos;
@@ -870,8 +870,8 @@ namespace CytaVel.Report
                     centerAlignForHeaders.LineAlignment = XLineAlignment.Center;
                     centerAlignForHeaders.Alignment = XStringAlignment.Center;
 
-                    var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 15, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
-                    tfPublicType.Alignment = XParagraphAlignment.Center;
+                    var textFormatter = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 15, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
+                    textFormatter.Alignment = XParagraphAlignment.Center;
 
                     XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
                     XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
@@ -897,7 +897,7 @@ namespace CytaVel.Report
                     double columnHeaderHeight = 30f;
                     double nextRowHeight = 17f;
                     double lineByX = xstart;
-                    bool flag = true;
+                    bool moreRows = true;
                     do
                     {
                         lineByX = xstart;
@@ -911,10 +911,10 @@ namespace CytaVel.Report
                                     XRect xRectH = new XRect(lineByX, tableTopYpos, columnWidthThousands[j], columnHeaderHeight);
                                     int linesFitted = -1;
                                     double heightH = 0;
-                                    tfPublicType.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
                                     double yHOffset = (columnHeaderHeight - heightH) / 2f;
 
-                                    tfPublicType.DrawString(headersThousands[j], headerFont, XBrush4Table,
+                                    textFormatter.DrawString(headersThousands[j], headerFont, XBrush4Table,
                                         new XRect(lineByX, tableTopYpos + yHOffset, columnWidthThousands[j], heightH),
                                     XStringFormats.Center);
                                     lineByX += columnWidthThousands[j];
@@ -982,11 +982,11 @@ namespace CytaVel.Report
                                     XRect xRectH = new XRect(lineByX, tableTopYpos, columnWidthThousands[j], columnHeaderHeight);
                                     int linesFitted = -1;
                                     double heightH = 0;
-                                    tfPublicType.PrepareDrawString(allValuesNew[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(allValuesNew[j], headerFont, xRectH, out linesFitted, out heightH);
                                     double yHOffset = (columnHeaderHeight - heightH) / 2f;
                                     XRect xRectDrawHeader = new XRect(lineByX, tableTopYpos + yHOffset, columnWidthThousands[j], heightH);
                                     gfx.DrawRectangle(new XSolidBrush(XColor.FromArgb(212, 170, 170)), xRectH);
-                                    tfPublicType.DrawString(allValuesNew[j], headerFont, XBrush4Table,
+                                    textFormatter.DrawString(allValuesNew[j], headerFont, XBrush4Table,
                                          xRectDrawHeader,
                                          XStringFormats.Center);
                                     lineByX += columnWidthThousands[j];
@@ -1058,8 +1058,8 @@ namespace CytaVel.Report
                         // The data area ends at y = 725, just above the signature rule drawn at
                         // 730. Example: at tableTopYpos = 700 a 17-high row fits (717 < 725),
                         // while a 30-high totals row does not (730), so it moves to a fresh page.
-                        flag = (tableTopYpos + nextRowHeight < 725f) && currentRec < totalRecs;
-                    } while (flag);
+                        moreRows = (tableTopYpos + nextRowHeight < 725f) && currentRec < totalRecs;
+                    } while (moreRows);
 
                     // вертикальные линии таблицы
                     ypos = tableTopYpos - ypos;
@@ -1179,8 +1179,8 @@ namespace CytaVel.Report
                     centerAlignForHeaders.LineAlignment = XLineAlignment.Center;
                     centerAlignForHeaders.Alignment = XStringAlignment.Center;
 
-                    var tfPublicType = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 15, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
-                    tfPublicType.Alignment = XParagraphAlignment.Center;
+                    var textFormatter = new XTextFormatterEx2(gfx, new XTextFormatterEx2.LayoutOptions() { Spacing = 15, SpacingMode = XTextFormatterEx2.SpacingMode.Absolute });
+                    textFormatter.Alignment = XParagraphAlignment.Center;
 
                     XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
                     XFont footerFont = new XFont("Arial", 14, XFontStyleEx.Bold);
@@ -1210,7 +1210,7 @@ namespace CytaVel.Report
                     int i = 0;
                     double ypos = tableTopYpos;
                     double lineByX = xstart;
-                    bool flag = true;
+                    bool moreRows = true;
                     double rowHeight = 17f;
                     double columnHeaderHeight = 17f;
                     do
@@ -1226,9 +1226,9 @@ namespace CytaVel.Report
                                     XRect xRectH = new XRect(lineByX, tableTopYpos + columnHeaderOffsetArr[j], columnWidthThousands[j], columnHeaderHeightArr[j]);
                                     int linesFitted = -1;
                                     double heightH = 0;
-                                    tfPublicType.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(headersThousands[j], headerFont, xRectH, out linesFitted, out heightH);
                                     double yHOffset = (columnHeaderHeightArr[j] - heightH) / 2f;
-                                    tfPublicType.DrawString(headersThousands[j], headerFont, XBrush4Table,
+                                    textFormatter.DrawString(headersThousands[j], headerFont, XBrush4Table,
                                         new XRect(lineByX, tableTopYpos + yHOffset + columnHeaderOffsetArr[j], columnWidthThousands[j], heightH),
                                         XStringFormats.Center);
                                     lineByX += columnWidthThousands[j];
@@ -1240,9 +1240,9 @@ namespace CytaVel.Report
                             int linesFittedMaster = -1;
                             double heightMaster = 0;
                             string txtHeaderMaster = "Длительность ошибки, [с]";
-                            tfPublicType.PrepareDrawString(txtHeaderMaster, headerFont, xRectMaster, out linesFittedMaster, out heightMaster);
+                            textFormatter.PrepareDrawString(txtHeaderMaster, headerFont, xRectMaster, out linesFittedMaster, out heightMaster);
                             double yMasterOffset = (columnHeaderHeightArr[1] - heightMaster) / 2f;
-                            tfPublicType.DrawString(txtHeaderMaster, headerFont, XBrush4Table,
+                            textFormatter.DrawString(txtHeaderMaster, headerFont, XBrush4Table,
                                 new XRect(xstart + columnWidthThousands[0], tableTopYpos + yMasterOffset, columnWidthThousands[1] + columnWidthThousands[2] + columnWidthThousands[3], columnHeaderHeightArr[1]),
                                 XStringFormats.Center);
 
@@ -1272,11 +1272,11 @@ namespace CytaVel.Report
                                     XRect xRectH = new XRect(lineByX, tableTopYpos, columnWidthThousands[j], rowHeight);
                                     int linesFitted = -1;
                                     double heightH = 0;
-                                    tfPublicType.PrepareDrawString(allValuesNew[j], headerFont, xRectH, out linesFitted, out heightH);
+                                    textFormatter.PrepareDrawString(allValuesNew[j], headerFont, xRectH, out linesFitted, out heightH);
                                     double yHOffset = (rowHeight - heightH) / 2f;
                                     XRect xRectDrawHeader = new XRect(lineByX, tableTopYpos + yHOffset, columnWidthThousands[j], heightH);
                                     gfx.DrawRectangle(new XSolidBrush(XColor.FromArgb(212, 170, 170)), xRectH);
-                                    tfPublicType.DrawString(allValuesNew[j], headerFont, XBrush4Table,
+                                    textFormatter.DrawString(allValuesNew[j], headerFont, XBrush4Table,
                                          xRectDrawHeader,
                                          XStringFormats.Center);
                                     lineByX += columnWidthThousands[j];
@@ -1338,8 +1338,8 @@ namespace CytaVel.Report
                         {
                             columnHeaderHeight = 34f;
                         }
-                        flag = (tableTopYpos + columnHeaderHeight < 725f) && currentRec < totalRecs;
-                    } while (flag);
+                        moreRows = (tableTopYpos + columnHeaderHeight < 725f) && currentRec < totalRecs;
+                    } while (moreRows);
 
                     // вертикальные линии таблицы
                     ypos = tableTopYpos - ypos;
@@ -1348,13 +1348,13 @@ namespace CytaVel.Report
                     // On each page the separators between duration columns begin 17 units below
                     // the table top, so they do not cut through the shared caption. The date and
                     // volume borders run the full height.
-                    var hhHe = new double[] { 0, 17, 17, 0, 0 };
+                    var separatorTop = new double[] { 0, 17, 17, 0, 0 };
                     for (int j = 0; j < headersThousands.Length; j++)
                     {
                         if (columnWidthThousands[j] != 0)
                         {
                             lineByX += columnWidthThousands[j];
-                            gfx.DrawLine(XPen4TableGrid, lineByX, tableTopYpos - ypos + hhHe[j], lineByX, tableTopYpos);
+                            gfx.DrawLine(XPen4TableGrid, lineByX, tableTopYpos - ypos + separatorTop[j], lineByX, tableTopYpos);
                         }
                     }
                     // Same stop rule as the archive page: an empty input gives a single

@@ -247,11 +247,11 @@ namespace CytaVel.Report
                 dataset.Tables.Add(tableArch);
                 // The sheet is named after the table. Adding a second sheet with the same name
                 // throws.
-                var ws1 = wb.Worksheets.Add(tableArch, tableArch.TableName);
+                var ws = wb.Worksheets.Add(tableArch, tableArch.TableName);
                 // The width is set for all columns. Centering is applied to the whole sheet,
                 // headers included.
-                ws1.ColumnWidth = 22;
-                ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                ws.ColumnWidth = 22;
+                ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             }
             catch (Exception ex) { throw; }
         }
@@ -334,9 +334,9 @@ namespace CytaVel.Report
                                         archSum.Original.tempOvertime.ToString(), archSum.Original.vsterr.ToString("F4"));
                 }
                 dataset.Tables.Add(tableArch);
-                var ws1 = wb.Worksheets.Add(tableArch, tableArch.TableName);
-                ws1.ColumnWidth = 40;
-                ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                var ws = wb.Worksheets.Add(tableArch, tableArch.TableName);
+                ws.ColumnWidth = 40;
+                ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             }
             catch (Exception ex) { throw; }
         }
@@ -384,9 +384,9 @@ namespace CytaVel.Report
                     tableGrid.Rows.Add(entries[i].Date, entries[i].Code, entries[i].OldVal, entries[i].NewVal, entries[i].Status);
                 }
                 dataset.Tables.Add(tableGrid);
-                var ws1 = wb.Worksheets.Add(tableGrid, tableGrid.TableName);
-                ws1.ColumnWidth = 50;
-                ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                var ws = wb.Worksheets.Add(tableGrid, tableGrid.TableName);
+                ws.ColumnWidth = 50;
+                ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
             }
             catch (Exception ex) { throw; }
@@ -421,9 +421,9 @@ namespace CytaVel.Report
                     tableGrid.Rows.Add(entries[i].Date, entries[i].Code, entries[i].OldVal, entries[i].NewVal);
                 }
                 dataset.Tables.Add(tableGrid);
-                var ws1 = wb.Worksheets.Add(tableGrid, tableGrid.TableName);
-                ws1.ColumnWidth = 50;
-                ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                var ws = wb.Worksheets.Add(tableGrid, tableGrid.TableName);
+                ws.ColumnWidth = 50;
+                ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
             }
             catch (Exception ex) { throw; }
@@ -516,17 +516,17 @@ namespace CytaVel.Report
                     drawLine("Напряжение процессора, В", settings.vdda.ToString("F3"));
                     drawLine("Напряжение основной батареи, В", settings.mainBatteryVolt.ToString("F3"));
                 }
-                var ws1 = wb.Worksheets.Add(tableSettings, tableSettings.TableName);
-                ws1.ColumnWidth = 50;
-                ws1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                var ws = wb.Worksheets.Add(tableSettings, tableSettings.TableName);
+                ws.ColumnWidth = 50;
+                ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
                 // These per-column widths override the sheet-wide 50 set just above.
-                ws1.Column(1).Width = 80;
-                ws1.Column(2).Width = 40;
+                ws.Column(1).Width = 80;
+                ws.Column(2).Width = 40;
                 // Left-aligns every data row, from the last used row down to row 2, so that only
                 // the header row 1 stays centered.
-                for (int row = ws1.LastRowUsed().RowNumber(); row >= 2; row--)
+                for (int row = ws.LastRowUsed().RowNumber(); row >= 2; row--)
                 {
-                    ws1.Row(row).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                    ws.Row(row).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                 }
             }
             catch (Exception ex) { throw; }
